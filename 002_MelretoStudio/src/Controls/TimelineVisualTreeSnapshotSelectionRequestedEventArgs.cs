@@ -1,0 +1,14 @@
+namespace Melreto.Studio.Controls;
+
+internal sealed class TimelineVisualTreeSnapshotSelectionRequestedEventArgs : EventArgs
+{
+    public TimelineVisualTreeSnapshotSelectionRequestedEventArgs(string snapshotId)
+    {
+        // Throws for null, empty or whitespace ids; the stored id is trimmed.
+        ArgumentException.ThrowIfNullOrWhiteSpace(snapshotId);
+
+        SnapshotId = snapshotId.Trim();
+    }
+
+    public string SnapshotId { get; }
+}

@@ -1,0 +1,40 @@
+using Microsoft.Maui.Controls;
+
+namespace Melreto.Studio.Pages;
+
+internal sealed partial class SessionArchiveBreakdownPage : ContentPage
+{
+    public SessionArchiveBreakdownPage(ViewModels.SessionViewModel session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+
+        InitializeComponent();
+
+        BindingContext = new SessionArchiveBreakdownSheetViewModel(session);
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Yielding lets OnAppearing return first, so the reset and fade run after the page is on
+        // screen.
+        await Task.Yield();
+
+        sheetBorder.TranslationY = 0;
+        sheetBorder.Opacity = 0;
+
+        await sheetBorder.FadeToAsync(1, 160, Easing.CubicOut);
+    }
+
+    private async void CloseButtonOnClicked(object sender, EventArgs e)
+    {
+        await CloseAsync();
+    }
+
+    private async Task CloseAsync()
+    {
+        await sheetBorder.FadeToAsync(0, 120, Easing.CubicIn);
+        // No pop animation, because the fade above has already hidden the sheet.
+        await Navigation.PopModalAsync(false);
+    }
+}

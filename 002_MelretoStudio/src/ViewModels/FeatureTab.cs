@@ -1,0 +1,24 @@
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Melreto.SimCtl;
+using Melreto.Adb;
+using Melreto.Host;
+using Melreto.Studio.AppShell.Projects;
+using Melreto.Studio.Commands;
+using Melreto.Studio.Services;
+using Melreto.Studio.Utilities;
+
+namespace Melreto.Studio.ViewModels;
+
+/// <summary>
+/// Top-level workspace tabs; Apps is the default value.
+/// </summary>
+internal enum FeatureTab
+{
+    Apps,
+    Dashboard,
+    Tools,
+    Profile,
+    Settings
+}
