@@ -3,7 +3,6 @@ using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Accounts;
-using Melreto.Infrastructure.Platform;
 using Melreto.Studio.Analytics;
 using Melreto.Studio.Leads;
 using Melreto.Studio.Logging;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Text.Json.Nodes;
-using Melreto.Infrastructure.Json;
 using Melreto.Studio.Features.Tools;
 using Melreto.Studio.Models;
 using Melreto.Studio.Utilities;
