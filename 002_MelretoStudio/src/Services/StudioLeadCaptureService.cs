@@ -105,8 +105,8 @@ internal sealed class StudioLeadCaptureService : IStudioLeadCaptureService
 				"studio_account_registration_confirmation_required");
 			analyticsService.Capture("studio.lead_capture", "studio_lead_capture_completed");
 			return LeadCaptureSubmissionResult.Success(
-				requiresEmailVerification: true,
-				verificationEmail: profile.Email);
+				requiresEmailConfirmation: true,
+				emailConfirmationAddress: profile.Email);
 		}
 
 		// The account profile combines the session tokens with the normalized lead profile. It is

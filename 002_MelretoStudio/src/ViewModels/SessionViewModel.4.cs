@@ -5,6 +5,7 @@ using Melreto.Studio.Services;
 using Melreto.Studio.Theming;
 using Melreto.Studio.Utilities;
 using Microsoft.Maui.Graphics;
+using Color = Microsoft.Maui.Graphics.Color;
 using Microsoft.Maui;
 using SkiaSharp;
 using System.Collections.ObjectModel;

@@ -12,6 +12,7 @@ using Melreto.Studio.Timelines;
 using Melreto.Studio.Touches;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Color = Microsoft.Maui.Graphics.Color;
 using Microsoft.Maui.Dispatching;
 using System.Text.Json.Nodes;
 using System.Text.Json;
