@@ -1,24 +1,19 @@
 namespace Melreto.Studio.Web;
 
 /// <summary>
-/// Where the Studio's web client lives.
+/// Where the Studio's web client lives; registered by StudioExportResolver, read by nothing yet.
 /// </summary>
 public interface IWebClientConfiguration
 {
-    Uri BaseUri { get; }
 }
 
 public sealed class WebClientConfiguration(Uri baseUri) : IWebClientConfiguration
 {
-    public Uri BaseUri { get; } = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
+    private readonly Uri baseUri = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
 }
 
-/// <summary>
-/// Adds credentials to a request bound for the web client.
-/// </summary>
 public interface IWebRequestAuthorizer
 {
-    void Authorize(HttpRequestMessage request);
 }
 
 /// <summary>
@@ -26,5 +21,4 @@ public interface IWebRequestAuthorizer
 /// </summary>
 public sealed class NoOpWebRequestAuthorizer : IWebRequestAuthorizer
 {
-    public void Authorize(HttpRequestMessage request) => ArgumentNullException.ThrowIfNull(request);
 }
