@@ -3,7 +3,6 @@ namespace Melreto.Studio.Pages.WorkspacePanels;
 using Melreto.Host;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Navigation;
-using Melreto.Studio.StateMachines;
 using Melreto.Studio.ViewModels;
 using System;
 

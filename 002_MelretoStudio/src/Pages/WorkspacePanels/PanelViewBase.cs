@@ -32,14 +32,14 @@ internal abstract class PanelViewBase : ContentView, IPanelView
         // Services are resolved on each call, not cached, so a panel created before the container
         // is ready still works later.
         return Resolver.Resolve<IRoutingService>()
-            .Execute(appLink, NavigationRequestSource.InApp, originAppLink: null);
+            .Execute(appLink, NavigationRequestSource.InApp);
     }
 
     protected Task NavigateAsync(NavigationRoute route, IReadOnlyDictionary<string, string?> arguments)
     {
         var appLink = AppLinkBuilder.Build(route, arguments);
         return Resolver.Resolve<IRoutingService>()
-            .Execute(appLink, NavigationRequestSource.InApp, originAppLink: null);
+            .Execute(appLink, NavigationRequestSource.InApp);
     }
 
     protected IStudioPickerService StudioPickerService => Resolver.Resolve<IStudioPickerService>();
