@@ -23,7 +23,7 @@ internal interface IKnownAppsDataSource
     void EnsureKnown(
         string appId,
         string name,
-        DateTimeOffset? seenAtUtc = null,
+        DateTimeOffset? lastSeenUtc = null,
         string iconGlyph = null,
         string codebasePath = null,
         string sourceKind = null,

@@ -1,4 +1,3 @@
-using Melreto.Agent.Pairing;
 using Melreto.Studio.Services;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.Controls;
