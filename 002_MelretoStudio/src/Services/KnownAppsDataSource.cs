@@ -108,8 +108,7 @@ internal sealed class KnownAppsDataSource : IKnownAppsDataSource
         }
 
         Directory.CreateDirectory(iconFolderPath);
-        var fileName = string.Join("-", appId.Split(Path.GetInvalidFileNameChars())) + Path.GetExtension(sourcePath);
-        var targetPath = Path.Combine(iconFolderPath, fileName);
+        var targetPath = Path.Combine(iconFolderPath, FileNameUtil.Sanitize(appId) + Path.GetExtension(sourcePath));
         File.Copy(sourcePath, targetPath, overwrite: true);
         return targetPath;
     }

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using Melreto.Pairing.Models;
 
 /// <summary>
@@ -10,34 +9,24 @@ public sealed class PairingConfig
 {
     public const string SchemaVersion = "melreto.pairing-config.v2";
 
-    [JsonPropertyName("schema")]
     public string Schema { get; set; } = SchemaVersion;
 
-    [JsonPropertyName("configId")]
     public string ConfigId { get; set; } = string.Empty;
 
-    [JsonPropertyName("appId")]
     public string AppId { get; set; } = string.Empty;
 
-    [JsonPropertyName("appName")]
     public string AppName { get; set; } = string.Empty;
 
-    [JsonPropertyName("issuedAt")]
     public DateTimeOffset IssuedAt { get; set; }
 
-    [JsonPropertyName("expiresAt")]
     public DateTimeOffset ExpiresAt { get; set; }
 
-    [JsonPropertyName("oneTimeToken")]
     public string OneTimeToken { get; set; } = string.Empty;
 
-    [JsonPropertyName("host")]
     public PairingHost Host { get; set; } = new();
 
-    [JsonPropertyName("challenge")]
     public PairingChallenge Challenge { get; set; } = new();
 
-    [JsonPropertyName("signature")]
     public string Signature { get; set; } = string.Empty;
 }
 

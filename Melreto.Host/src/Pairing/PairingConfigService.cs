@@ -67,8 +67,7 @@ internal sealed class PairingConfigService(IHostIdentityStore hostIdentityStore,
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         var folder = Directory.Exists(desktop) ? desktop : Path.Combine(applicationPaths.ApplicationDataPath, "pairing", "exports");
         Directory.CreateDirectory(folder);
-        var fileName = string.Join("-", $"{appId}-{config.ConfigId}-pairing-config.json".Split(Path.GetInvalidFileNameChars()));
-        var exportPath = Path.Combine(folder, fileName);
+        var exportPath = Path.Combine(folder, $"{FileNameUtil.Sanitize(appId)}-{FileNameUtil.Sanitize(config.ConfigId)}-pairing-config.json");
         File.WriteAllText(exportPath, exportJson);
         return new PairingConfigIssueResult(config.ConfigId, config.ExpiresAt, exportPath);
     }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Melreto.Infrastructure;
 using Melreto.Pairing.Models;
 
 namespace Melreto.Pairing;
@@ -16,9 +17,9 @@ public static class PublicPairingConfigJson
 
 public static class PairingConfigDocumentJson
 {
-    internal static readonly JsonSerializerOptions Compact = new();
+    internal static readonly JsonSerializerOptions Compact = JsonUtil.Compact;
 
-    internal static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Indented = new(JsonUtil.Compact) { WriteIndented = true };
 
     public static string Serialize(PairingConfigDocument document, bool indented)
     {

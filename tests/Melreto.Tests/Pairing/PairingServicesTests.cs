@@ -1,5 +1,7 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Melreto.Infrastructure;
+using Melreto.Infrastructure.IOC;
 using Melreto.Pairing;
 using Melreto.Studio.Services;
 using Melreto.Studio.Utilities;
@@ -7,35 +9,40 @@ using Melreto.Studio.Utilities;
 namespace Melreto.Tests.Pairing;
 
 /// <summary>
-/// The pairing services joined as the resolver builds them, called the way AppsViewModel calls them.
+/// The pairing services as the resolver builds them from the host assembly's exports, called the
+/// way AppsViewModel calls them. A new resolver on the same folder is the next start.
 /// </summary>
 public sealed class PairingServicesTests : IDisposable
 {
-    private readonly TestPaths paths = new();
-    private readonly HostIdentityStore identityStore;
-    private readonly PairingConfigCache cache;
-    private readonly PairingConfigService service;
+    private readonly ApplicationPaths paths;
+    private readonly IPairingConfigCache cache;
+    private readonly IPairingConfigService service;
 
     public PairingServicesTests()
     {
-        identityStore = new HostIdentityStore(paths);
-        cache = new PairingConfigCache(paths);
-        service = new PairingConfigService(identityStore, cache, paths);
+        var folder = Directory.CreateTempSubdirectory("melreto-pairing-").FullName;
+        paths = new ApplicationPaths(folder, folder, folder);
+        var exports = Start();
+        cache = exports.GetExportedValue<IPairingConfigCache>();
+        service = exports.GetExportedValue<IPairingConfigService>();
     }
 
     public void Dispose() => Directory.Delete(paths.ApplicationDataPath, recursive: true);
 
+    private HostExports Start() => new(paths);
+
     [Fact]
     public void Issued_config_for_a_registered_app_is_signed_by_the_host_key_and_expires_after_the_duration()
     {
-        var knownApps = new KnownAppsDataSource(new KnownAppStore(paths), paths);
+        var knownApps = new KnownAppsDataSource(Start().GetExportedValue<IKnownAppStore>(), paths);
         knownApps.Save("com.example.shop", "Shop", "\uE1E0", null);
         Assert.True(PairingConfigDuration.TryParse("6MO", out var duration, out _));
 
         var result = service.Issue("Shop", "com.example.shop", duration);
 
-        var config = cache.Find(result.ConfigId)!.Config;
-        var restartedIdentity = new HostIdentityStore(paths).Current;
+        Assert.True(knownApps.TryGet("com.example.shop", out _));
+        var config = Start().GetExportedValue<IPairingConfigCache>().Find(result.ConfigId)!.Config;
+        var restartedIdentity = Start().GetExportedValue<IHostIdentityStore>().Current;
         Assert.Equal((restartedIdentity.HostId, restartedIdentity.HostPubKey), (config.Host.HostId, config.Host.HostPubKey));
         Assert.True(PairingConfigSignature.Verify(config));
         Assert.Equal(config.IssuedAt.AddMonths(6), result.ExpiresAt);
@@ -83,7 +90,7 @@ public sealed class PairingServicesTests : IDisposable
         Assert.True(cache.Remove(removed.ConfigId));
 
         Assert.Null(cache.Find(removed.ConfigId));
-        var nextStart = new PairingConfigCache(paths);
+        var nextStart = Start().GetExportedValue<IPairingConfigCache>();
         Assert.Null(nextStart.Find(removed.ConfigId));
         Assert.NotNull(nextStart.Find(kept.ConfigId));
         Assert.False(nextStart.Remove(removed.ConfigId));
@@ -98,15 +105,13 @@ public sealed class PairingServicesTests : IDisposable
         Assert.False(cache.TryConsume(token, issued.ExpiresAt.AddSeconds(1), out _));
         Assert.True(cache.TryConsume(token, DateTimeOffset.UtcNow, out var accepted));
         Assert.Equal(issued.ConfigId, accepted!.Config.ConfigId);
-        Assert.False(new PairingConfigCache(paths).TryConsume(token, DateTimeOffset.UtcNow, out _));
+        Assert.False(Start().GetExportedValue<IPairingConfigCache>().TryConsume(token, DateTimeOffset.UtcNow, out _));
     }
 
-    private sealed class TestPaths : IApplicationPaths
+    private sealed class HostExports(IApplicationPaths paths) : AssemblyCompositionExportResolver
     {
-        public string ApplicationDataPath { get; } = Directory.CreateTempSubdirectory("melreto-pairing-").FullName;
+        public override IReadOnlyList<Assembly> Assemblies => [typeof(PairingConfigService).Assembly];
 
-        public string ApplicationLogsPath => Path.Combine(ApplicationDataPath, "logs");
-
-        public string ApplicationTempPath => Path.Combine(ApplicationDataPath, "tmp");
+        protected override void RegisterExternalParts(IExternalPartRegistrar registrar) => registrar.RegisterSingleton(paths);
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Melreto.Pairing.Models;
 
 /// <summary>
@@ -8,33 +6,23 @@ namespace Melreto.Pairing.Models;
 /// </summary>
 public sealed class PairingConfig
 {
-    [JsonPropertyName("schema")]
     public string? Schema { get; set; }
 
-    [JsonPropertyName("configId")]
     public string? ConfigId { get; set; }
 
-    [JsonPropertyName("appId")]
     public string? AppId { get; set; }
 
-    [JsonPropertyName("appName")]
     public string? AppName { get; set; }
 
-    [JsonPropertyName("issuedAt")]
     public DateTimeOffset IssuedAt { get; set; }
 
-    [JsonPropertyName("expiresAt")]
     public DateTimeOffset ExpiresAt { get; set; }
 
-    [JsonPropertyName("oneTimeToken")]
     public string? OneTimeToken { get; set; }
 
-    [JsonPropertyName("host")]
     public PairingHost? Host { get; set; }
 
-    [JsonPropertyName("challenge")]
     public PairingChallenge? Challenge { get; set; }
 
-    [JsonPropertyName("signature")]
     public string? Signature { get; set; }
 }

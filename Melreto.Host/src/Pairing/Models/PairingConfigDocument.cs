@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Melreto.Pairing.Models;
 
 /// <summary>
@@ -9,16 +7,12 @@ public sealed class PairingConfigDocument
 {
     public const string SchemaVersion = "melreto.pairing-document.v1";
 
-    [JsonPropertyName("schema")]
     public string Schema { get; set; } = SchemaVersion;
 
-    [JsonPropertyName("source")]
     public string? Source { get; set; }
 
-    [JsonPropertyName("config")]
     public PairingConfig? Config { get; set; }
 
-    [JsonPropertyName("discovery")]
     public PairingDiscovery? Discovery { get; set; }
 }
 
@@ -28,15 +22,11 @@ public sealed class PairingConfigDocument
 /// </summary>
 public sealed class PairingDiscovery
 {
-    [JsonPropertyName("hostName")]
     public string? HostName { get; set; }
 
-    [JsonPropertyName("wifiName")]
     public string? WifiName { get; set; }
 
-    [JsonPropertyName("hostAddresses")]
     public string[] HostAddresses { get; set; } = [];
 
-    [JsonPropertyName("port")]
     public int Port { get; set; }
 }

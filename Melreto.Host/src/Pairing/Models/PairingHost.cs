@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Melreto.Pairing.Models;
 
 /// <summary>
@@ -8,19 +6,14 @@ namespace Melreto.Pairing.Models;
 /// </summary>
 public sealed class PairingHost
 {
-    [JsonPropertyName("hostId")]
     public string HostId { get; set; } = string.Empty;
 
-    [JsonPropertyName("hostName")]
     public string? HostName { get; set; }
 
-    [JsonPropertyName("discoveryPort")]
     public int DiscoveryPort { get; set; } = ProtocolDefaults.DiscoveryPort;
 
-    [JsonPropertyName("hostPubKey")]
     public string HostPubKey { get; set; } = string.Empty;
 
-    [JsonPropertyName("hostPubKeyFingerprint")]
     public string HostPubKeyFingerprint { get; set; } = string.Empty;
 }
 
@@ -30,12 +23,9 @@ public sealed class PairingHost
 /// </summary>
 public sealed class PairingChallenge
 {
-    [JsonPropertyName("alg")]
     public string Alg { get; set; } = string.Empty;
 
-    [JsonPropertyName("challengePubKey")]
     public string ChallengePubKey { get; set; } = string.Empty;
 
-    [JsonPropertyName("requireProofOnFirstPair")]
     public bool RequireProofOnFirstPair { get; set; }
 }
