@@ -21,7 +21,7 @@ internal sealed class ChipOptionViewModel : BaseViewModel
         string? iconImagePath = null,
         bool isAvailable = true,
         string? displayText = null,
-        Action<ChipOptionViewModel>? toggleAction = null)
+        Action<ChipOptionViewModel>? selectAction = null)
     {
         // Value and label must be non-blank; both are stored trimmed.
         ArgumentException.ThrowIfNullOrWhiteSpace(value);
@@ -36,7 +36,7 @@ internal sealed class ChipOptionViewModel : BaseViewModel
         // DisplayText falls back to the trimmed label when none is given.
         DisplayText = string.IsNullOrWhiteSpace(displayText) ? Label : displayText.Trim();
         IsAvailable = isAvailable;
-        _toggleAction = toggleAction;
+        _toggleAction = selectAction;
         _isSelected = isSelected;
         ToggleCommand = new Command(HandleToggle);
     }
