@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Melreto.Infrastructure;
 using Melreto.Pairing.Models;
@@ -17,9 +18,9 @@ public static class PublicPairingConfigJson
 
 public static class PairingConfigDocumentJson
 {
-    internal static readonly JsonSerializerOptions Compact = JsonUtil.Compact;
+    internal static readonly JsonSerializerOptions Compact = new(JsonUtil.Compact) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    internal static readonly JsonSerializerOptions Indented = new(JsonUtil.Compact) { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Indented = new(Compact) { WriteIndented = true };
 
     public static string Serialize(PairingConfigDocument document, bool indented)
     {
