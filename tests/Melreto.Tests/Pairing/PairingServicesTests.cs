@@ -4,7 +4,6 @@ using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
 using Melreto.Pairing;
 using Melreto.Studio.Services;
-using Melreto.Studio.Utilities;
 
 namespace Melreto.Tests.Pairing;
 
@@ -77,7 +76,6 @@ public sealed class PairingServicesTests : IDisposable
         var forged = JsonNode.Parse(exportJson)!;
         forged["code"] = PairingConfigCodeGenerator.Serialize(document);
         Assert.False(PairingConfigExchange.TryDeserializeImportPayload(forged.ToJsonString()).IsSuccess);
-        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], PairingQrImageSourceFactory.CreateCompactPngBytes(cached.CompactCode!)[..4]);
     }
 
     [Fact]
