@@ -7,6 +7,7 @@ using Melreto.Studio.Strings;
 using Melreto.Studio.Theming;
 using Melreto.Studio.Utilities;
 using Melreto.Studio.ViewModels;
+using Melreto.Host.Rendering;
 
 namespace Melreto.Studio.Controls;
 
@@ -522,7 +523,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
         IColorSet theme)
     {
         // Any event kind other than Fps uses the strong warning colour.
-        return analysisEvent.Kind == TelemetryAnalysisEventKind.Fps
+        return analysisEvent.Kind == TelemetryAnalysisKind.FpsDrop
             ? GetFpsColorForAnalysis(analysisEvent, theme)
             : theme.WarningForegroundStrong.ToSkColor();
     }

@@ -1,4 +1,3 @@
-using Melreto.Core.Identity;
 using Melreto.Studio.Services;
 using Melreto.Studio;
 using Melreto.Studio.ViewModels;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Melreto.Studio.Theming;
 using Melreto.Studio.ViewModels;
+using Melreto.Host.Rendering;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Melreto.Studio.Theming;
+using Melreto.Host.Rendering;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
@@ -617,7 +618,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
 
         this.selectedProbeTimestampUtc = hitTarget.FocusUtc;
         this.probeX = null;
-        if (hitTarget.Kind == SnapshotMarkerHitTargetKind.VisualTree)
+        if (hitTarget.Kind == SnapshotTimelineMarkerKind.VisualTree)
         {
             this.VisualTreeSnapshotSelectionRequested?.Invoke(this, new TimelineVisualTreeSnapshotSelectionRequestedEventArgs(hitTarget.SnapshotId));
             return true;

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using Melreto.Studio.ViewModels;
+using Melreto.Host.Rendering;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 

@@ -33,7 +33,7 @@ internal sealed class SessionLogFilterDraftViewModel : BaseViewModel
             new LogPriorityFilterOption("Verbose and above", LogPriority.Verbose),
             new LogPriorityFilterOption("Debug and above", LogPriority.Debug),
             new LogPriorityFilterOption("Info and above", LogPriority.Info),
-            new LogPriorityFilterOption("Warning and above", LogPriority.Warning),
+            new LogPriorityFilterOption("Warning and above", LogPriority.Warn),
             new LogPriorityFilterOption("Error and above", LogPriority.Error),
             new LogPriorityFilterOption("Fatal only", LogPriority.Fatal)
         };

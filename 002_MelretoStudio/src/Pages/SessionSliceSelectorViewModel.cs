@@ -3,6 +3,7 @@ using System.Globalization;
 using Melreto.Studio.Logs;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.ViewModels;
+using Melreto.Host.Rendering;
 
 namespace Melreto.Studio.Pages;
 

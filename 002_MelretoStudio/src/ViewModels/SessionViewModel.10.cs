@@ -2,6 +2,7 @@ using Melreto.Studio.Mvvm;
 using Melreto.Studio.Preferences;
 using Melreto.Studio.Theming;
 using Melreto.Host;
+using Melreto.Host.Rendering;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel.Communication;

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Text.Json.Nodes;
 
 using Melreto.Pairing.Models;
+using Melreto.Host.Rendering;
 
 namespace Melreto.Studio.ViewModels;
 
@@ -63,8 +64,8 @@ internal sealed partial class SessionViewModel
 	public string SessionImageStateGlyph
 		=> this.SessionImageAppState switch
 		{
-			AppLifecycleState.Running => "\ue220",
-			AppLifecycleState.Backgrounded => "\ue224",
+			AppLifecycleState.Foreground => "\ue220",
+			AppLifecycleState.Background => "\ue224",
 			_ => "\ue3e8"
 		};
 
@@ -74,8 +75,8 @@ internal sealed partial class SessionViewModel
 	public string SessionImageStateLabel
 		=> this.SessionImageAppState switch
 		{
-			AppLifecycleState.Running => "App in foreground",
-			AppLifecycleState.Backgrounded => "App in background",
+			AppLifecycleState.Foreground => "App in foreground",
+			AppLifecycleState.Background => "App in background",
 			_ => "App state unknown"
 		};
 
@@ -85,8 +86,8 @@ internal sealed partial class SessionViewModel
 	public Color SessionImageStateBackgroundColor
 		=> this.SessionImageAppState switch
 		{
-			AppLifecycleState.Running => this.themingService.CurrentTheme.SuccessBackground.ToMauiColor(),
-			AppLifecycleState.Backgrounded => this.themingService.CurrentTheme.WarningBackground.ToMauiColor(),
+			AppLifecycleState.Foreground => this.themingService.CurrentTheme.SuccessBackground.ToMauiColor(),
+			AppLifecycleState.Background => this.themingService.CurrentTheme.WarningBackground.ToMauiColor(),
 			_ => this.themingService.CurrentTheme.InfoBackground.ToMauiColor()
 		};
 
@@ -96,8 +97,8 @@ internal sealed partial class SessionViewModel
 	public Color SessionImageStateForegroundColor
 		=> this.SessionImageAppState switch
 		{
-			AppLifecycleState.Running => this.themingService.CurrentTheme.SuccessForegroundStrong.ToMauiColor(),
-			AppLifecycleState.Backgrounded => this.themingService.CurrentTheme.WarningForegroundStrong.ToMauiColor(),
+			AppLifecycleState.Foreground => this.themingService.CurrentTheme.SuccessForegroundStrong.ToMauiColor(),
+			AppLifecycleState.Background => this.themingService.CurrentTheme.WarningForegroundStrong.ToMauiColor(),
 			_ => this.themingService.CurrentTheme.InfoForegroundStrong.ToMauiColor()
 		};
 	/// <summary>
@@ -121,7 +122,7 @@ internal sealed partial class SessionViewModel
 	/// <summary>
 	/// Gets the recorded metrics chart, if available.
 	/// </summary>
-	public global::HostMetricChartState?
+	public HostMetricChartState?
 		MetricChart
 	{
 		get => this.cpd;
@@ -734,7 +735,7 @@ internal sealed partial class SessionViewModel
 	/// Gets a value indicating whether the selected timeline point falls while the app is backgrounded.
 	/// </summary>
 	public bool
-		ShowSessionImageBackgroundOverlay => this.SessionImageAppState == AppLifecycleState.Backgrounded;
+		ShowSessionImageBackgroundOverlay => this.SessionImageAppState == AppLifecycleState.Background;
 
 	/// <summary>
 	/// Gets the recorded session image collection summary.

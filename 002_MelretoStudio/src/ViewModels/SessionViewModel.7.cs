@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Melreto.Pairing.Models;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Utilities;
+using Melreto.Host.Rendering;
 using SkiaSharp;
 using Svg.Skia;
 

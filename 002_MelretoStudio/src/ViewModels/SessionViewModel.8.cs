@@ -6,10 +6,10 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Melreto.Infrastructure;
-using Melreto.Infrastructure.Connected;
 using Melreto.Studio.Logs;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Utilities;
+using Melreto.Host.Rendering;
 
 namespace Melreto.Studio.ViewModels;
 

@@ -4,6 +4,7 @@ using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Studio.Logs;
 using Melreto.Studio.Mvvm;
+using Melreto.Host.Rendering;
 
 namespace Melreto.Studio.ViewModels;
 

@@ -132,14 +132,14 @@ internal sealed partial class DashboardPanelView : PanelViewBase
                 return;
             case Melreto.Host.TelemetryAnalysisEventDialogAction.CreateAnnotation:
                 // Any event kind other than FpsDrop is summarized as "Memory spike".
-                var annotation = new Melreto.Host.SessionAnnotation
+                var annotation = new SessionAnnotation
                 {
-                    SessionId = session.SessionId,
-                    Kind = Melreto.Host.SessionAnnotationKind.Marker,
-                    StartUtc = analysisEvent.TimelineStartUtc,
-                    EndUtc = analysisEvent.TimelineEndUtc,
-                    Summary = analysisEvent.Kind == Melreto.Host.SessionTelemetryAnalysisEventKind.FpsDrop ? "FPS drop" : "Memory spike",
-                    Details = analysisEvent.Details
+                    AnnotationId = Guid.NewGuid().ToString("N"),
+                    Source = "studio.dashboard.telemetryAnalysis",
+                    StartUtc = analysisEvent.StartUtc,
+                    EndUtc = analysisEvent.EndUtc,
+                    Label = analysisEvent.IsFpsDrop ? "FPS drop" : "Memory spike",
+                    Notes = analysisEvent.DetailText
                 };
                 var createResult = CreateTelemetryAnalysisAnnotation(session, analysisEvent, annotation);
                 if (!createResult.IsSuccess)
@@ -156,7 +156,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
     private OperationResult CreateTelemetryAnalysisAnnotation(
         SessionViewModel session,
         TelemetryAnalysisEventViewModel analysisEvent,
-        Melreto.Host.SessionAnnotation annotation)
+        SessionAnnotation annotation)
     {
         var result = ViewModel.Dashboard.UpsertSessionAnnotation(session, annotation);
         if (!result.IsSuccess)
@@ -545,10 +545,10 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         }
 
         var operationId = Guid.NewGuid().ToString("N");
-        var operationTitle = e.Kind == SessionTelemetryAnalysisKind.FpsDrops
+        var operationTitle = e.Kind == TelemetryAnalysisKind.FpsDrop
             ? "Analyzing FPS Drops"
             : "Analyzing Memory Spikes";
-        var initialStatus = e.Kind == SessionTelemetryAnalysisKind.FpsDrops
+        var initialStatus = e.Kind == TelemetryAnalysisKind.FpsDrop
             ? "Scanning telemetry for FPS drops..."
             : "Scanning telemetry for memory spikes...";
         // The token source is disposed when this handler returns. That happens after the finally
