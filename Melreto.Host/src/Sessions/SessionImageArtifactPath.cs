@@ -34,8 +34,11 @@ public static class SessionImageArtifactPath
         var directoryPath = ResolveSessionDirectoryPath(sessionCapturesRootPath, appId, sessionId);
         return directoryPath is null
             ? string.Empty
-            : Path.Combine(directoryPath, "images", ToPathSegment(frame.FrameId) + "." + ToExtension(frame.Format));
+            : Path.Combine(directoryPath, ResolveImageRelativePath(frame));
     }
+
+    internal static string ResolveImageRelativePath(SessionImageFrame frame) =>
+        Path.Combine("images", ToPathSegment(frame.FrameId) + "." + ToExtension(frame.Format));
 
     /// <summary>
     /// Keeps a name inside its folder: path separators, invalid characters and a bare "." or ".."
@@ -66,8 +69,11 @@ public static class SessionAppIconArtifactPath
         var directoryPath = SessionImageArtifactPath.ResolveSessionDirectoryPath(sessionCapturesRootPath, appId, sessionId);
         return directoryPath is null
             ? string.Empty
-            : Path.Combine(directoryPath, "app-icon." + SessionImageArtifactPath.ToExtension(appIcon.Format));
+            : Path.Combine(directoryPath, ResolveIconFileName(appIcon));
     }
+
+    internal static string ResolveIconFileName(SessionAppIcon appIcon) =>
+        "app-icon." + SessionImageArtifactPath.ToExtension(appIcon.Format);
 }
 
 /// <summary>

@@ -1,0 +1,62 @@
+using Melreto.Infrastructure;
+using Melreto.Infrastructure.IOC;
+
+namespace Melreto.Host;
+
+/// <summary>
+/// The service the Studio runs on: it keeps the sessions on disk and, once started, the links to
+/// device apps and the MCP endpoint. Split by concern into partial files.
+/// </summary>
+[Export]
+public sealed partial class HostRuntime(IApplicationPaths applicationPaths)
+{
+    private readonly List<string> startupWarnings = [];
+
+    public event EventHandler<HostRuntimeLifecycleEvent>? LifecycleEventOccurred;
+
+    public IApplicationPaths ApplicationPaths { get; } = applicationPaths ?? throw new ArgumentNullException(nameof(applicationPaths));
+
+    /// <summary>
+    /// The folder the host keeps its data under; sessions lie in its <c>sessions</c> folder.
+    /// </summary>
+    public string BaseFolderPath => ApplicationPaths.ApplicationDataPath;
+
+    public bool IsRunning { get; private set; }
+
+    /// <summary>
+    /// Problems met while starting that did not stop the start, e.g. a listener port in use.
+    /// </summary>
+    public IReadOnlyList<string> StartupWarnings => startupWarnings.ToArray();
+
+    public Task StartAsync()
+    {
+        if (IsRunning)
+        {
+            return Task.CompletedTask;
+        }
+
+        Directory.CreateDirectory(SessionCapturesRootPath);
+        startupWarnings.Clear();
+        EnsureSessionsLoaded();
+        IsRunning = true;
+        LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: true));
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync()
+    {
+        if (!IsRunning)
+        {
+            return Task.CompletedTask;
+        }
+
+        IsRunning = false;
+        LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: false));
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// Raised when the host runtime starts or stops.
+/// </summary>
+public sealed record HostRuntimeLifecycleEvent(bool IsRunning);
