@@ -4,7 +4,6 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace Melreto.Studio.Pages.ToolProviders;
 
-[XamlFilePath("Pages/ToolProviders/VisualTreeToolProviderView.xaml")]
 internal sealed partial class VisualTreeToolProviderView : ContentView
 {
 }
