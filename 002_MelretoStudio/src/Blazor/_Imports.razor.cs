@@ -34,10 +34,7 @@ namespace Melreto.Studio.Blazor{
     using global::System.Threading;
     using global::System;
     using global::Microsoft.AspNetCore.Components.Authorization;
-    using global::Microsoft.AspNetCore.Components.Binding;
-    using global::Microsoft.AspNetCore.Components.Features;
     using global::Microsoft.AspNetCore.Components.Forms;
-    using global::Microsoft.AspNetCore.Components.Lifetime;
     using global::Microsoft.AspNetCore.Components.Routing;
     using global::Microsoft.AspNetCore.Components.Web;
     using global::Microsoft.AspNetCore.Components.WebView.Maui;

@@ -1,0 +1,300 @@
+// Stands in for the screen and keyboard: commands on standard input, run on the main-thread loop.
+//   tree                      the current page's elements: type, #name, "text", [hidden] [disabled]
+//   set NAME TEXT             types TEXT into the named entry, editor or search bar
+//   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view
+//   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
+//   close                     closes the key window
+// A name is an element's x:Name (StyleId) or AutomationId.
+using System.Reflection;
+using CoreGraphics;
+using Foundation;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
+
+namespace Melreto.Stubs.Apple;
+
+internal static class StandInConsole
+{
+    private static readonly Queue<(string Text, Func<string?, bool> Answer)> questions = new();
+    private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    internal static void Start(NSRunLoop loop)
+    {
+        var reader = new Thread(() =>
+        {
+            while (Console.In.ReadLine() is { } line)
+            {
+                loop.Post(() => Execute(line));
+            }
+        })
+        { IsBackground = true, Name = "stand-in console" };
+        reader.Start();
+        Print("stand-in console: tree | set NAME TEXT | tap NAME [shift] [cmd] | answer TEXT | cancel | close");
+    }
+
+    /// <summary>Queues a question; answer gets the text (null on cancel) and returns false to keep asking.</summary>
+    internal static void Ask(string question, Func<string?, bool> answer)
+    {
+        questions.Enqueue((question, answer));
+        if (questions.Count == 1)
+        {
+            Print("? " + question);
+        }
+    }
+
+    internal static Task<bool> DisplayAlert(Page page, AlertArguments alert)
+    {
+        var result = new TaskCompletionSource<bool>();
+        Ask($"[alert] {alert.Title}: {alert.Message} [{string.Join("] [", new[] { alert.Accept, alert.Cancel }.OfType<string>())}]", answer =>
+        {
+            if (answer is not null && !Same(answer, alert.Accept) && !Same(answer, alert.Cancel))
+            {
+                return false;
+            }
+
+            result.SetResult(answer is not null && Same(answer, alert.Accept));
+            return true;
+        });
+        return result.Task;
+    }
+
+    internal static Task<string> DisplayActionSheet(Page page, ActionSheetArguments sheet)
+    {
+        var result = new TaskCompletionSource<string>();
+        var choices = sheet.Buttons.Append(sheet.Destruction).Append(sheet.Cancel).OfType<string>().ToList();
+        Ask($"[sheet] {sheet.Title} [{string.Join("] [", choices)}]", answer =>
+        {
+            var choice = answer is null ? sheet.Cancel : choices.FirstOrDefault(option => Same(answer, option));
+            if (answer is not null && choice is null)
+            {
+                return false;
+            }
+
+            result.SetResult(choice!);
+            return true;
+        });
+        return result.Task;
+    }
+
+    internal static Task<string> DisplayPrompt(Page page, PromptArguments prompt)
+    {
+        var result = new TaskCompletionSource<string>();
+        Ask($"[prompt] {prompt.Title}: {prompt.Message} (initial \"{prompt.InitialValue}\")", answer =>
+        {
+            result.SetResult(answer is not null && prompt.MaxLength >= 0 && answer.Length > prompt.MaxLength ? answer[..prompt.MaxLength] : answer!);
+            return true;
+        });
+        return result.Task;
+    }
+
+    internal static IEnumerable<IVisualTreeElement> Descendants(IVisualTreeElement element)
+    {
+        foreach (var child in element.GetVisualChildren())
+        {
+            yield return child;
+            foreach (var descendant in Descendants(child))
+            {
+                yield return descendant;
+            }
+        }
+    }
+
+    private static void Execute(string line)
+    {
+        var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        var page = CurrentPage();
+        switch (words.FirstOrDefault()?.ToLowerInvariant())
+        {
+            case null:
+                return;
+            case "tree" when page is not null:
+                PrintTree(page, 0);
+                return;
+            case "set" when words.Length > 1:
+                Set(page, words[1], words.Length > 2 ? words[2] : string.Empty);
+                return;
+            case "tap" when words.Length > 1:
+                Tap(page, words[1], line.Contains(" shift", StringComparison.OrdinalIgnoreCase), line.Contains(" cmd", StringComparison.OrdinalIgnoreCase));
+                return;
+            case "answer":
+                Answer(line.Trim().Length > 6 ? line.Trim()[7..] : string.Empty);
+                return;
+            case "cancel":
+                Answer(null);
+                return;
+            case "close" when StandInPlatform.KeyWindow is { } window:
+                StandInPlatform.Close(window);
+                return;
+            default:
+                Print($"cannot '{line.Trim()}' now");
+                return;
+        }
+    }
+
+    private static void Answer(string? answer)
+    {
+        if (!questions.TryPeek(out var question))
+        {
+            Print("no open question");
+            return;
+        }
+
+        if (!question.Answer(answer))
+        {
+            Print($"'{answer}' does not answer: {question.Text}");
+            return;
+        }
+
+        questions.Dequeue();
+        if (questions.TryPeek(out var next))
+        {
+            Print("? " + next.Text);
+        }
+    }
+
+    private static void Set(Page? page, string name, string text)
+    {
+        if (Find(page, name) is not InputView input)
+        {
+            Print($"no entry named {name}");
+        }
+        else if (Refuses(input))
+        {
+            Print($"{name} is hidden or disabled");
+        }
+        else
+        {
+            input.Text = text;
+        }
+    }
+
+    private static void Tap(Page? page, string name, bool shift, bool command)
+    {
+        var element = Find(page, name);
+        if (element is VisualElement visual && Refuses(visual))
+        {
+            Print($"{name} is hidden or disabled");
+            return;
+        }
+
+        CGEventSource.SetFlagsState((shift ? CGEventFlags.Shift : 0) | (command ? CGEventFlags.Command : 0));
+        try
+        {
+            var taps = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>()
+                .Where(tap => tap.NumberOfTapsRequired == 1 && tap.Buttons.HasFlag(ButtonsMask.Primary)).ToList() ?? [];
+            switch (element)
+            {
+                case IButton button:
+                    button.Pressed();
+                    button.Released();
+                    button.Clicked();
+                    break;
+                case MenuItem item:
+                    ((IMenuItemController)item).Activate();
+                    break;
+                case CheckBox checkBox:
+                    checkBox.IsChecked = !checkBox.IsChecked;
+                    break;
+                case Switch toggle:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    break;
+                case RadioButton radio:
+                    radio.IsChecked = true;
+                    break;
+                case View view when taps.Count > 0:
+                    taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
+                    break;
+                default:
+                    Print($"nothing to tap named {name}");
+                    break;
+            }
+        }
+        finally
+        {
+            CGEventSource.SetFlagsState(CGEventFlags.None);
+        }
+    }
+
+    private static Page? CurrentPage()
+    {
+        var window = StandInPlatform.KeyWindow;
+        var page = window?.Navigation.ModalStack.LastOrDefault() ?? window?.Page;
+        while (true)
+        {
+            var shown = page switch
+            {
+                NavigationPage navigation => navigation.CurrentPage,
+                TabbedPage tabbed => tabbed.CurrentPage,
+                FlyoutPage flyout => flyout.IsPresented ? flyout.Flyout : flyout.Detail,
+                _ => null,
+            };
+            if (shown is null)
+            {
+                return page;
+            }
+
+            page = shown;
+        }
+    }
+
+    private static Element? Find(Page? page, string name)
+        => page is null
+            ? null
+            : new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems)
+                .FirstOrDefault(element => element.StyleId == name || element.AutomationId == name);
+
+    /// <summary>A person cannot reach an element that is disabled or inside anything hidden.</summary>
+    private static bool Refuses(VisualElement element)
+        => !element.IsEnabled || Ancestors(element).OfType<VisualElement>().Any(visual => !visual.IsVisible);
+
+    private static IEnumerable<Element> Ancestors(Element element)
+    {
+        for (Element? current = element; current is not null; current = current.Parent)
+        {
+            yield return current;
+        }
+    }
+
+    private static void PrintTree(IVisualTreeElement element, int depth)
+    {
+        var line = new System.Text.StringBuilder(new string(' ', depth * 2)).Append(element.GetType().Name);
+        if (element is Element named && (string.IsNullOrEmpty(named.StyleId) ? named.AutomationId : named.StyleId) is { Length: > 0 } name)
+        {
+            line.Append(" #").Append(name);
+        }
+
+        var text = element switch
+        {
+            Entry { IsPassword: true, Text.Length: > 0 } entry => new string('*', entry.Text.Length),
+            IText { Text.Length: > 0 } withText => withText.Text,
+            Page { Title.Length: > 0 } titled => titled.Title,
+            InputView { Placeholder.Length: > 0 } input => "(" + input.Placeholder + ")",
+            BindableObject bindable => SemanticProperties.GetDescription(bindable),
+            _ => null,
+        };
+        if (!string.IsNullOrEmpty(text))
+        {
+            line.Append(" \"").Append(text.ReplaceLineEndings(" ")).Append('"');
+        }
+
+        if (element is VisualElement visual)
+        {
+            line.Append(visual.IsVisible ? string.Empty : " [hidden]").Append(visual.IsEnabled ? string.Empty : " [disabled]");
+        }
+
+        Print(line.ToString());
+        foreach (var child in element.GetVisualChildren())
+        {
+            PrintTree(child, depth + 1);
+        }
+    }
+
+    private static bool Same(string answer, string? option) => string.Equals(answer.Trim(), option, StringComparison.OrdinalIgnoreCase);
+
+    internal static void Print(string text)
+    {
+        Console.Out.WriteLine(text);
+        Console.Out.Flush();
+    }
+}

@@ -1,0 +1,158 @@
+// Stands in for SkiaSharp.Views.Maui: SKCanvasView and its handler, which paints for real into a
+// SkiaSharp surface of the view's size (in pixels unless IgnorePixelScaling) whenever the view is
+// arranged or InvalidateSurface is called; UseSkiaSharp registers the handler.
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Hosting;
+using SkiaSharp.Views.Maui.Controls;
+
+namespace SkiaSharp.Views.Maui
+{
+    public class SKPaintSurfaceEventArgs(SKSurface surface, SKImageInfo info) : EventArgs
+    {
+        public SKSurface Surface { get; } = surface;
+
+        public SKImageInfo Info { get; } = info;
+    }
+
+    public enum SKTouchAction
+    {
+        Entered,
+        Pressed,
+        Moved,
+        Released,
+        Cancelled,
+        Exited,
+        WheelChanged,
+    }
+
+    public enum SKMouseButton
+    {
+        Unknown,
+        Left,
+        Middle,
+        Right,
+    }
+
+    public class SKTouchEventArgs(long id, SKTouchAction type, SKMouseButton mouseButton, SKPoint location) : EventArgs
+    {
+        public long Id { get; } = id;
+
+        public SKTouchAction ActionType { get; } = type;
+
+        public SKMouseButton MouseButton { get; } = mouseButton;
+
+        public SKPoint Location { get; } = location;
+
+        public bool Handled { get; set; }
+    }
+}
+
+namespace SkiaSharp.Views.Maui.Controls
+{
+    public class SKCanvasView : View
+    {
+        public static readonly BindableProperty IgnorePixelScalingProperty =
+            BindableProperty.Create(nameof(IgnorePixelScaling), typeof(bool), typeof(SKCanvasView), false, propertyChanged: Invalidate);
+
+        public static readonly BindableProperty EnableTouchEventsProperty =
+            BindableProperty.Create(nameof(EnableTouchEvents), typeof(bool), typeof(SKCanvasView), false);
+
+        public event EventHandler<SKPaintSurfaceEventArgs>? PaintSurface;
+
+        public event EventHandler<SKTouchEventArgs>? Touch;
+
+        public bool IgnorePixelScaling
+        {
+            get => (bool)GetValue(IgnorePixelScalingProperty);
+            set => SetValue(IgnorePixelScalingProperty, value);
+        }
+
+        public bool EnableTouchEvents
+        {
+            get => (bool)GetValue(EnableTouchEventsProperty);
+            set => SetValue(EnableTouchEventsProperty, value);
+        }
+
+        /// <summary>The size of the last painted surface.</summary>
+        public SKSize CanvasSize { get; internal set; }
+
+        public void InvalidateSurface() => Handler?.Invoke(nameof(InvalidateSurface));
+
+        protected virtual void OnPaintSurface(SKPaintSurfaceEventArgs e) => PaintSurface?.Invoke(this, e);
+
+        protected virtual void OnTouch(SKTouchEventArgs e) => Touch?.Invoke(this, e);
+
+        internal void SendPaintSurface(SKPaintSurfaceEventArgs e) => OnPaintSurface(e);
+
+        private static void Invalidate(BindableObject bindable, object oldValue, object newValue)
+            => ((SKCanvasView)bindable).InvalidateSurface();
+    }
+
+    /// <summary>The platform view: the surface the canvas paints into.</summary>
+    public sealed class SKCanvasSurface : IDisposable
+    {
+        public SKSurface? Surface { get; internal set; }
+
+        public void Dispose() => Surface?.Dispose();
+    }
+
+    public sealed class SKCanvasViewHandler()
+        : ViewHandler<SKCanvasView, SKCanvasSurface>(ViewMapper, new CommandMapper<SKCanvasView, SKCanvasViewHandler>(ViewCommandMapper)
+        {
+            [nameof(SKCanvasView.InvalidateSurface)] = (handler, _, _) => handler.Paint(),
+        })
+    {
+        private Rect frame;
+
+        protected override SKCanvasSurface CreatePlatformView() => new();
+
+        protected override void DisconnectHandler(SKCanvasSurface platformView)
+        {
+            platformView.Dispose();
+            base.DisconnectHandler(platformView);
+        }
+
+        public override void PlatformArrange(Rect rect)
+        {
+            frame = rect;
+            Paint();
+        }
+
+        private void Paint()
+        {
+            var view = VirtualView;
+            var scale = view.IgnorePixelScaling ? 1f : (view.Window as IWindow)?.RequestDisplayDensity() ?? 1f;
+            var info = new SKImageInfo((int)Math.Ceiling(frame.Width * scale), (int)Math.Ceiling(frame.Height * scale));
+            if (info.Width <= 0 || info.Height <= 0)
+            {
+                return;
+            }
+
+            if (PlatformView.Surface is not { } surface || surface.Canvas.DeviceClipBounds.Size != new SKSizeI(info.Width, info.Height))
+            {
+                PlatformView.Surface?.Dispose();
+                PlatformView.Surface = surface = SKSurface.Create(info);
+            }
+
+            view.CanvasSize = info.Size;
+            using (new SKAutoCanvasRestore(surface.Canvas, true))
+            {
+                view.SendPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
+            }
+
+            surface.Flush();
+        }
+    }
+}
+
+namespace SkiaSharp.Views.Maui.Controls.Hosting
+{
+    public static class AppHostBuilderExtensions
+    {
+        public static MauiAppBuilder UseSkiaSharp(this MauiAppBuilder builder)
+            => builder.ConfigureMauiHandlers(handlers => handlers.AddHandler<SKCanvasView, SKCanvasViewHandler>());
+    }
+}
