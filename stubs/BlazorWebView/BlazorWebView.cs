@@ -13,6 +13,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Layouts;
 
 namespace Microsoft.AspNetCore.Components.WebView.Maui;
 
@@ -50,6 +51,11 @@ public sealed partial class BlazorWebViewHandler() : ViewHandler<BlazorWebView, 
     private Task<List<(RootComponent Root, HtmlRootComponent Output)>>? rendered;
 
     protected override BlazorWebViewDocument CreatePlatformView() => new();
+
+    /// <summary>Nothing to measure inside: the explicit size, within its limits, as the platform's handlers do.</summary>
+    public override Size GetDesiredSize(double widthConstraint, double heightConstraint) => new(
+        LayoutManager.ResolveConstraints(widthConstraint, ((IView)VirtualView).Width, 0, ((IView)VirtualView).MinimumWidth, ((IView)VirtualView).MaximumWidth),
+        LayoutManager.ResolveConstraints(heightConstraint, ((IView)VirtualView).Height, 0, ((IView)VirtualView).MinimumHeight, ((IView)VirtualView).MaximumHeight));
 
     protected override void ConnectHandler(BlazorWebViewDocument platformView)
     {

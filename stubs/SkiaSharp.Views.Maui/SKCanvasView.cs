@@ -6,6 +6,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Layouts;
 using SkiaSharp.Views.Maui.Controls;
 
 namespace SkiaSharp.Views.Maui
@@ -109,16 +110,26 @@ namespace SkiaSharp.Views.Maui.Controls
 
         protected override SKCanvasSurface CreatePlatformView() => new();
 
+        /// <summary>Nothing to measure inside: the explicit size, within its limits, as the platform's handlers do.</summary>
+        public override Size GetDesiredSize(double widthConstraint, double heightConstraint) => new(
+            LayoutManager.ResolveConstraints(widthConstraint, ((IView)VirtualView).Width, 0, ((IView)VirtualView).MinimumWidth, ((IView)VirtualView).MaximumWidth),
+            LayoutManager.ResolveConstraints(heightConstraint, ((IView)VirtualView).Height, 0, ((IView)VirtualView).MinimumHeight, ((IView)VirtualView).MaximumHeight));
+
         protected override void DisconnectHandler(SKCanvasSurface platformView)
         {
             platformView.Dispose();
             base.DisconnectHandler(platformView);
         }
 
+        /// <summary>A new size repaints; the same size keeps the painted surface.</summary>
         public override void PlatformArrange(Rect rect)
         {
+            var resized = rect.Size != frame.Size;
             frame = rect;
-            Paint();
+            if (resized)
+            {
+                Paint();
+            }
         }
 
         private void Paint()
