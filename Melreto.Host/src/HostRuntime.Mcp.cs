@@ -178,42 +178,7 @@ public sealed partial class HostRuntime
         switch (toolName)
         {
             case ListAppToolsToolName:
-            {
-                string sessionId = Argument("sessionId");
-                string appId = Argument("appId");
-                if (sessionId.Length == 0 && appId.Length > 0)
-                {
-                    sessionId = GetConnectedAppSessionIds()
-                        .Select(id => TryGetSessionSnapshot(id, out var snapshot) ? snapshot : null)
-                        .Where(snapshot => snapshot is not null && string.Equals(snapshot.AppId, appId, StringComparison.Ordinal))
-                        .OrderByDescending(snapshot => snapshot!.LastUpdatedUtc)
-                        .Select(snapshot => snapshot!.SessionId)
-                        .FirstOrDefault() ?? string.Empty;
-                }
-
-                if (sessionId.Length == 0)
-                {
-                    return McpToolError(appId.Length > 0 ? $"No connected session of app '{appId}'." : "Give a sessionId or an appId.");
-                }
-
-                var response = await QueryAppToolsAsync(sessionId, cancellationToken);
-                if (!response.Success || response.Envelope is null)
-                {
-                    return McpToolError(response.Message);
-                }
-
-                if (appId.Length == 0 && TryGetSessionSnapshot(sessionId, out var session) && session is not null)
-                {
-                    appId = session.AppId;
-                }
-
-                return McpToolResult(new JsonObject
-                {
-                    ["sessionId"] = sessionId,
-                    ["appId"] = appId,
-                    ["catalog"] = response.Envelope.Payload?.DeepClone(),
-                });
-            }
+                return await CallListAppToolsAsync(Argument("sessionId"), Argument("appId"), cancellationToken);
 
             case GetAnnotationsToolName:
             {

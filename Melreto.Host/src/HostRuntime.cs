@@ -28,31 +28,39 @@ public sealed partial class HostRuntime(IApplicationPaths applicationPaths)
     /// </summary>
     public IReadOnlyList<string> StartupWarnings => startupWarnings.ToArray();
 
-    public Task StartAsync()
+    public async Task StartAsync()
     {
         if (IsRunning)
         {
-            return Task.CompletedTask;
+            return;
         }
 
         Directory.CreateDirectory(SessionCapturesRootPath);
         startupWarnings.Clear();
         EnsureSessionsLoaded();
+        await StartMcpServerAsync(CancellationToken.None);
         IsRunning = true;
         LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: true));
-        return Task.CompletedTask;
     }
 
-    public Task StopAsync()
+    public async Task StopAsync()
     {
         if (!IsRunning)
         {
-            return Task.CompletedTask;
+            return;
         }
 
+        await StopMcpServerAsync();
         IsRunning = false;
         LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: false));
-        return Task.CompletedTask;
+    }
+
+    private void AddStartupWarning(string warning)
+    {
+        lock (startupWarnings)
+        {
+            startupWarnings.Add(warning);
+        }
     }
 }
 

@@ -79,7 +79,7 @@ public sealed class McpStdioDaemonTests
         Assert.Contains(expectedText, exitCode == 0 ? result.Output : result.Error);
     }
 
-    private static async Task<(int ExitCode, string Output, string Error)> RunDaemonAsync(string input, params string[] args)
+    internal static async Task<(int ExitCode, string Output, string Error)> RunDaemonAsync(string input, params string[] args)
     {
         var startInfo = new ProcessStartInfo("dotnet")
         {
@@ -104,7 +104,7 @@ public sealed class McpStdioDaemonTests
         return (process.ExitCode, await output, await error);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

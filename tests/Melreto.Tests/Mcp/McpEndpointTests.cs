@@ -1,0 +1,87 @@
+using System.Text.Json.Nodes;
+using Melreto.Host;
+using Melreto.Infrastructure;
+using Melreto.Tests.Daemon;
+
+namespace Melreto.Tests.Mcp;
+
+/// <summary>
+/// The daemon, started as an MCP client starts it, talks to the MCP endpoint of a running
+/// HostRuntime on a temporary folder.
+/// </summary>
+public sealed class McpEndpointTests : IAsyncLifetime
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("melreto-mcp-").FullName;
+    private HostRuntime runtime = null!;
+
+    public async Task InitializeAsync()
+    {
+        var paths = new ApplicationPaths(Path.Combine(folder, "data"), Path.Combine(folder, "logs"), Path.Combine(folder, "temp"));
+        string sessionFolder = SessionImageArtifactPath.ResolveSessionDirectoryPath(SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths), "app.demo", "session-1")!;
+        Directory.CreateDirectory(sessionFolder);
+        File.WriteAllText(Path.Combine(sessionFolder, "session.json"), """{"sessionId":"session-1","appId":"app.demo","createdUtc":"2026-01-01T10:00:00Z","lastUpdatedUtc":"2026-01-01T10:05:00Z"}""");
+        runtime = new HostRuntime(paths) { McpPort = McpStdioDaemonTests.FreePort() };
+        await runtime.StartAsync();
+        Assert.True(runtime.UpsertSessionAnnotation("session-1", new SessionAnnotation
+        {
+            AnnotationId = "annotation-1",
+            Label = "Login button overlaps the footer",
+            StartUtc = DateTimeOffset.Parse("2026-01-01T10:01:00Z"),
+        }).IsSuccess);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await runtime.StopAsync();
+        Directory.Delete(folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task Agent_requests_through_the_daemon_are_answered_from_the_session_store_and_audited()
+    {
+        string[] requests =
+        [
+            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test-agent","version":"1"}}}""",
+            """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
+            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"melreto_get_annotations","arguments":{"sessionId":"session-1"}}}""",
+            """{"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"no_such_tool","arguments":{}}}""",
+            """{"jsonrpc":"2.0","id":5,"method":"resources/read","params":{"uri":"melreto://sessions/session-1/annotations"}}""",
+        ];
+
+        var result = await McpStdioDaemonTests.RunDaemonAsync(string.Join('\n', requests) + "\n", "mcp-stdio", "--mcp-url", runtime.McpEndpoint);
+
+        var replies = result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonNode.Parse(line)!).ToArray();
+        Assert.Equal([1, 2, 3, 4, 5], replies.Select(reply => reply["id"]!.GetValue<int>()));
+        Assert.Equal("melreto-studio", replies[0]["result"]!["serverInfo"]!["name"]!.GetValue<string>());
+        Assert.Equal(
+            ["melreto_get_annotations", "melreto_list_app_tools"],
+            replies[1]["result"]!["tools"]!.AsArray().Select(tool => tool!["name"]!.GetValue<string>()).Order());
+        var annotations = replies[2]["result"]!["structuredContent"]!["annotations"]!.AsArray();
+        Assert.Equal("annotation-1", Assert.Single(annotations)!["annotationId"]!.GetValue<string>());
+        Assert.NotNull(replies[3]["error"]);
+        Assert.Contains("Login button overlaps the footer", replies[4]["result"]!["contents"]![0]!["text"]!.GetValue<string>());
+
+        var audit = runtime.GetMcpAuditLogEntries();
+        Assert.Equal(
+            ["initialize", "notifications/initialized", "tools/list", "tools/call", "tools/call", "resources/read", ""],
+            audit.Select(entry => entry.RpcMethod));
+        Assert.Equal([true, true, true, true, false, true, true], audit.Select(entry => entry.IsSuccess));
+        Assert.Equal("DELETE", audit[^1].HttpMethod);
+        Assert.All(audit, entry => Assert.Equal("test-agent", entry.ClientName));
+        Assert.Equal(0, runtime.McpConnectedClientCount);
+    }
+
+    [Fact]
+    public async Task A_taken_port_becomes_a_startup_warning_not_a_crash()
+    {
+        var second = new HostRuntime(new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"))) { McpPort = runtime.McpPort };
+
+        await second.StartAsync();
+
+        Assert.True(second.IsRunning);
+        Assert.Contains(second.StartupWarnings, warning => warning.Contains(runtime.McpPort.ToString()));
+        Assert.StartsWith("Unavailable", second.McpStatusText);
+        await second.StopAsync();
+    }
+}
