@@ -233,12 +233,10 @@ public delegate void UIActionHandler(UIAction action);
 
 public sealed class UIAction : UIMenuElement
 {
-    private UIActionHandler handler = _ => { };
+    public UIActionHandler Handler { get; private init; } = _ => { };
 
     public static UIAction Create(string title, UIImage? image, string? identifier, UIActionHandler handler)
-        => new() { Title = title, handler = handler };
-
-    internal void Perform() => handler(this);
+        => new() { Title = title, Handler = handler };
 }
 
 public sealed class UIImage : NSObject
@@ -256,10 +254,8 @@ public delegate UIMenu? UIContextMenuActionProvider(UIMenuElement[] suggestedAct
 
 public sealed class UIContextMenuConfiguration : NSObject
 {
-    private UIContextMenuActionProvider? actionProvider;
+    public UIContextMenuActionProvider? ActionProvider { get; private init; }
 
     public static UIContextMenuConfiguration Create(NSObject? identifier, object? previewProvider, UIContextMenuActionProvider? actionProvider)
-        => new() { actionProvider = actionProvider };
-
-    internal UIMenu? CreateMenu() => actionProvider?.Invoke([]);
+        => new() { ActionProvider = actionProvider };
 }

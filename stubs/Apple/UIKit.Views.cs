@@ -245,13 +245,11 @@ public class UIGestureRecognizer : NSObject
     public UIEventButtonMask ButtonMask { get; internal set; }
 
     public void RequireGestureRecognizerToFail(UIGestureRecognizer other) => mustFail.Add(other);
-
-    internal bool WaitsFor(UIGestureRecognizer other) => mustFail.Contains(other);
 }
 
 public class UITapGestureRecognizer(Action action) : UIGestureRecognizer
 {
-    public nint NumberOfTapsRequired { get; set; } = 1;
+    public Action Action { get; } = action;
 
-    internal void Recognize() => action();
+    public nint NumberOfTapsRequired { get; set; } = 1;
 }
