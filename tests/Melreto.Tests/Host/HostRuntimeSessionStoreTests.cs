@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
+using Melreto.Tests.Daemon;
 
 namespace Melreto.Tests.Host;
 
@@ -34,13 +35,17 @@ public sealed class HostRuntimeSessionStoreTests : IDisposable
     public async Task Summaries_list_the_sessions_on_disk_and_loading_brings_their_content()
     {
         var runtime = Start();
-        HostRuntimeLifecycleEvent? lifecycleEvent = null;
-        runtime.LifecycleEventOccurred += (_, e) => lifecycleEvent = e;
+        runtime.McpPort = McpStdioDaemonTests.FreePort();
+        var lifecycleEvents = new List<bool>();
+        runtime.LifecycleEventOccurred += (_, e) => lifecycleEvents.Add(e.IsRunning);
 
         var summaries = runtime.GetSessionSummaries();
         await runtime.StartAsync();
+        var wasRunning = runtime.IsRunning;
+        await runtime.StopAsync();
 
-        Assert.True(runtime.IsRunning && lifecycleEvent!.IsRunning);
+        Assert.Equal((true, false), (wasRunning, runtime.IsRunning));
+        Assert.Equal([true, false], lifecycleEvents);
         Assert.Equal(["notes-1", "shop-1"], summaries.Select(summary => summary.SessionId).Order());
         var shop = summaries.Single(summary => summary.SessionId == "shop-1");
         Assert.Equal(("com.example.shop", "Checkout", 0), (shop.AppId, Assert.Single(shop.Annotations).Label, shop.Logs.Count));
