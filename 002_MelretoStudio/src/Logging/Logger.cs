@@ -24,18 +24,18 @@ public sealed class Logger
     }
 
     /// <summary>
-    /// The tag is the caller's file name without extension ("/x/WorkspaceViewModel.cs" gives
-    /// "WorkspaceViewModel"); a plain name is used as it is. A disabled logger writes nothing.
+    /// With trackFile the tag is the source file's name without extension
+    /// ("/x/WorkspaceViewModel.cs" gives "WorkspaceViewModel"); without it the source is the tag.
     /// </summary>
-    public static ILogger Create([CallerFilePath] string source = "", bool isEnabled = true)
+    public static ILogger Create([CallerFilePath] string source = "", bool trackFile = true)
     {
-        string tag = Path.GetFileNameWithoutExtension(source.Replace('\\', '/'));
-        return new DeferredLogger(string.IsNullOrWhiteSpace(tag) ? "Studio" : tag, isEnabled);
+        string tag = trackFile ? Path.GetFileNameWithoutExtension(source.Replace('\\', '/')) : source.Trim();
+        return new DeferredLogger(string.IsNullOrWhiteSpace(tag) ? "Studio" : tag);
     }
 
     public void Close() => factory?.Close();
 
-    private sealed class DeferredLogger(string tag, bool isEnabled) : ILogger
+    private sealed class DeferredLogger(string tag) : ILogger
     {
         private ApplicationLoggerFactory? createdBy;
         private ILogger? inner;
@@ -53,7 +53,7 @@ public sealed class Logger
             get
             {
                 var current = Instance.factory;
-                if (!isEnabled || current is null)
+                if (current is null)
                 {
                     return null;
                 }
