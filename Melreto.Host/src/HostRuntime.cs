@@ -8,7 +8,7 @@ namespace Melreto.Host;
 /// device apps and the MCP endpoint. Split by concern into partial files.
 /// </summary>
 [Export]
-public sealed partial class HostRuntime(IApplicationPaths applicationPaths)
+public sealed partial class HostRuntime(IApplicationPaths applicationPaths, IPairingConfigCache pairingConfigCache, IHostIdentityStore hostIdentityStore)
 {
     private readonly List<string> startupWarnings = [];
 
@@ -38,6 +38,7 @@ public sealed partial class HostRuntime(IApplicationPaths applicationPaths)
         Directory.CreateDirectory(SessionCapturesRootPath);
         startupWarnings.Clear();
         EnsureSessionsLoaded();
+        StartAgentLink();
         await StartMcpServerAsync(CancellationToken.None);
         IsRunning = true;
         LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: true));
@@ -51,6 +52,7 @@ public sealed partial class HostRuntime(IApplicationPaths applicationPaths)
         }
 
         await StopMcpServerAsync();
+        StopAgentLink();
         IsRunning = false;
         LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: false));
     }

@@ -79,7 +79,12 @@ internal static class Discovery
     public static async Task<IPEndPoint?> FindHostAsync(PairingConfigFile config, AgentOptions options, CancellationToken cancellationToken)
     {
         using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
-        var target = new IPEndPoint(IPAddress.Parse(options.HostAddress), options.DiscoveryPort ?? config.DiscoveryPort);
+        var port = options.DiscoveryPort ?? config.DiscoveryPort;
+        var targets = (options.HostAddress is { } host ? [host] : config.HostAddresses.Append("255.255.255.255"))
+            .Select(address => IPAddress.TryParse(address, out var parsed) ? new IPEndPoint(parsed, port) : null)
+            .OfType<IPEndPoint>()
+            .Where(target => target.AddressFamily == AddressFamily.InterNetwork)
+            .ToArray();
         var probe = Encoding.UTF8.GetBytes(Envelope.Create("discovery.probe", new JsonObject
         {
             ["hostId"] = config.HostId,
@@ -90,7 +95,18 @@ internal static class Discovery
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (DateTime.UtcNow < deadline && !cancellationToken.IsCancellationRequested)
         {
-            await udp.SendAsync(probe, target, cancellationToken);
+            foreach (var target in targets)
+            {
+                try
+                {
+                    await udp.SendAsync(probe, target, cancellationToken);
+                }
+                catch (SocketException)
+                {
+                    // An address of another network; the other targets are still probed.
+                }
+            }
+
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             wait.CancelAfter(TimeSpan.FromMilliseconds(500));
             try

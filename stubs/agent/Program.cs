@@ -4,6 +4,7 @@
 // sandbox folder, the SQLite files in it, the files it offers as artifacts and a visual tree read
 // from a JSON file.
 using System.Text.Json.Nodes;
+using Melreto.Pairing;
 
 namespace Melreto.Agent;
 
@@ -18,7 +19,7 @@ internal static class Program
           --folder [Alias=]<dir>    App sandbox root; repeat for more roots, the first is the default (alias AppData).
           --tree <file>             Visual tree JSON served by the ui.* and maui.* tools and drawn as screenshots.
           --artifact <file>         A file offered through artifacts.query/artifacts.request; repeatable.
-          --host <address>          Where discovery probes go (default 255.255.255.255).
+          --host <address>          Where discovery probes go (default: the config's host addresses and broadcast).
           --discovery-port <port>   Overrides the config's discovery port.
           --identity <file>         Device identity file (default <first folder>/.melreto/agent-identity.json).
           --name <text>             Client name shown in the Studio (default "Melreto Agent").
@@ -47,7 +48,17 @@ internal static class Program
             return 0;
         }
 
-        var config = PairingConfigFile.Load(options.ConfigPath);
+        PairingConfigFile config;
+        try
+        {
+            config = PairingConfigFile.Load(options.ConfigPath);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or System.Text.Json.JsonException)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 1;
+        }
+
         var identity = DeviceIdentity.LoadOrCreate(options.IdentityPath);
         var tools = new AgentTools(options);
         using var cancellation = new CancellationTokenSource();
@@ -85,7 +96,7 @@ internal sealed class AgentOptions
     public IReadOnlyList<(string Alias, string Path)> Roots { get; private init; } = [];
     public string? TreePath { get; private init; }
     public IReadOnlyList<string> Artifacts { get; private init; } = [];
-    public string HostAddress { get; private init; } = "255.255.255.255";
+    public string? HostAddress { get; private init; }
     public int? DiscoveryPort { get; private init; }
     public string IdentityPath { get; private init; } = string.Empty;
     public string ClientName { get; private init; } = "Melreto Agent";
@@ -133,7 +144,7 @@ internal sealed class AgentOptions
             Roots = roots,
             TreePath = tree,
             Artifacts = artifacts,
-            HostAddress = host ?? "255.255.255.255",
+            HostAddress = host,
             DiscoveryPort = port,
             IdentityPath = identity ?? Path.Combine(roots[0].Item2, ".melreto", "agent-identity.json"),
             ClientName = name ?? "Melreto Agent",
@@ -150,43 +161,33 @@ internal sealed class AgentOptions
     }
 }
 
-/// <summary>The fields of a pairing config the agent needs, read from either export shape.</summary>
-internal sealed record PairingConfigFile(
-    string ConfigId,
-    string AppId,
-    string AppName,
-    string OneTimeToken,
-    DateTimeOffset ExpiresAt,
-    string HostId,
-    string HostName,
-    int DiscoveryPort,
-    string HostPubKey,
-    string HostPubKeyFingerprint,
-    string ChallengePubKey,
-    bool RequireProofOnFirstPair)
+/// <summary>
+/// A config export of the Studio (its compact code), read and its signature checked with the
+/// host library's pairing code; the code's document also lists the host's addresses.
+/// </summary>
+internal sealed record PairingConfigFile(PairingConfig Config, IReadOnlyList<string> HostAddresses)
 {
+    public string ConfigId => Config.ConfigId;
+    public string AppId => Config.AppId;
+    public string AppName => Config.AppName;
+    public string OneTimeToken => Config.OneTimeToken;
+    public string HostId => Config.Host.HostId;
+    public int DiscoveryPort => Config.Host.DiscoveryPort;
+    public string HostPubKey => Config.Host.HostPubKey;
+    public string HostPubKeyFingerprint => Config.Host.HostPubKeyFingerprint;
+    public string ChallengePubKey => Config.Challenge.ChallengePubKey;
+    public bool RequireProofOnFirstPair => Config.Challenge.RequireProofOnFirstPair;
+
     public static PairingConfigFile Load(string path)
     {
-        var root = JsonNode.Parse(File.ReadAllText(path)) as JsonObject
-            ?? throw new InvalidDataException($"{path} is not a JSON object.");
-        // A full export nests the config under "config"; a public config is the root itself.
-        var config = root["config"] as JsonObject ?? root;
-        var host = config["host"] as JsonObject ?? new JsonObject();
-        return new PairingConfigFile(
-            Text(config, "configId"),
-            Text(config, "appId"),
-            Text(config, "appName"),
-            Text(config, "oneTimeToken"),
-            DateTimeOffset.TryParse(Text(config, "expiresAt"), out var expires) ? expires : DateTimeOffset.MaxValue,
-            Text(host, "hostId"),
-            Text(host, "hostName"),
-            host["discoveryPort"]?.GetValue<int>() ?? 0,
-            Text(host, "hostPubKey"),
-            Text(host, "hostPubKeyFingerprint"),
-            Text(config["challenge"] as JsonObject ?? new JsonObject(), "challengePubKey"),
-            config["challenge"]?["requireProofOnFirstPair"]?.GetValue<bool>() ?? false);
-    }
+        var json = File.ReadAllText(path);
+        var import = PairingConfigExchange.TryDeserializeImportPayload(json);
+        if (import.Payload?.CachedConfig?.Config is not { } config)
+        {
+            throw new InvalidDataException($"{path}: {(import.IsSuccess ? "an app config without pairing material" : import.Message)}");
+        }
 
-    private static string Text(JsonObject node, string name)
-        => node[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : string.Empty;
+        var code = (JsonNode.Parse(json) as JsonObject)?["code"]?.GetValue<string>();
+        return new PairingConfigFile(config, PairingConfigCodeGenerator.TryDeserialize(code)?.Discovery?.HostAddresses ?? []);
+    }
 }

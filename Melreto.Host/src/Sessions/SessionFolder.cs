@@ -167,6 +167,17 @@ internal static class SessionFolder
         WriteArtifactIndex(directoryPath, snapshot.ArtifactSnapshots);
     }
 
+    public static void WriteLogs(string directoryPath, IReadOnlyList<LogEntry> logs) => WriteJson(directoryPath, LogsFileName, logs);
+
+    public static void WriteImages(string directoryPath, IReadOnlyList<SessionImageFrame> images) => WriteJson(directoryPath, ImagesFileName, images);
+
+    public static void AppendSamples(string directoryPath, IReadOnlyList<SessionMetricSample> samples)
+    {
+        var path = Path.Combine(directoryPath, SamplesFilePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.AppendAllLines(path, samples.Select(FormatSample));
+    }
+
     public static void WriteVisualTrees(string directoryPath, IReadOnlyList<SessionVisualTreeSnapshot> visualTrees)
     {
         WriteJson(directoryPath, VisualTreesFileName, visualTrees.Select(tree => tree with { Payload = null }));
@@ -265,10 +276,11 @@ internal static class SessionFolder
     private static void WriteSamples(string path, IReadOnlyList<SessionMetricSample> samples)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllLines(path, samples.Select(sample => string.Create(
-            CultureInfo.InvariantCulture,
-            $"{sample.CapturedAtUtc.UtcTicks},{sample.ChannelId},{sample.Value}")));
+        File.WriteAllLines(path, samples.Select(FormatSample));
     }
+
+    private static string FormatSample(SessionMetricSample sample) =>
+        string.Create(CultureInfo.InvariantCulture, $"{sample.CapturedAtUtc.UtcTicks},{sample.ChannelId},{sample.Value}");
 
     private sealed record SessionDocument
     {

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Melreto.Host;
 using Melreto.Infrastructure;
+using Melreto.Pairing;
 using Melreto.Tests.Daemon;
 
 namespace Melreto.Tests.Mcp;
@@ -20,7 +21,7 @@ public sealed class McpEndpointTests : IAsyncLifetime
         string sessionFolder = SessionImageArtifactPath.ResolveSessionDirectoryPath(SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths), "app.demo", "session-1")!;
         Directory.CreateDirectory(sessionFolder);
         File.WriteAllText(Path.Combine(sessionFolder, "session.json"), """{"sessionId":"session-1","appId":"app.demo","createdUtc":"2026-01-01T10:00:00Z","lastUpdatedUtc":"2026-01-01T10:05:00Z"}""");
-        runtime = new HostRuntime(paths) { McpPort = McpStdioDaemonTests.FreePort() };
+        runtime = new HostRuntime(paths, new PairingConfigCache(paths), new HostIdentityStore(paths)) { McpPort = McpStdioDaemonTests.FreePort() };
         await runtime.StartAsync();
         Assert.True(runtime.UpsertSessionAnnotation("session-1", new SessionAnnotation
         {
@@ -75,7 +76,8 @@ public sealed class McpEndpointTests : IAsyncLifetime
     [Fact]
     public async Task A_taken_port_becomes_a_startup_warning_not_a_crash()
     {
-        var second = new HostRuntime(new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"))) { McpPort = runtime.McpPort };
+        var secondPaths = new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"));
+        var second = new HostRuntime(secondPaths, new PairingConfigCache(secondPaths), new HostIdentityStore(secondPaths)) { McpPort = runtime.McpPort };
 
         await second.StartAsync();
 
