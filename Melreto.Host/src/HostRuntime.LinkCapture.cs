@@ -49,16 +49,16 @@ public sealed partial class HostRuntime
                 break;
             case "session.screenshot":
                 AddLiveImage(connection, payload);
-                SessionCaptureEventOccurred?.Invoke(this, new HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind.SessionSnapshotReceived, connection.SessionId, connection.AppId, Text(payload, "frameId")));
+                SessionCaptureEventOccurred?.Invoke(this, new HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind.SessionSnapshotReceived, connection.SessionId, connection.AppId));
                 break;
             case "session.text":
                 var text = Text(payload, "text");
                 AppendLiveLogs(connection, TextCaptureStreamId, [new LogEntry { TimestampUtc = Time(payload, "capturedAtUtc"), Tag = "TEXT", Message = text }]);
-                SessionCaptureEventOccurred?.Invoke(this, new HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind.TextCaptureReceived, connection.SessionId, connection.AppId, text));
+                SessionCaptureEventOccurred?.Invoke(this, new HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind.TextCaptureReceived, connection.SessionId, connection.AppId));
                 break;
             case "session.clipboard_image":
-                var imagePath = AddLiveImage(connection, payload);
-                SessionTransferEventOccurred?.Invoke(this, new HostRuntimeSessionTransferEvent(HostRuntimeSessionTransferKind.RemoteClipboardImageReceived, connection.SessionId, connection.AppId, imagePath));
+                AddLiveImage(connection, payload);
+                SessionTransferEventOccurred?.Invoke(this, new HostRuntimeSessionTransferEvent(HostRuntimeSessionTransferKind.RemoteClipboardImageReceived, connection.SessionId, connection.AppId));
                 break;
             case "session.artifact":
                 AddLiveArtifact(connection, payload);
@@ -136,10 +136,8 @@ public sealed partial class HostRuntime
     /// <summary>Records the state and the lifecycle log line the session timeline reads.</summary>
     private void SetLiveAppState(AgentConnection connection, AppLifecycleState state)
     {
-        var previous = AppLifecycleState.Unknown;
         UpdateStoredSession(connection.SessionId, "Recorded the app state.", stored =>
         {
-            previous = stored.Summary.AppState;
             stored.Summary = stored.Summary with { AppState = state, AppStateChangedUtc = DateTimeOffset.UtcNow };
             return null;
         });
@@ -149,11 +147,11 @@ public sealed partial class HostRuntime
             Tag = "LIFECYCLE",
             Message = $"App moved to {state.ToString().ToLowerInvariant()}"
         }]);
-        ClientAppStateChanged?.Invoke(this, new HostRuntimeClientAppStateChangedEvent(connection.SessionId, connection.AppId, previous, state));
+        ClientAppStateChanged?.Invoke(this, new HostRuntimeClientAppStateChangedEvent(connection.SessionId, state));
     }
 
-    /// <summary>Stores a base64 image as a screenshot frame of the session; returns its file.</summary>
-    private string AddLiveImage(AgentConnection connection, JsonObject payload)
+    /// <summary>Stores a base64 image as a screenshot frame of the session.</summary>
+    private void AddLiveImage(AgentConnection connection, JsonObject payload)
     {
         var frame = new SessionImageFrame
         {
@@ -164,10 +162,9 @@ public sealed partial class HostRuntime
             Format = Text(payload, "format") is { Length: > 0 } format ? format : Text(payload, "mimeType").Replace("image/", string.Empty)
         };
         var bytes = Convert.FromBase64String(Text(payload, "base64"));
-        var path = string.Empty;
         UpdateStoredSession(connection.SessionId, "Recorded a screenshot.", stored =>
         {
-            path = Path.Combine(stored.DirectoryPath, SessionImageArtifactPath.ResolveImageRelativePath(frame));
+            var path = Path.Combine(stored.DirectoryPath, SessionImageArtifactPath.ResolveImageRelativePath(frame));
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, bytes);
             var content = GetContent(stored);
@@ -175,7 +172,6 @@ public sealed partial class HostRuntime
             SessionFolder.WriteImages(stored.DirectoryPath, stored.Content.Images);
             return TouchLiveSession(stored);
         });
-        return path;
     }
 
     /// <summary>An artifact the app sent (artifacts.request) becomes an artifact snapshot of one file.</summary>

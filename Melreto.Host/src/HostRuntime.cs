@@ -52,7 +52,7 @@ public sealed partial class HostRuntime(IApplicationPaths applicationPaths, IPai
         }
 
         await StopMcpServerAsync();
-        StopAgentLink();
+        await StopAgentLinkAsync();
         IsRunning = false;
         LifecycleEventOccurred?.Invoke(this, new HostRuntimeLifecycleEvent(IsRunning: false));
     }

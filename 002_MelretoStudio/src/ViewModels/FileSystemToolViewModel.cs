@@ -1421,7 +1421,7 @@ internal sealed class FileSystemToolViewModel : BaseViewModel
                 string.IsNullOrWhiteSpace(CurrentRoot) ? null : CurrentRoot,
                 string.IsNullOrWhiteSpace(PushFileName) ? null : PushFileName,
                 PushOverwrite,
-                createDirectories: true);
+                createDirectory: true);
 
             if (!response.Success || response.Envelope is null)
             {

@@ -32,8 +32,6 @@ internal sealed class AgentConnection : IDisposable
 
     public string RemoteAddress { get; }
 
-    public string DeviceId { get; set; } = string.Empty;
-
     public string AppId { get; set; } = string.Empty;
 
     public string? ConfigId { get; set; }

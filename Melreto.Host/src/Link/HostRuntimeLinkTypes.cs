@@ -39,9 +39,9 @@ public enum HostRuntimePairingEventKind
     Rejected
 }
 
-public sealed record HostRuntimePairingEvent(HostRuntimePairingEventKind Kind, string DeviceId, string AppId, string? ConfigId, string Message);
+public sealed record HostRuntimePairingEvent(HostRuntimePairingEventKind Kind, string AppId, string Message);
 
-public sealed record HostRuntimeClientAppStateChangedEvent(string SessionId, string AppId, AppLifecycleState PreviousState, AppLifecycleState CurrentState);
+public sealed record HostRuntimeClientAppStateChangedEvent(string SessionId, AppLifecycleState CurrentState);
 
 public enum HostRuntimeSessionCaptureEventKind
 {
@@ -51,7 +51,7 @@ public enum HostRuntimeSessionCaptureEventKind
     TextCaptureReceived
 }
 
-public sealed record HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind Kind, string SessionId, string AppId, string? Detail = null);
+public sealed record HostRuntimeSessionCaptureEvent(HostRuntimeSessionCaptureEventKind Kind, string SessionId, string AppId);
 
 public enum HostRuntimeSessionTransferKind
 {
@@ -59,5 +59,4 @@ public enum HostRuntimeSessionTransferKind
     RemoteClipboardImageReceived
 }
 
-/// <param name="FilePath">The received file, for a clipboard image.</param>
-public sealed record HostRuntimeSessionTransferEvent(HostRuntimeSessionTransferKind Kind, string SessionId, string AppId, string? FilePath = null);
+public sealed record HostRuntimeSessionTransferEvent(HostRuntimeSessionTransferKind Kind, string SessionId, string AppId);

@@ -106,6 +106,19 @@ public sealed class AgentLinkTests : IAsyncLifetime
         Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(Sandbox, "inbox", "photo.bin")));
     }
 
+    [Fact]
+    public async Task A_taken_discovery_port_becomes_a_startup_warning()
+    {
+        var paths = new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"));
+        var second = new HostExports(paths).GetExportedValue<HostRuntime>();
+        (second.AgentListenAddress, second.DiscoveryPort, second.McpPort) = (IPAddress.Loopback, runtime.DiscoveryPort, McpStdioDaemonTests.FreePort());
+
+        await second.StartAsync();
+
+        Assert.Contains(second.StartupWarnings, warning => warning.Contains($"discovery port {runtime.DiscoveryPort}"));
+        await second.StopAsync();
+    }
+
     private async Task<RemoteToolInvocationResult> CallAsync(string sessionId, string toolId, JsonObject arguments)
     {
         var response = await runtime.CallAppToolAsync(sessionId, toolId, arguments);
