@@ -90,6 +90,15 @@ public sealed class AgentLinkTests : IAsyncLifetime
         Assert.Equal("tool.catalog", catalog.Envelope?.Type);
         Assert.Contains("data.query", catalog.Envelope!.Payload!["tools"]!.AsArray().Select(tool => tool!["id"]!.GetValue<string>()));
 
+        // An AI agent reaches the same catalog through the daemon and the MCP endpoint, by app id.
+        var mcp = await McpStdioDaemonTests.RunDaemonAsync(
+            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"agent","version":"1"}}}""" + "\n" +
+            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"melreto_list_app_tools","arguments":{"appId":"com.example.shop"}}}""" + "\n",
+            "--mcp-url", runtime.McpEndpoint);
+        var listed = JsonNode.Parse(mcp.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries)[1])!["result"]!["structuredContent"]!;
+        Assert.Equal(sessionId, listed["sessionId"]!.GetValue<string>());
+        Assert.Contains("data.query", listed["catalog"]!["tools"]!.AsArray().Select(tool => tool!["id"]!.GetValue<string>()));
+
         var databases = await CallAsync(sessionId, "data.list_databases", new JsonObject { ["includeSystemStores"] = false, ["maxResults"] = 200 });
         var path = databases.Result!["databases"]![0]!["path"]!.GetValue<string>();
         var query = await CallAsync(sessionId, "data.query", new JsonObject { ["path"] = path, ["sql"] = "select name from items order by id", ["maxRows"] = 100 });

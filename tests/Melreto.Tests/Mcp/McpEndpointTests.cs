@@ -21,7 +21,7 @@ public sealed class McpEndpointTests : IAsyncLifetime
         string sessionFolder = SessionImageArtifactPath.ResolveSessionDirectoryPath(SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths), "app.demo", "session-1")!;
         Directory.CreateDirectory(sessionFolder);
         File.WriteAllText(Path.Combine(sessionFolder, "session.json"), """{"sessionId":"session-1","appId":"app.demo","createdUtc":"2026-01-01T10:00:00Z","lastUpdatedUtc":"2026-01-01T10:05:00Z"}""");
-        runtime = new HostRuntime(paths, new PairingConfigCache(paths), new HostIdentityStore(paths)) { McpPort = McpStdioDaemonTests.FreePort() };
+        runtime = new HostRuntime(paths, new PairingConfigCache(paths), new HostIdentityStore(paths)) { McpPort = McpStdioDaemonTests.FreePort(), DiscoveryPort = McpStdioDaemonTests.FreePort() };
         await runtime.StartAsync();
         Assert.True(runtime.UpsertSessionAnnotation("session-1", new SessionAnnotation
         {
@@ -77,7 +77,7 @@ public sealed class McpEndpointTests : IAsyncLifetime
     public async Task A_taken_port_becomes_a_startup_warning_not_a_crash()
     {
         var secondPaths = new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"));
-        var second = new HostRuntime(secondPaths, new PairingConfigCache(secondPaths), new HostIdentityStore(secondPaths)) { McpPort = runtime.McpPort };
+        var second = new HostRuntime(secondPaths, new PairingConfigCache(secondPaths), new HostIdentityStore(secondPaths)) { McpPort = runtime.McpPort, DiscoveryPort = McpStdioDaemonTests.FreePort() };
 
         await second.StartAsync();
 
