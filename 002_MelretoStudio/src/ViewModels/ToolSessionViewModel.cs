@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Melreto.Studio.Automation;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Services;
 using Microsoft.Maui.Dispatching;

@@ -871,7 +871,7 @@ internal static class VisualTreePropertyEditorRegistry
     {
         return new VisualTreePropertyEditorViewModel(
             title,
-            new[] { VisualTreeValueEditorFieldViewModel.Text("value", "Value", rawValue, "Raw value", multiline: true) },
+            new[] { VisualTreeValueEditorFieldViewModel.Text("value", "Value", rawValue, "Raw value", isMultiline: true) },
             (editor, _, out valueJson, out error) =>
             {
                 error = string.Empty;

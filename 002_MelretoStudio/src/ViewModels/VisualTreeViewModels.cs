@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Melreto.Studio.Commands;
 
 namespace Melreto.Studio.ViewModels;
 

@@ -1,7 +1,6 @@
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Navigation;
-using Melreto.Studio.ProcessManagement;
 using Melreto.Studio.ViewModels;
 
 namespace Melreto.Studio.Pages.WorkspacePanels
@@ -132,8 +131,8 @@ namespace Melreto.Studio.Pages.WorkspacePanels
                 // gets its own alert.
                 var opened = await navigationService.Navigate(
                     NavigationRoute.AppInstallInfoDialog,
-                    source: NavigationRequestSource.InApp,
-                    callerMethodName: nameof(ViewInstallDetailsButtonOnClicked));
+                    requestSource: NavigationRequestSource.InApp,
+                    context: nameof(ViewInstallDetailsButtonOnClicked));
                 if (!opened)
                 {
                     await DisplayAlertAsync(
