@@ -168,13 +168,6 @@ internal sealed class SettingsViewModel : BaseViewModel
 
     public string MinimumRequiredVersion => string.IsNullOrWhiteSpace(updaterStatus.MinimumVersion) ? "None" : updaterStatus.MinimumVersion;
 
-    /// <summary>
-    /// Drive the sidebar's update card and its required-update form.
-    /// </summary>
-    public bool IsUpdateAvailable => updaterStatus.IsUpdateAvailable;
-
-    public bool IsUpdateRequired => updaterStatus.IsUpdateRequired;
-
     public string AdbPath
     {
         get => adbPath;

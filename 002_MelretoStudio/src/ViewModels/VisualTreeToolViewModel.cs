@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 using Melreto.Host;
-using Melreto.Studio.Controls;
 using Melreto.Studio.Features.Tools;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Pages.WorkspacePanels;
@@ -28,7 +27,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     private static readonly string[] SelectionDependentProperties =
     [
         nameof(SelectedNode),
-        nameof(SelectedRegion),
         nameof(HasAnnotationSelection),
         nameof(HasElementAnnotationSelection),
         nameof(AnnotationSelectionDisplayName),
@@ -49,7 +47,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     private JsonObject? treePayload;
     private VisualTreeNodeViewModel? selectedNode;
     private VisualTreeNodeViewModel? hoveredNode;
-    private VisualTreeOverlayRectViewModel? selectedRegion;
     private VisualTreeBindablePropertyViewModel? selectedBindableProperty;
     private VisualTreePropertyEditorViewModel? selectedBindablePropertyEditor;
     private VisualTreeCommandTargetViewModel? selectedCommandTarget;
@@ -150,7 +147,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
             if (value is not null)
             {
                 value.IsSelected = true;
-                selectedRegion = null;
             }
 
             // Properties, binding context and commands belong to the previous node.
@@ -166,29 +162,20 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         }
     }
 
-    public VisualTreeNodeViewModel? HoveredNode => hoveredNode;
-
-    /// <summary>
-    /// A freeform screen region picked for an annotation instead of an element.
-    /// </summary>
-    public VisualTreeOverlayRectViewModel? SelectedRegion => selectedRegion;
-
-    public VisualTreeScreenshotSnapshot? Screenshot => screenshot;
-
     public string ScreenshotPath => screenshot?.ImagePath ?? string.Empty;
 
-    public bool HasAnnotationSelection => selectedNode is not null || selectedRegion is not null;
+    /// <summary>
+    /// What a dashboard annotation would point at: the selected element.
+    /// </summary>
+    public bool HasAnnotationSelection => selectedNode is not null;
 
     public bool HasElementAnnotationSelection => selectedNode is not null;
 
-    public string AnnotationSelectionDisplayName => selectedNode?.DisplayName ?? (selectedRegion is null ? string.Empty : "Selected Region");
+    public string AnnotationSelectionDisplayName => selectedNode?.DisplayName ?? string.Empty;
 
-    public string AnnotationSelectionDetailSummary => selectedNode?.DetailSummary
-        ?? (selectedRegion is null
-            ? string.Empty
-            : $"{selectedRegion.WidthRatio:P0} × {selectedRegion.HeightRatio:P0} of the screen at {selectedRegion.LeftRatio:P0}, {selectedRegion.TopRatio:P0}");
+    public string AnnotationSelectionDetailSummary => selectedNode?.DetailSummary ?? string.Empty;
 
-    public string AnnotationSelectionTargetSummary => selectedNode?.TargetPathSummary ?? (selectedRegion is null ? string.Empty : "Screen region");
+    public string AnnotationSelectionTargetSummary => selectedNode?.TargetPathSummary ?? string.Empty;
 
     /// <summary>
     /// "Button · SaveButton": the element's type and its automation id, or its node id without one.
@@ -369,7 +356,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         treePayload = null;
         hoveredNode = null;
         SelectedNode = null;
-        selectedRegion = null;
         ObservableCollectionSync.Replace(Nodes, Array.Empty<VisualTreeNodeViewModel>());
         SetScreenshot(null);
         Status = CreateReadyStatus();
@@ -428,17 +414,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
             : $"Selected {node.DisplayName}.";
     }
 
-    /// <summary>
-    /// Picks a freeform region on the screenshot for an annotation, in place of an element.
-    /// </summary>
-    public void SelectRegion(VisualTreeRegionSelectionRequestedEventArgs selection)
-    {
-        SelectedNode = null;
-        selectedRegion = DashboardLiveVisualTreeAnnotationBuilder.CreateFreeformRegion(selection);
-        ApplyOverlay();
-        RaiseSelectionChanged();
-    }
-
     public void SetHoveredNode(VisualTreeNodeViewModel? node)
     {
         if (ReferenceEquals(hoveredNode, node))
@@ -448,7 +423,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
 
         hoveredNode = node;
         ApplyOverlay();
-        OnPropertyChanged(nameof(HoveredNode));
     }
 
     /// <summary>
@@ -900,9 +874,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
 
     private void ApplyOverlay()
     {
-        IReadOnlyList<VisualTreeOverlayRectViewModel> rects = (hoveredNode ?? selectedNode)?.OverlayRects
-            ?? (selectedRegion is null ? Array.Empty<VisualTreeOverlayRectViewModel>() : [selectedRegion]);
-        ObservableCollectionSync.Replace(OverlayRects, rects);
+        ObservableCollectionSync.Replace(OverlayRects, (hoveredNode ?? selectedNode)?.OverlayRects ?? []);
     }
 
     private void ApplyBindablePropertyFilter()
@@ -916,7 +888,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     private void SetScreenshot(VisualTreeScreenshotSnapshot? value)
     {
         screenshot = value;
-        OnPropertyChanged(nameof(Screenshot));
         OnPropertyChanged(nameof(ScreenshotPath));
     }
 
