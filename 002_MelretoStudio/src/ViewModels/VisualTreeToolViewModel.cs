@@ -838,7 +838,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         {
             SnapshotId = Guid.NewGuid().ToString("N"),
             CapturedAtUtc = DateTimeOffset.UtcNow,
-            Source = VisualTreeSnapshotConstants.SourceTools,
             RootScope = RemoteToolJson.ReadString(payload, "rootScope", RootScope),
             NodeCount = Nodes.Count,
             RuntimePlatform = RemoteToolJson.ReadString(payload, "platform"),
