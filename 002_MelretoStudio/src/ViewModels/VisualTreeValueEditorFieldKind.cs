@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Melreto.Studio.Commands;
 using Melreto.Studio.Services;
 
 namespace Melreto.Studio.ViewModels;
