@@ -124,7 +124,7 @@ internal sealed class SettingsViewModel : BaseViewModel
             int days = SessionCleanupPreferenceDefaults.NormalizeRetentionDays(userPreferences.SessionAutoCleanupRetentionDays);
             long bytes = SessionCleanupPreferenceDefaults.NormalizeMaximumCacheBytes(userPreferences.SessionAutoCleanupMaximumCacheBytes);
             return userPreferences.SessionAutoCleanupEnabled
-                ? $"Unpinned sessions older than {days} day{(days == 1 ? string.Empty : "s")} are deleted, and the cache is kept under {SessionCleanupPolicy.FormatByteSize(bytes)}."
+                ? $"Unpinned sessions older than {days} day{(days == 1 ? string.Empty : "s")} are deleted, and the cache is kept under {bytes / (1024d * 1024 * 1024):0.#} GB."
                 : "Sessions are kept until you delete them.";
         }
     }
@@ -143,7 +143,7 @@ internal sealed class SettingsViewModel : BaseViewModel
     public string McpTrafficAuditDirectoryPath => Path.Combine(hostRuntime.ApplicationPaths.ApplicationLogsPath, "mcp-audit");
 
     public string ServerStatus => hostRuntime.IsRunning
-        ? $"Host running · MCP {hostRuntime.McpStatusText} at {hostRuntime.McpEndpoint}"
+        ? $"Host running · MCP: {hostRuntime.McpStatusText}"
         : "Host stopped";
 
     public string HostName => hostIdentityStore.Current.HostName;

@@ -1,0 +1,64 @@
+using System.Reflection;
+using Melreto.Host;
+using Melreto.Infrastructure;
+using Melreto.Infrastructure.IOC;
+using Melreto.Studio.Logging;
+using Melreto.Studio.Preferences;
+using Melreto.Studio.Services;
+using Melreto.Studio.Theming;
+using Melreto.Studio.ViewModels;
+
+namespace Melreto.Tests.Settings;
+
+/// <summary>
+/// The Studio's exports as StudioExportResolver composes them, on a temporary folder: the Studio
+/// and host assemblies are scanned (HostRuntime, host identity), and the services the Studio
+/// builds at start are registered. Dispose deletes the folder.
+/// </summary>
+internal sealed class StudioTestExports : AssemblyCompositionExportResolver, IDisposable
+{
+    private readonly ApplicationPaths paths;
+
+    public StudioTestExports()
+    {
+        string folder = Directory.CreateTempSubdirectory("melreto-studio-").FullName;
+        paths = new ApplicationPaths(folder, folder, folder);
+        Resolver.Initialise(this);
+    }
+
+    public string Folder => paths.ApplicationDataPath;
+
+    public override IReadOnlyList<Assembly> Assemblies => [typeof(SettingsViewModel).Assembly, typeof(HostRuntime).Assembly];
+
+    public void Dispose() => Directory.Delete(Folder, recursive: true);
+
+    protected override void RegisterExternalParts(IExternalPartRegistrar registrar)
+    {
+        var store = new FilePreferencesStore(Path.Combine(Folder, "studio-preferences.json"));
+        registrar.RegisterSingleton<IApplicationPaths>(paths);
+        registrar.RegisterSingleton<IUserPreferences>(new UserPreferences(store));
+        registrar.RegisterSingleton<IMutableThemingService>(new ThemingService(store));
+        registrar.RegisterSingleton<IApplicationLoggerFactory>(new ApplicationLoggerFactory(Folder, writeToFile: false));
+        registrar.RegisterSingleton<IStudioUpdaterService>(new IdleUpdater());
+    }
+
+    /// <summary>
+    /// An updater that never checks: these tests do not reach the release feed.
+    /// </summary>
+    private sealed class IdleUpdater : IStudioUpdaterService
+    {
+        public event EventHandler? StatusChanged;
+
+        public StudioUpdaterStatus GetStatus() => new(true, true, true, false, false, false, false, StudioReleaseChannel.Public, null, false, false, null, null, null, null, null, "Update checks have not run.");
+
+        public OperationResult Start() => OperationResult.Success("Started.");
+
+        public OperationResult CheckForUpdates() => OperationResult.Success("Checked.");
+
+        public OperationResult SetAutomaticallyChecksForUpdates(bool value) => OperationResult.Success(string.Empty);
+
+        public OperationResult SetAutomaticallyDownloadsUpdates(bool value) => OperationResult.Success(string.Empty);
+
+        public OperationResult SetReleaseChannel(StudioReleaseChannel channel) => OperationResult.Success(string.Empty);
+    }
+}
