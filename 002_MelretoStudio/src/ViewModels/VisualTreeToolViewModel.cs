@@ -443,9 +443,9 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     {
         var context = VisualTreePayloadContext.FromPayload(element);
         allBindableProperties.Clear();
-        allBindableProperties.AddRange(ReadArray(element, "bindableProperties").Select(property => CreateBindableProperty(property, context)));
+        allBindableProperties.AddRange((element["bindableProperties"] as JsonArray ?? []).OfType<JsonObject>().Select(property => CreateBindableProperty(property, context)));
         ApplyBindablePropertyFilter();
-        ApplyCommandOptions(elementCommandTarget, ReadArray(element, "actions"), "action(s)");
+        ApplyCommandOptions(elementCommandTarget, element["actions"] as JsonArray, "action(s)");
         SelectPropertiesDetailTab();
         return $"Read {allBindableProperties.Count} bindable propert{(allBindableProperties.Count == 1 ? "y" : "ies")} of {selectedNode!.DisplayName}.";
     });
@@ -472,10 +472,14 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         return RunPropertyToolAsync(RemoteToolIds.MauiSetBindableProperty, JsonNode.Parse(valueJson ?? "null"));
     }
 
-    public Task<OperationResult> ReadBindingContextAsync() => RunNodeToolAsync(RemoteToolIds.MauiGetBindingContext, [], bindingContext =>
+    /// <summary>
+    /// The answer's bindingContext (or the answer itself) is shown as JSON and its commands listed.
+    /// </summary>
+    public Task<OperationResult> ReadBindingContextAsync() => RunNodeToolAsync(RemoteToolIds.MauiGetBindingContext, [], answer =>
     {
+        var bindingContext = answer["bindingContext"] as JsonObject ?? answer;
         BindingContextJson = RemoteToolJson.SerializePretty(bindingContext);
-        ApplyCommandOptions(bindingContextCommandTarget, ReadArray(bindingContext, "commands"), "command(s)");
+        ApplyCommandOptions(bindingContextCommandTarget, bindingContext["commands"] as JsonArray, "command(s)");
         SelectBindingContextDetailTab();
         string type = RemoteToolJson.ReadString(bindingContext, "type", "none");
         return $"Read the binding context ({type}) of {selectedNode!.DisplayName}.";
@@ -535,7 +539,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         bool isElement = target.Kind == VisualTreeCommandTargetKind.Element;
         var arguments = new JsonObject
         {
-            [isElement ? "action" : "command"] = target.CommandName.Trim(),
+            [isElement ? "action" : "commandName"] = target.CommandName.Trim(),
             ["parameter"] = string.IsNullOrEmpty(target.ParameterRaw) ? null : target.ParameterRaw
         };
         return RunNodeToolAsync(
@@ -740,9 +744,6 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     private static double ReadDouble(JsonNode? value)
         => value is JsonValue number && number.TryGetValue(out double result) ? result : 0;
 
-    private static IEnumerable<JsonObject> ReadArray(JsonObject payload, string name)
-        => (payload[name] as JsonArray)?.OfType<JsonObject>() ?? [];
-
     /// <summary>
     /// A property row from {name, memberName, declaringType, valueType, flags or isSet/hasBinding,
     /// value}; the member name defaults to the name plus "Property".
@@ -770,12 +771,15 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
         row.SearchValue = row.ValueSummary;
     }
 
-    private static void ApplyCommandOptions(VisualTreeCommandTargetViewModel target, IEnumerable<JsonObject> entries, string noun)
+    /// <summary>
+    /// Entries are names ("tap") or objects with a name and an optional detail or parameterType.
+    /// </summary>
+    private static void ApplyCommandOptions(VisualTreeCommandTargetViewModel target, JsonArray? entries, string noun)
     {
-        var options = entries
+        var options = (entries ?? [])
             .Select(entry => new VisualTreeCommandOptionViewModel
             {
-                CommandName = RemoteToolJson.ReadString(entry, "name"),
+                CommandName = entry is JsonValue name && name.TryGetValue(out string? text) ? text.Trim() : RemoteToolJson.ReadString(entry, "name"),
                 Detail = RemoteToolJson.ReadString(entry, "detail", RemoteToolJson.ReadString(entry, "parameterType"))
             })
             .Where(option => option.CommandName.Length > 0)
@@ -909,7 +913,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
             return Task.FromResult(Fail("Select a bindable property first."));
         }
 
-        var arguments = new JsonObject { ["property"] = property.Name };
+        var arguments = new JsonObject { ["propertyName"] = property.Name };
         if (toolId == RemoteToolIds.MauiSetBindableProperty)
         {
             arguments["value"] = value;
@@ -917,7 +921,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
 
         return RunNodeToolAsync(toolId, arguments, answer =>
         {
-            ApplyPropertyValue(property, answer);
+            ApplyPropertyValue(property, answer["property"] as JsonObject ?? answer);
             SelectedBindablePropertyEditor = VisualTreePropertyEditorRegistry.Create(property);
             return $"{property.Name} is {property.ValueSummary}.";
         });
