@@ -571,7 +571,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
             return Fail(result.Message);
         }
 
-        var capture = CreateScreenshot(result.Result as JsonObject);
+        var capture = CreateScreenshot(result.Result as JsonObject ?? new JsonObject());
         if (!capture.IsSuccess)
         {
             return Fail(capture.Message);
@@ -777,6 +777,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     private static void ApplyCommandOptions(VisualTreeCommandTargetViewModel target, JsonArray? entries, string noun)
     {
         var options = (entries ?? [])
+            .OfType<JsonNode>()
             .Select(entry => new VisualTreeCommandOptionViewModel
             {
                 CommandName = entry is JsonValue name && name.TryGetValue(out string? text) ? text.Trim() : RemoteToolJson.ReadString(entry, "name"),
@@ -794,7 +795,7 @@ internal sealed class VisualTreeToolViewModel : BaseViewModel
     /// <summary>
     /// Builds the screenshot from an inline image, or from the session's newest frame.
     /// </summary>
-    private VisualTreeScreenshotCaptureResult CreateScreenshot(JsonObject? result)
+    private VisualTreeScreenshotCaptureResult CreateScreenshot(JsonObject result)
     {
         string mimeType = RemoteToolJson.ReadString(result, "mimeType");
         string data = RemoteToolJson.ReadString(result, "data", RemoteToolJson.ReadString(result, "base64"));

@@ -37,9 +37,12 @@ internal sealed class StudioTestExports : AssemblyCompositionExportResolver, IDi
         var store = new FilePreferencesStore(Path.Combine(Folder, "studio-preferences.json"));
         registrar.RegisterSingleton<IApplicationPaths>(paths);
         registrar.RegisterSingleton<IUserPreferences>(new UserPreferences(store));
-        registrar.RegisterSingleton<IMutableThemingService>(new ThemingService(store));
+        var theming = new ThemingService(store);
+        registrar.RegisterSingleton<IMutableThemingService>(theming);
+        registrar.RegisterSingleton<IThemingService>(theming);
         registrar.RegisterSingleton<IApplicationLoggerFactory>(new ApplicationLoggerFactory(Folder, writeToFile: false));
         registrar.RegisterSingleton<IStudioUpdaterService>(new IdleUpdater());
+        registrar.RegisterSingleton<IKnownAppsDataSource>(() => new KnownAppsDataSource(GetExportedValue<IKnownAppStore>(), paths));
     }
 
     /// <summary>
