@@ -4,8 +4,6 @@ using System.Text.Json;
 using Melreto.SimCtl;
 using Melreto.Adb;
 using Melreto.Host;
-using Melreto.Studio.AppShell.Projects;
-using Melreto.Studio.Commands;
 using Melreto.Studio.Services;
 using Melreto.Studio.Utilities;
 

@@ -91,7 +91,7 @@ internal sealed partial class VisualTreeToolProviderView : ContentView
         {
             string[] choices = [.. e.Nodes.Select(static (node, index) => CreateNodeChoiceLabel(node, index))];
 
-            string? selection = await IOC.Resolver
+            string? selection = await Resolver
                 .Resolve<IStudioDialogsService>()
                 .ActionSheetAsync("Choose Element", "Cancel", null, choices, CancellationToken.None);
 
@@ -231,7 +231,7 @@ internal sealed partial class VisualTreeToolProviderView : ContentView
             return;
         }
 
-        await IOC.Resolver
+        await Resolver
             .Resolve<IStudioDialogsService>()
             .AlertAsync(title, result.Message, "OK", CancellationToken.None);
     }
