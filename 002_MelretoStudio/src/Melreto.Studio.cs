@@ -402,7 +402,9 @@ internal static class AppStartup
 
         startupDiagnostics.Event("studio_startup_shared_services_create_started");
         SharedHttpClient sharedHttpClient = new();
-        IStudioUpdaterService updaterService = new StudioReleaseUpdaterService(sharedHttpClient, new Uri(DefaultUpdateBaseUri));
+        // MELRETO_UPDATE_BASE_URL points the release feed elsewhere, e.g. at the local cloud stand-in.
+        string updateBaseUri = Environment.GetEnvironmentVariable("MELRETO_UPDATE_BASE_URL") is { Length: > 0 } configuredUpdateBaseUri ? configuredUpdateBaseUri.TrimEnd('/') + "/" : DefaultUpdateBaseUri;
+        IStudioUpdaterService updaterService = new StudioReleaseUpdaterService(sharedHttpClient, new Uri(updateBaseUri));
         PostHogAnalyticsService analyticsService = new(paths, sharedHttpClient);
         StudioAnalyticsIdentity.IdentifyAccount(analyticsService, accountStore.Current, leadStore.Current, "studio_startup");
         startupDiagnostics.Event("studio_startup_shared_services_created");
