@@ -525,8 +525,8 @@ namespace Melreto.Studio.Services
                 CanCheckForUpdates: false,
                 AutomaticallyChecksForUpdates: true,
                 AutomaticallyDownloadsUpdates: false,
-                CanDownloadUpdates: true,
-                CanInstallUpdates: false,
+                IsSupported: true,
+                SessionInProgress: false,
                 ReleaseChannel: StudioReleaseChannel.Public,
                 LastUpdateCheckUtc: null,
                 IsUpdateAvailable: false,
@@ -666,10 +666,12 @@ namespace Melreto.Studio.Services
         };
         private static readonly TimeSpan AutomaticCheckInterval = TimeSpan.FromHours(6);
         /// <summary>
-        /// Declared here but not read by the shown code. CreateAutomaticCheckDelay, defined
-        /// elsewhere in this partial class, supplies the loop's delay.
+        /// CreateAutomaticCheckDelay adds a random part of this window to the loop's delay.
         /// </summary>
         private static readonly TimeSpan AutomaticCheckJitterWindow = TimeSpan.FromMinutes(5);
+
+        private static TimeSpan CreateAutomaticCheckDelay() =>
+            AutomaticCheckInterval + AutomaticCheckJitterWindow * Random.Shared.NextDouble();
 
         /// <summary>
         /// Private marker types. They derive from InvalidOperationException, so the specific catch

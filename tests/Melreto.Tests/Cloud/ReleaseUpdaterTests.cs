@@ -1,0 +1,43 @@
+using Melreto.Studio.Services;
+using Melreto.Studio.Web;
+using Melreto.Stubs.Cloud;
+
+namespace Melreto.Tests.Cloud;
+
+public sealed class ReleaseUpdaterTests
+{
+    [Fact]
+    public async Task UpdateCheckReportsAvailableThenRequiredUpdateFromTheFeed()
+    {
+        var feed = Directory.CreateTempSubdirectory("melreto-feed-");
+        await using var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions { ReleaseFolder = feed.FullName });
+        using var updater = new StudioReleaseUpdaterService(new SharedHttpClient(), cloud.BaseUri);
+
+        await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"0.0.1"}""");
+        var available = await CheckAsync(updater);
+        Assert.True(available.IsUpdateAvailable, available.StatusMessage);
+        Assert.False(available.IsUpdateRequired);
+
+        await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"998.0.0"}""");
+        var required = await CheckAsync(updater);
+        Assert.True(required.IsUpdateRequired, required.StatusMessage);
+        Assert.Equal("998.0.0", required.MinimumVersion);
+    }
+
+    private static async Task<StudioUpdaterStatus> CheckAsync(StudioReleaseUpdaterService updater)
+    {
+        var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler handler = (_, _) =>
+        {
+            if (!updater.GetStatus().SessionInProgress)
+            {
+                finished.TrySetResult();
+            }
+        };
+        updater.StatusChanged += handler;
+        Assert.True(updater.CheckForUpdates().IsSuccess);
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        updater.StatusChanged -= handler;
+        return updater.GetStatus();
+    }
+}
