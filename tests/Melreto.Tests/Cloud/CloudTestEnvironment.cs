@@ -1,0 +1,66 @@
+using Melreto.Infrastructure;
+using Melreto.Studio.Security;
+using Melreto.Stubs.Cloud;
+
+namespace Melreto.Tests.Cloud;
+
+/// <summary>
+/// A cloud stand-in on a free port with the Studio's settings pointing at it, and a scratch folder;
+/// disposing restores the settings.
+/// </summary>
+internal sealed class CloudTestEnvironment : IAsyncDisposable
+{
+    private static readonly string[] Variables = ["MELRETO_SUPABASE_URL", "MELRETO_SUPABASE_PUBLISHABLE_KEY", "MELRETO_POSTHOG_API_HOST", "MELRETO_POSTHOG_TOKEN"];
+
+    private CloudTestEnvironment(CloudStandIn cloud, DirectoryInfo folder)
+    {
+        Cloud = cloud;
+        Folder = folder.FullName;
+        Paths = new ApplicationPaths(Folder, Path.Combine(Folder, "logs"), Path.Combine(Folder, "temp"));
+        Directory.CreateDirectory(Paths.ApplicationLogsPath);
+        Directory.CreateDirectory(Paths.ApplicationTempPath);
+        var baseUrl = cloud.BaseUri.ToString().TrimEnd('/');
+        string[] values = [baseUrl, "test-publishable-key", baseUrl, "phc_test"];
+        for (var index = 0; index < Variables.Length; index++)
+        {
+            Environment.SetEnvironmentVariable(Variables[index], values[index]);
+        }
+    }
+
+    public CloudStandIn Cloud { get; }
+
+    public string Folder { get; }
+
+    public IApplicationPaths Paths { get; }
+
+    public static async Task<CloudTestEnvironment> StartAsync(CloudStandInOptions? options = null) =>
+        new(await CloudStandIn.StartAsync(options ?? new CloudStandInOptions()), Directory.CreateTempSubdirectory("melreto-cloud-"));
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var variable in Variables)
+        {
+            Environment.SetEnvironmentVariable(variable, null);
+        }
+
+        await Cloud.DisposeAsync();
+        Directory.Delete(Folder, recursive: true);
+    }
+
+    /// <summary>The keychain's part, kept in memory.</summary>
+    public sealed class MemoryEncryptedStorage : IEncryptedStorage
+    {
+        private readonly Dictionary<string, string> values = [];
+
+        public string? Get(string key) => values.GetValueOrDefault(key);
+
+        public void Set(string key, string? value)
+        {
+            if (value is null) values.Remove(key); else values[key] = value;
+        }
+
+        public void Remove(string key) => values.Remove(key);
+
+        public void Clear() => values.Clear();
+    }
+}
