@@ -1,4 +1,7 @@
+using System.Reflection;
+using Melreto.Host;
 using Melreto.Infrastructure;
+using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Security;
 using Melreto.Stubs.Cloud;
 
@@ -33,6 +36,9 @@ internal sealed class CloudTestEnvironment : IAsyncDisposable
 
     public IApplicationPaths Paths { get; }
 
+    /// <summary>The host runtime as the resolver builds it from the host assembly, on this folder.</summary>
+    public HostRuntime CreateHostRuntime() => new HostExports(Paths).GetExportedValue<HostRuntime>();
+
     public static async Task<CloudTestEnvironment> StartAsync(CloudStandInOptions? options = null) =>
         new(await CloudStandIn.StartAsync(options ?? new CloudStandInOptions()), Directory.CreateTempSubdirectory("melreto-cloud-"));
 
@@ -45,6 +51,13 @@ internal sealed class CloudTestEnvironment : IAsyncDisposable
 
         await Cloud.DisposeAsync();
         Directory.Delete(Folder, recursive: true);
+    }
+
+    private sealed class HostExports(IApplicationPaths paths) : AssemblyCompositionExportResolver
+    {
+        public override IReadOnlyList<Assembly> Assemblies => [typeof(HostRuntime).Assembly];
+
+        protected override void RegisterExternalParts(IExternalPartRegistrar registrar) => registrar.RegisterSingleton(paths);
     }
 
     /// <summary>The keychain's part, kept in memory.</summary>
