@@ -3,6 +3,7 @@ using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Security;
+using Melreto.Stubs.Apple;
 using Melreto.Stubs.Cloud;
 
 namespace Melreto.Tests.Cloud;
@@ -17,6 +18,7 @@ internal sealed class CloudTestEnvironment : IAsyncDisposable
 
     private CloudTestEnvironment(CloudStandIn cloud, DirectoryInfo folder)
     {
+        StandInEssentials.Install();
         Cloud = cloud;
         Folder = folder.FullName;
         Paths = new ApplicationPaths(Folder, Path.Combine(Folder, "logs"), Path.Combine(Folder, "temp"));

@@ -1,9 +1,11 @@
 using Melreto.Studio.Services;
 using Melreto.Studio.Web;
+using Melreto.Stubs.Apple;
 using Melreto.Stubs.Cloud;
 
 namespace Melreto.Tests.Cloud;
 
+[Collection(GlobalStateCollection.Name)]
 public sealed class ReleaseUpdaterTests
 {
     [Fact]
@@ -11,6 +13,7 @@ public sealed class ReleaseUpdaterTests
     {
         var feed = Directory.CreateTempSubdirectory("melreto-feed-");
         await using var cloud = await CloudStandIn.StartAsync(new CloudStandInOptions { ReleaseFolder = feed.FullName });
+        StandInEssentials.Install();
         using var updater = new StudioReleaseUpdaterService(new SharedHttpClient(), cloud.BaseUri);
 
         await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"0.0.1"}""");
