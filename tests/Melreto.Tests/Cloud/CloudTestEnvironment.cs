@@ -1,4 +1,5 @@
 using System.Reflection;
+using Foundation;
 using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
@@ -37,6 +38,32 @@ internal sealed class CloudTestEnvironment : IAsyncDisposable
     public string Folder { get; }
 
     public IApplicationPaths Paths { get; }
+
+    /// <summary>
+    /// Runs the body on a thread of its own whose run loop is the Studio's main thread, the way the
+    /// app runs its view models; the call ends when the body has.
+    /// </summary>
+    public static Task OnMainThreadAsync(Func<Task> body)
+    {
+        var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        new Thread(() =>
+        {
+            try
+            {
+                var loop = NSRunLoop.Current;
+                Task? work = null;
+                loop.Post(() => work = body());
+                loop.Run(() => work?.IsCompleted != true, () => { });
+                work!.GetAwaiter().GetResult();
+                finished.SetResult();
+            }
+            catch (Exception exception)
+            {
+                finished.SetException(exception);
+            }
+        }).Start();
+        return finished.Task;
+    }
 
     /// <summary>The host runtime as the resolver builds it from the host assembly, on this folder.</summary>
     public HostRuntime CreateHostRuntime() => new HostExports(Paths).GetExportedValue<HostRuntime>();

@@ -16,30 +16,33 @@ public sealed class LeadCaptureTests
     public async Task SignUpThenConfirmedSignInStoresTheAccountAndOpensTheGate()
     {
         await using var environment = await CloudTestEnvironment.StartAsync(new CloudStandInOptions { ConfirmEmail = true });
-        var (gate, accounts, analytics) = CreateGate(environment);
-        var waiting = gate.WaitForCaptureAsync();
-        gate.ShowSignUpMode();
-        gate.FullName = "Ada Lovelace";
-        gate.Company = "Analytical Engines";
-        gate.Email = "Ada@Example.com";
-        gate.Password = gate.ConfirmPassword = "secret1";
+        await CloudTestEnvironment.OnMainThreadAsync(async () =>
+        {
+            var (gate, accounts, analytics) = CreateGate(environment);
+            var waiting = gate.WaitForCaptureAsync();
+            gate.ShowSignUpMode();
+            gate.FullName = "Ada Lovelace";
+            gate.Company = "Analytical Engines";
+            gate.Email = "Ada@Example.com";
+            gate.Password = gate.ConfirmPassword = "secret1";
 
-        await gate.SubmitAsync();
-        Assert.Equal(string.Empty, gate.ErrorMessage);
-        Assert.False(waiting.IsCompleted);
-        Assert.True(gate.IsSignInMode);
+            await gate.SubmitAsync();
+            Assert.Equal(string.Empty, gate.ErrorMessage);
+            Assert.False(waiting.IsCompleted);
+            Assert.True(gate.IsSignInMode);
 
-        using var browser = new HttpClient();
-        (await browser.GetAsync(environment.Cloud.Store.ConfirmationLink("ada@example.com"))).EnsureSuccessStatusCode();
-        gate.Password = "secret1";
-        await gate.SubmitAsync();
+            using var browser = new HttpClient();
+            (await browser.GetAsync(environment.Cloud.Store.ConfirmationLink("ada@example.com"))).EnsureSuccessStatusCode();
+            gate.Password = "secret1";
+            await gate.SubmitAsync();
 
-        await waiting.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("ada@example.com", accounts.Current!.Email);
-        Assert.Equal("sign-in", accounts.Current.AuthenticationMethod);
-        Assert.Equal("Analytical Engines", accounts.Current.Company);
-        await analytics.FlushAsync();
-        Assert.Contains(environment.Cloud.Store.CapturedEvents(), captured => captured["event"]!.ToString() == "studio_account_sign_in_completed");
+            await waiting.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("ada@example.com", accounts.Current!.Email);
+            Assert.Equal("sign-in", accounts.Current.AuthenticationMethod);
+            Assert.Equal("Analytical Engines", accounts.Current.Company);
+            await analytics.FlushAsync();
+            Assert.Contains(environment.Cloud.Store.CapturedEvents(), captured => captured["event"]!.ToString() == "studio_account_sign_in_completed");
+        });
     }
 
     [Fact]
@@ -51,18 +54,21 @@ public sealed class LeadCaptureTests
             (await client.PostAsJsonAsync(new Uri(environment.Cloud.BaseUri, "auth/v1/signup"), new { email = "ada@example.com", password = "secret1" })).EnsureSuccessStatusCode();
         }
 
-        var (gate, accounts, _) = CreateGate(environment);
-        var waiting = gate.WaitForCaptureAsync();
-        gate.ShowSignInMode();
-        gate.Email = "ada@example.com";
-        gate.Password = "wrong-password";
+        await CloudTestEnvironment.OnMainThreadAsync(async () =>
+        {
+            var (gate, accounts, _) = CreateGate(environment);
+            var waiting = gate.WaitForCaptureAsync();
+            gate.ShowSignInMode();
+            gate.Email = "ada@example.com";
+            gate.Password = "wrong-password";
 
-        await gate.SubmitAsync();
+            await gate.SubmitAsync();
 
-        Assert.Contains("Invalid login credentials", gate.ErrorMessage);
-        Assert.True(gate.IsCaptureRequired);
-        Assert.False(waiting.IsCompleted);
-        Assert.Null(accounts.Current);
+            Assert.Contains("Invalid login credentials", gate.ErrorMessage);
+            Assert.True(gate.IsCaptureRequired);
+            Assert.False(waiting.IsCompleted);
+            Assert.Null(accounts.Current);
+        });
     }
 
     private static (LeadCaptureViewModel Gate, IAccountAuthenticationStore Accounts, IStudioAnalyticsService Analytics) CreateGate(CloudTestEnvironment environment)
