@@ -7,13 +7,15 @@ using Melreto.Studio.Preferences;
 using Melreto.Studio.Services;
 using Melreto.Studio.Theming;
 using Melreto.Studio.ViewModels;
+using Melreto.Studio.Web;
+using Melreto.Stubs.Apple;
 
 namespace Melreto.Tests.Settings;
 
 /// <summary>
 /// The Studio's exports as StudioExportResolver composes them, on a temporary folder: the Studio
 /// and host assemblies are scanned (HostRuntime, host identity), and the services the Studio
-/// builds at start are registered. Dispose deletes the folder.
+/// builds at start are registered (the updater is never started here). Dispose deletes the folder.
 /// </summary>
 internal sealed class StudioTestExports : AssemblyCompositionExportResolver, IDisposable
 {
@@ -23,6 +25,7 @@ internal sealed class StudioTestExports : AssemblyCompositionExportResolver, IDi
     {
         string folder = Directory.CreateTempSubdirectory("melreto-studio-").FullName;
         paths = new ApplicationPaths(folder, folder, folder);
+        StandInEssentials.Install();
         Resolver.Initialise(this);
     }
 
@@ -41,27 +44,7 @@ internal sealed class StudioTestExports : AssemblyCompositionExportResolver, IDi
         registrar.RegisterSingleton<IMutableThemingService>(theming);
         registrar.RegisterSingleton<IThemingService>(theming);
         registrar.RegisterSingleton<IApplicationLoggerFactory>(new ApplicationLoggerFactory(Folder, writeToFile: false));
-        registrar.RegisterSingleton<IStudioUpdaterService>(new IdleUpdater());
+        registrar.RegisterSingleton<IStudioUpdaterService>(() => new StudioReleaseUpdaterService(new SharedHttpClient(), new Uri("http://127.0.0.1:9/")));
         registrar.RegisterSingleton<IKnownAppsDataSource>(() => new KnownAppsDataSource(GetExportedValue<IKnownAppStore>(), paths));
-    }
-
-    /// <summary>
-    /// An updater that never checks: these tests do not reach the release feed.
-    /// </summary>
-    private sealed class IdleUpdater : IStudioUpdaterService
-    {
-        public event EventHandler? StatusChanged;
-
-        public StudioUpdaterStatus GetStatus() => new(true, true, true, false, false, false, false, StudioReleaseChannel.Public, null, false, false, null, null, null, null, null, "Update checks have not run.");
-
-        public OperationResult Start() => OperationResult.Success("Started.");
-
-        public OperationResult CheckForUpdates() => OperationResult.Success("Checked.");
-
-        public OperationResult SetAutomaticallyChecksForUpdates(bool value) => OperationResult.Success(string.Empty);
-
-        public OperationResult SetAutomaticallyDownloadsUpdates(bool value) => OperationResult.Success(string.Empty);
-
-        public OperationResult SetReleaseChannel(StudioReleaseChannel channel) => OperationResult.Success(string.Empty);
     }
 }
