@@ -168,6 +168,10 @@ internal sealed class SettingsViewModel : BaseViewModel
 
     public string MinimumRequiredVersion => string.IsNullOrWhiteSpace(updaterStatus.MinimumVersion) ? "None" : updaterStatus.MinimumVersion;
 
+    public bool IsUpdateAvailable => updaterStatus.IsUpdateAvailable;
+
+    public bool IsUpdateRequired => updaterStatus.IsUpdateRequired;
+
     public string AdbPath
     {
         get => adbPath;
