@@ -99,7 +99,7 @@ internal static class MauiProgram
                 navigationService: Resolver.Resolve<INavigationService>(),
                 routingService: Resolver.Resolve<IRoutingService>(),
                 userPreferences: Resolver.Resolve<IUserPreferences>(),
-                notificationCoordinator: () => Resolver.Resolve<IStudioNotificationCoordinator>(),
+                notificationCoordinatorFactory: () => Resolver.Resolve<IStudioNotificationCoordinator>(),
                 dialogsService: Resolver.Resolve<IStudioDialogsService>(),
                 analyticsService: Resolver.Resolve<IStudioAnalyticsService>(),
                 updaterService: Resolver.Resolve<IStudioUpdaterService>());

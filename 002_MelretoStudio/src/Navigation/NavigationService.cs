@@ -292,7 +292,7 @@ internal sealed class NavigationService : INavigationService
             title,
             statusText,
             totalCount,
-            onDismiss: null);
+            cancelAction: null);
         var modalPage = new OperationProgressPage(operation);
         await currentPage.Navigation.PushModalAsync(modalPage, animated: false);
         return true;
@@ -392,7 +392,7 @@ internal sealed class NavigationService : INavigationService
         // The lookup includes live sessions. The live check is left to the caller.
         if (arguments is not null
             && arguments.TryGetValue("sessionId", out var sessionId)
-            && WorkspaceViewModel.TryGetSession(sessionId, includeLive: true, out var resolved)
+            && WorkspaceViewModel.TryGetSession(sessionId, out var resolved)
             && resolved is not null)
         {
             session = resolved;
