@@ -1,24 +1,23 @@
 namespace Melreto.Studio.Utilities;
 
-using Microsoft.Maui.ApplicationModel;
-
 internal static class UiDispatcher
 {
   /// <summary>
-  /// On the main thread the action runs synchronously; from any other thread it is queued and this
-  /// call returns at once.
+  /// On the main thread (or before the app has a dispatcher) the action runs synchronously; from
+  /// any other thread it is queued on the app's dispatcher and this call returns at once.
   /// </summary>
   public static void Run(Action action)
   {
     ArgumentNullException.ThrowIfNull(action);
 
-    if (MainThread.IsMainThread)
+    var dispatcher = Microsoft.Maui.Controls.Application.Current?.Dispatcher;
+    if (dispatcher is null || !dispatcher.IsDispatchRequired)
     {
       action();
       return;
     }
 
-    MainThread.BeginInvokeOnMainThread(action);
+    dispatcher.Dispatch(action);
   }
 
   /// <summary>
@@ -28,12 +27,13 @@ internal static class UiDispatcher
   {
     ArgumentNullException.ThrowIfNull(action);
 
-    if (MainThread.IsMainThread)
+    var dispatcher = Microsoft.Maui.Controls.Application.Current?.Dispatcher;
+    if (dispatcher is null || !dispatcher.IsDispatchRequired)
     {
       action();
       return Task.CompletedTask;
     }
 
-    return MainThread.InvokeOnMainThreadAsync(action);
+    return dispatcher.DispatchAsync(action);
   }
 }

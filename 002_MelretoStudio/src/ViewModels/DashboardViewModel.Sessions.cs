@@ -27,6 +27,8 @@ internal sealed partial class DashboardViewModel
             return OperationResult.Failure("Select the sessions to delete.");
         }
 
+        // A content load still running for a selected session must not bring it back after deletion.
+        contentLoadCancellation?.Cancel();
         var failures = new List<string>();
         await using (sessionDataSource.BeginDeferredCollectionRefreshScope())
         {
