@@ -1,23 +1,24 @@
 namespace Melreto.Studio.Utilities;
 
+using Microsoft.Maui.ApplicationModel;
+
 internal static class UiDispatcher
 {
   /// <summary>
-  /// On the main thread (or before the app has a dispatcher) the action runs synchronously; from
-  /// any other thread it is queued on the app's dispatcher and this call returns at once.
+  /// On the main thread the action runs synchronously; from any other thread it is queued and this
+  /// call returns at once.
   /// </summary>
   public static void Run(Action action)
   {
     ArgumentNullException.ThrowIfNull(action);
 
-    var dispatcher = Microsoft.Maui.Controls.Application.Current?.Dispatcher;
-    if (dispatcher is null || !dispatcher.IsDispatchRequired)
+    if (MainThread.IsMainThread)
     {
       action();
       return;
     }
 
-    dispatcher.Dispatch(action);
+    MainThread.BeginInvokeOnMainThread(action);
   }
 
   /// <summary>
@@ -27,13 +28,12 @@ internal static class UiDispatcher
   {
     ArgumentNullException.ThrowIfNull(action);
 
-    var dispatcher = Microsoft.Maui.Controls.Application.Current?.Dispatcher;
-    if (dispatcher is null || !dispatcher.IsDispatchRequired)
+    if (MainThread.IsMainThread)
     {
       action();
       return Task.CompletedTask;
     }
 
-    return dispatcher.DispatchAsync(action);
+    return MainThread.InvokeOnMainThreadAsync(action);
   }
 }

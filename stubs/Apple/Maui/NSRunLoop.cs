@@ -2,6 +2,8 @@
 // MAUI's dispatcher for that thread (installed through DispatcherProvider.SetCurrent) and its
 // SynchronizationContext, which also counts the async void methods still running.
 using System.Collections.Concurrent;
+using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 
 namespace Foundation;
@@ -19,14 +21,26 @@ public sealed class NSRunLoop
 {
     [ThreadStatic]
     private static NSRunLoop? current;
+    private static NSRunLoop? main;
     private readonly BlockingCollection<Action> queue = [];
     private readonly Thread thread = Thread.CurrentThread;
     private int runningAsyncVoidMethods;
 
-    static NSRunLoop() => DispatcherProvider.SetCurrent(new RunLoopDispatcherProvider());
+    /// <summary>
+    /// Also installs Essentials' MainThread, which plain net10.0 leaves throwing: the thread of the
+    /// latest loop is the main thread.
+    /// </summary>
+    static NSRunLoop()
+    {
+        DispatcherProvider.SetCurrent(new RunLoopDispatcherProvider());
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(
+            null,
+            [(Func<bool>)(() => main?.IsLoopThread == true), (Action<Action>)(action => main!.Post(action))]);
+    }
 
     private NSRunLoop()
     {
+        main = this;
         Dispatcher = new RunLoopDispatcher(this);
         SynchronizationContext.SetSynchronizationContext(new RunLoopSynchronizationContext(this));
     }
