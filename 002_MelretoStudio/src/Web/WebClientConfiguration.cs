@@ -1,15 +1,16 @@
 namespace Melreto.Studio.Web;
 
 /// <summary>
-/// Where the Studio's web client lives; registered by StudioExportResolver, read by nothing yet.
+/// Where the Studio's web client lives; the dashboard opens team sessions and the portal there.
 /// </summary>
 public interface IWebClientConfiguration
 {
+    Uri BaseUri { get; }
 }
 
 public sealed class WebClientConfiguration(Uri baseUri) : IWebClientConfiguration
 {
-    private readonly Uri baseUri = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
+    public Uri BaseUri { get; } = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
 }
 
 public interface IWebRequestAuthorizer
