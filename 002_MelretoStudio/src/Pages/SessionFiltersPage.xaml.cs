@@ -62,7 +62,7 @@ internal sealed partial class SessionFiltersPage : ContentPage
         await routingService.Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.Pop,
-                scheme: "app.studio.example"));
+                host: "app.studio.example"));
     }
 
     private async void ClearButtonOnClicked(object? sender, EventArgs e)
@@ -82,7 +82,7 @@ internal sealed partial class SessionFiltersPage : ContentPage
         await routingService.Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.Pop,
-                scheme: "app.studio.example"));
+                host: "app.studio.example"));
     }
 
     private async void CancelButtonOnClicked(object? sender, EventArgs e)
@@ -90,7 +90,7 @@ internal sealed partial class SessionFiltersPage : ContentPage
         await routingService.Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.Pop,
-                scheme: "app.studio.example"));
+                host: "app.studio.example"));
     }
 
     private async void CloseButtonOnClicked(object? sender, EventArgs e)
@@ -98,6 +98,6 @@ internal sealed partial class SessionFiltersPage : ContentPage
         await routingService.Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.Pop,
-                scheme: "app.studio.example"));
+                host: "app.studio.example"));
     }
 }
