@@ -22,9 +22,10 @@ public sealed partial class HostRuntime
     private McpEndpointServer? mcpServer;
 
     /// <summary>
-    /// The port of the MCP endpoint on localhost; set it before StartAsync.
+    /// The port of the MCP endpoint on localhost: MELRETO_MCP_PORT, else 45125; set it before StartAsync.
     /// </summary>
-    public int McpPort { get; set; } = 45125;
+    public int McpPort { get; set; } =
+        int.TryParse(Environment.GetEnvironmentVariable("MELRETO_MCP_PORT"), out var port) ? port : 45125;
 
     public string McpEndpoint => $"https://localhost:{McpPort}/mcp/";
 
