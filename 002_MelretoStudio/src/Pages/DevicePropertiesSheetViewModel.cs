@@ -109,7 +109,7 @@ internal sealed class DevicePropertiesSheetViewModel : BaseViewModel
         }
         catch (JsonException)
         {
-            return [CreateDisplaySection("Raw profile", "Not valid JSON", [CreateDisplayRow("Payload", session.DeviceProfileJson, string.Empty)], string.Empty)];
+            return [CreateDisplaySection("Raw profile", "Not valid JSON", [CreateDisplayRow("Payload", session.DeviceProfileJson ?? string.Empty, string.Empty)], string.Empty)];
         }
 
         if (profile is null)

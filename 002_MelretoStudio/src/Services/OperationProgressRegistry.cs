@@ -14,7 +14,7 @@ internal sealed class OperationProgressRegistry : IOperationProgressRegistry
         string title,
         string statusText,
         int totalCount,
-        Action cancelAction = null)
+        Action? cancelAction = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(operationId);
         return states.GetOrAdd(operationId.Trim(), _ => new OperationProgressState(title, statusText, totalCount, cancelAction));
