@@ -3,7 +3,6 @@ using System.Linq;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
-using Melreto.Studio.Strings;
 using Melreto.Studio.Theming;
 using Melreto.Studio.Utilities;
 using Melreto.Studio.ViewModels;

@@ -400,6 +400,21 @@ internal sealed partial class SessionImageTouchOverlayView : SKCanvasView
                playbackUtc - timestamp <= touchRenderDuration;
     }
 
+    /// <summary>
+    /// Full at the capture instant, fading linearly to zero at the end of the render window; zero
+    /// outside it.
+    /// </summary>
+    private static float ResolveTouchOpacity(SessionTouchInputRecord touch, DateTimeOffset playbackUtc)
+    {
+        if (!TouchIsActiveAt(touch, playbackUtc))
+        {
+            return 0f;
+        }
+
+        var age = playbackUtc - touch.CapturedAtUtc.ToUniversalTime();
+        return 1f - (float)(age / touchRenderDuration);
+    }
+
     private static SKColor ResolveTouchFillColor(string? action, float opacity)
     {
         return ResolveTouchAccentColor(action)

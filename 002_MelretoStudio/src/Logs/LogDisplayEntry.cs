@@ -134,6 +134,19 @@ internal sealed partial class LogDisplayEntry
     }
 
     /// <summary>
+    /// An Android log line in the message gives the level, tag and text; any other line keeps its
+    /// own tag and text at Info.
+    /// </summary>
+    private static ParsedEntry Parse(LogEntry entry)
+    {
+        var priority = LogPriority.Info;
+        var tag = entry.Tag ?? string.Empty;
+        var message = entry.Message ?? string.Empty;
+        TryParseAndroidLog(entry.Message, ref priority, ref tag, ref message);
+        return new ParsedEntry(priority, NormalizeSource(entry.Source), NormalizeTag(tag), message);
+    }
+
+    /// <summary>
     /// On success this overwrites all three ref values with trimmed captures; on failure they are
     /// left untouched, so callers must preset defaults.
     /// </summary>

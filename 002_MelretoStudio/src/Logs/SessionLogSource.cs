@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Melreto.Studio.UI;
 
 namespace Melreto.Studio.Logs;
 

@@ -42,7 +42,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
                 ResolveTelemetryLegendColor(MetricChart.Channels, channelId),
                 string.Empty,
                 isSelected,
-                isEnabled: true));
+                IsAvailable: true));
         }
 
         // The annotations toggle appears whenever there is any channel or any other overlay. It is

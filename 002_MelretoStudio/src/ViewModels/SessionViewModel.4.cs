@@ -17,6 +17,32 @@ namespace Melreto.Studio.ViewModels;
 /// </summary>
 internal sealed partial class SessionViewModel : BaseViewModel
 {
+    private string sessionId = string.Empty;
+    private string appId = string.Empty;
+    private string clientName = string.Empty;
+    private string remoteAddress = string.Empty;
+    private string? configId;
+    private string? codebasePath;
+    private string status = string.Empty;
+    private DateTimeOffset createdUtc;
+    private DateTimeOffset lastUpdatedUtc;
+    private string createdDisplay = string.Empty;
+    private string durationDisplay = string.Empty;
+    private string sessionListTimestampText = string.Empty;
+    private string sessionListDeviceText = string.Empty;
+    private long cacheSizeBytes;
+    private AppLifecycleState appState;
+    private DateTimeOffset? appStateChangedUtc;
+    private IReadOnlyList<SessionAnalysisRecord> analyses = [];
+    private string appIconGlyph = string.Empty;
+    private string? appIconImagePath;
+    private SessionCaptureAuthorMetadata author = SessionCaptureAuthorMetadata.Empty;
+    private string summaryMarkerGlyph = string.Empty;
+    private Color summaryMarkerColor = Colors.Transparent;
+    private Color summaryMarkerBackgroundColor = Colors.Transparent;
+    private string summaryMarkerAlertTitle = string.Empty;
+    private string summaryMarkerAlertMessage = string.Empty;
+
     private bool IsWithinCloudAiMaxSessionDuration()
     {
         // When capabilities have not loaded yet, the duration check does not block.

@@ -3,6 +3,9 @@ using System.Text.Json.Nodes;
 
 using Melreto.Pairing.Models;
 using Melreto.Host.Rendering;
+using Melreto.Studio.Mvvm;
+using Melreto.Studio.Theming;
+using Color = Microsoft.Maui.Graphics.Color;
 
 namespace Melreto.Studio.ViewModels;
 
@@ -12,6 +15,29 @@ namespace Melreto.Studio.ViewModels;
 internal sealed partial class SessionViewModel
 	: BaseViewModel
 {
+	private string? cpb;
+	private string? cpc;
+	private HostMetricChartState? cpd;
+	private string? cpe;
+	private string? cpf;
+	private string? cpg;
+	private DateTimeOffset? cph;
+	private DateTimeOffset? cpi;
+	private int cpj;
+	private int cpk;
+	private IReadOnlyList<SessionTouchInputRecord> cpl = [];
+	private string? cpm;
+	private bool cpn;
+	private SessionReplaySource? cpo;
+	private bool cpp;
+	private bool cpq;
+	private bool cpr;
+	private bool cps;
+	private DeviceAppProfile? cpt;
+	private string? cpu;
+	private JsonObject? cpv;
+	private string? cpw;
+
 	/// <summary>
 	/// Gets the last updated local timestamp shown in the session summary.
 	/// </summary>

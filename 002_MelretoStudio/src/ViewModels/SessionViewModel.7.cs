@@ -390,7 +390,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
         ObservableCollectionSync.Replace(
             AnnotationTabs,
             Array.Empty<SessionAnnotationViewModel>());
-        ApplyAnnotationSelection(null, []);
+        ApplyAnnotationSelection(null, [], null);
 
         appliedVisualTreeSnapshotSource = null;
         visualTreeSnapshots = [];

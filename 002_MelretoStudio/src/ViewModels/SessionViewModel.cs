@@ -1,15 +1,11 @@
 using System.Security.Cryptography;
 using System.Web;
 using Melreto.Adb;
-using Melreto.Studio.Appearance;
 using Melreto.Studio.Logs;
-using Melreto.Studio.Logs.Analysis;
 using Melreto.Studio.Mvvm;
 using Melreto.Studio.Preferences;
 using Melreto.Studio.Services;
 using Melreto.Studio.Theming;
-using Melreto.Studio.Timelines;
-using Melreto.Studio.Touches;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Color = Microsoft.Maui.Graphics.Color;

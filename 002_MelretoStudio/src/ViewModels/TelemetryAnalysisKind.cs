@@ -1,5 +1,4 @@
 using Melreto.Core;
-using Melreto.Studio.Commands;
 
 namespace Melreto.Studio.ViewModels;
 
