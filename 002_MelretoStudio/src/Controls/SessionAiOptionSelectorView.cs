@@ -207,7 +207,7 @@ internal sealed class SessionAiOptionSelectorView : ContentView
         surface.SetDynamicResource(
             Border.StrokeProperty,
             isSelected ? "SelectionBorder" : "ActionBorder");
-        SemanticProperties.SetDescription(surface, $"Select {option.Label}");
+        SemanticProperties.SetDescription(surface, $"Select {option.DisplayText}");
         surface.GestureRecognizers.Add(new TapGestureRecognizer
         {
             Command = new Command(() => SelectOption(option))

@@ -112,21 +112,21 @@ internal sealed partial class ClientSessionPage : ContentPage
 
     private void MetricsChartOnAnnotationSelectionRequested(object? sender, TimelineAnnotationSelectionRequestedEventArgs e)
     {
-        sessionViewModel.SelectAnnotation(e.AnnotationId, syncTimelineSelection: true);
+        sessionViewModel.SelectAnnotation(e.AnnotationId, updateTimelineProbe: true);
     }
 
     private void MetricsChartOnVisualTreeSnapshotSelectionRequested(
         object? sender,
         TimelineVisualTreeSnapshotSelectionRequestedEventArgs e)
     {
-        sessionViewModel.SelectVisualTreeSnapshot(e.SnapshotId, syncTimelineSelection: true);
+        sessionViewModel.SelectVisualTreeSnapshot(e.SnapshotId, updateTimelineProbe: true);
     }
 
     private void MetricsChartOnArtifactSnapshotSelectionRequested(
         object? sender,
         TimelineArtifactSnapshotSelectionRequestedEventArgs e)
     {
-        sessionViewModel.SelectArtifactSnapshot(e.SnapshotId, syncTimelineSelection: true);
+        sessionViewModel.SelectArtifactSnapshot(e.SnapshotId, updateTimelineProbe: true);
     }
 
     private async void MetricsChartOnAnnotationRequested(object? sender, TimelineAnnotationRequestedEventArgs e)

@@ -251,10 +251,10 @@ internal sealed class SessionLogFilterDraftViewModel : BaseViewModel
         return BuildTagCandidates(logSource.Logs)
             .Select(candidate => new ChipOptionViewModel(
                 value: candidate.Tag,
-                title: candidate.Tag,
+                label: candidate.Tag,
                 isSelected: selectedTerms.Contains(candidate.Tag),
-                isEnabled: true,
-                onToggled: HandleTagToggled))
+                isAvailable: true,
+                selectAction: HandleTagToggled))
             .ToArray();
     }
 

@@ -14,6 +14,7 @@ internal sealed class SessionSliceSelectorViewModel : BaseViewModel, IDisposable
     private double selectedEndSeconds;
     private bool isDisposed;
     private bool isSavingSelectionToSession;
+    private bool isBusy;
 
     public SessionSliceSelectorViewModel(SessionViewModel session)
     {
@@ -45,6 +46,15 @@ internal sealed class SessionSliceSelectorViewModel : BaseViewModel, IDisposable
     }
 
     public SessionViewModel Session => session;
+
+    /// <summary>
+    /// True while the session's content loads.
+    /// </summary>
+    public bool IsBusy
+    {
+        get => isBusy;
+        set => SetProperty(ref isBusy, value);
+    }
 
     public SessionSliceLogSource SliceLogSource { get; } = new();
 
@@ -216,6 +226,35 @@ internal sealed class SessionSliceSelectorViewModel : BaseViewModel, IDisposable
         OnPropertyChanged(nameof(SelectedStartSeconds));
         OnPropertyChanged(nameof(SelectedEndSeconds));
         RefreshSelection(saveToSession: true);
+    }
+
+    /// <summary>
+    /// Shows the whole session without writing it to the session, as the view's state while the
+    /// session's content loads.
+    /// </summary>
+    public void ResetSelectionToFullSession()
+    {
+        selectedStartSeconds = 0;
+        selectedEndSeconds = MaximumSeconds;
+        OnPropertyChanged(nameof(SelectedStartSeconds));
+        OnPropertyChanged(nameof(SelectedEndSeconds));
+        RefreshSelection(saveToSession: false);
+    }
+
+    /// <summary>
+    /// Reads the session again once its content has loaded: the saved slice, its logs and samples,
+    /// and the timeline records.
+    /// </summary>
+    public void Refresh()
+    {
+        ApplySelectionFromSession();
+        RefreshSelection(saveToSession: false);
+        OnPropertyChanged(nameof(FullMetricChart));
+        OnPropertyChanged(nameof(TimelineAnnotations));
+        OnPropertyChanged(nameof(TimelineVisualTreeSnapshots));
+        OnPropertyChanged(nameof(TimelineArtifactSnapshots));
+        OnPropertyChanged(nameof(TimelineLifecycleTransitions));
+        OnPropertyChanged(nameof(TimelineTouchRecords));
     }
 
     public void Dispose()
@@ -548,7 +587,7 @@ internal sealed class SessionSliceLogSource : ILogSource, IDisposable
 
         // The event is raised outside the lock so that handlers can read Logs or Count without
         // contention.
-        EntriesChanged?.Invoke(this, new LogEntriesChangedEventArgs(this, wasReset: true, added, removed));
+        EntriesChanged?.Invoke(this, new LogEntriesChangedEventArgs(this, isReset: true, added, removed));
     }
 
     public void Dispose()

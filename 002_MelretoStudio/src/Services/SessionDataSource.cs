@@ -977,7 +977,8 @@ internal sealed class SessionDataSource : ISessionDataSource, IDisposable
         sessionViewModel.SetAppPresentation(
             sessionViewModel.DeviceProfile?.App?.AppName ?? sessionViewModel.ClientName,
             "\uE1E0",
-            recordedIconImagePath: existingIconImagePath);
+            codebasePath: null,
+            appIconImagePath: existingIconImagePath);
     }
 
     private void NotifyChanged()

@@ -3,8 +3,10 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Melreto.Infrastructure.IOC;
 using Melreto.Pairing.Models;
 using Melreto.Studio.Mvvm;
+using Melreto.Studio.Services;
 using Melreto.Studio.Utilities;
 using Melreto.Host.Rendering;
 using SkiaSharp;
@@ -67,6 +69,44 @@ internal sealed partial class SessionViewModel : BaseViewModel
             ? "Unable to load session content."
             : message.Trim();
         NotifySessionContentLoadStateChanged();
+    }
+
+    /// <summary>
+    /// A live session's telemetry is a spool still being written, not a stored session to load.
+    /// </summary>
+    public bool IsTransientTelemetrySpool => IsLive;
+
+    /// <summary>
+    /// Loads the stored content (logs, telemetry, timeline records) that the slice selector reads,
+    /// unless it is loaded already. A live session is never loaded: false while it has no content.
+    /// </summary>
+    public async Task<bool> EnsureFullTelemetrySliceSelectionContentLoadedAsync()
+    {
+        if (IsSessionContentLoaded || IsTransientTelemetrySpool)
+        {
+            return IsSessionContentLoaded;
+        }
+
+        BeginSessionContentLoading();
+        try
+        {
+            var loaded = await Resolver.Resolve<ISessionDataSource>().LoadSessionAsync(
+                SessionId,
+                new Progress<SessionLoadProgress>(ApplySessionContentLoadProgress));
+            if (loaded is null)
+            {
+                FailSessionContentLoading("The session could not be found on disk.");
+                return false;
+            }
+
+            CompleteSessionContentLoading();
+            return true;
+        }
+        catch (Exception exception)
+        {
+            FailSessionContentLoading(exception.Message);
+            return false;
+        }
     }
 
     /// <summary>

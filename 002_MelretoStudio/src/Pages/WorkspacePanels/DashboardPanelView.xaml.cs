@@ -619,7 +619,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             return;
         }
 
-        session.SelectAnnotation(e.AnnotationId, scrollToSelection: true);
+        session.SelectAnnotation(e.AnnotationId, updateTimelineProbe: true);
         SelectSessionDetailSection(DashboardSessionDetailSection.Annotations);
     }
 
@@ -633,7 +633,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             return;
         }
 
-        session.SelectVisualTreeSnapshot(e.SnapshotId, scrollToSelection: true);
+        session.SelectVisualTreeSnapshot(e.SnapshotId, updateTimelineProbe: true);
         SelectSessionDetailSection(DashboardSessionDetailSection.VisualTrees);
     }
 
@@ -650,7 +650,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         // Unlike the annotation and visual tree handlers, the Artifacts section is selected before
         // the snapshot.
         SelectSessionDetailSection(DashboardSessionDetailSection.Artifacts);
-        session.SelectArtifactSnapshot(e.SnapshotId, scrollToSelection: true);
+        session.SelectArtifactSnapshot(e.SnapshotId, updateTimelineProbe: true);
     }
 
     private async void MetricsChartOnTelemetryAnalysisSelectionRequested(
@@ -658,7 +658,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         TelemetryAnalysisSelectionRequestedEventArgs e)
     {
         var session = ViewModel.Dashboard.SelectedSession;
-        if (session is null || !session.TrySelectTelemetryAnalysisEvent(e.EventId, scrollToSelection: true, out var analysisEvent) || analysisEvent is null)
+        if (session is null || !session.TrySelectTelemetryAnalysisEvent(e.EventId, updateTimelineProbe: true, out var analysisEvent) || analysisEvent is null)
         {
             return;
         }
