@@ -232,9 +232,9 @@ internal sealed partial class SessionViewModel : BaseViewModel
         OnPropertyChanged(nameof(CanOpenSelectedAttachment));
     }
 
-    public ObservableCollection<SessionAiOptionViewModel> CloudAiKindOptions { get; }
+    public ObservableCollection<SessionAiOptionViewModel> CloudAiKindOptions { get; } = new(new[] { "analysis", "mermaid", "performance" }.Select(kind => new SessionAiOptionViewModel(kind, SessionAiExtractionKind.ToDisplayName(kind))));
 
-    public ObservableCollection<SessionAiExtractionRunViewModel> CloudAiExtractionRuns { get; }
+    public ObservableCollection<SessionAiExtractionRunViewModel> CloudAiExtractionRuns { get; } = new();
 
     public string CloudSyncedSessionId => ResolveCloudSessionId() ?? string.Empty;
 

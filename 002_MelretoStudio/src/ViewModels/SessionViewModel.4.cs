@@ -372,12 +372,12 @@ internal sealed partial class SessionViewModel : BaseViewModel
     /// <summary>
     /// Gets the session log source.
     /// </summary>
-    public SessionLogSource LogSource { get; }
+    public SessionLogSource LogSource { get; } = new();
 
     /// <summary>
     /// Gets the log stream dropdown options for this session.
     /// </summary>
-    public ObservableCollection<SessionLogStreamOptionViewModel> LogStreamOptions { get; }
+    public ObservableCollection<SessionLogStreamOptionViewModel> LogStreamOptions { get; } = new();
 
     /// <summary>
     /// Gets or sets the selected log stream option for this session.
@@ -439,27 +439,27 @@ internal sealed partial class SessionViewModel : BaseViewModel
     /// <summary>
     /// Gets the available metric annotation tabs for chart focusing.
     /// </summary>
-    public ObservableCollection<SessionAnnotationViewModel> AnnotationTabs { get; }
+    public ObservableCollection<SessionAnnotationViewModel> AnnotationTabs { get; } = new();
 
     /// <summary>
     /// Gets the available visual tree snapshots that can be focused inside the selected metric channel context.
     /// </summary>
-    public ObservableCollection<SessionVisualTreeSnapshotViewModel> VisualTreeSnapshotTabs { get; }
+    public ObservableCollection<SessionVisualTreeSnapshotViewModel> VisualTreeSnapshotTabs { get; } = new();
 
     /// <summary>
     /// Gets the canvas node hierarchy for the currently selected visual tree snapshot.
     /// </summary>
-    public ObservableCollection<VisualTreeNodeViewModel> SelectedVisualTreeSnapshotCanvasNodes { get; }
+    public ObservableCollection<VisualTreeNodeViewModel> SelectedVisualTreeSnapshotCanvasNodes { get; } = new();
 
     /// <summary>
     /// Gets the rectangle overlays rendered above the selected visual tree snapshot screenshot.
     /// </summary>
-    public ObservableCollection<VisualTreeOverlayRectViewModel> SelectedVisualTreeSnapshotOverlayRects { get; }
+    public ObservableCollection<VisualTreeOverlayRectViewModel> SelectedVisualTreeSnapshotOverlayRects { get; } = new();
 
     /// <summary>
     /// Gets the dynamic telemetry-channel legend shown on metric charts.
     /// </summary>
-    public ObservableCollection<SessionTelemetryLegendItemViewModel> TelemetryLegendItems { get; }
+    public ObservableCollection<SessionTelemetryLegendItemViewModel> TelemetryLegendItems { get; } = new();
 
     /// <summary>
     /// Gets the best display name for the app in the session.

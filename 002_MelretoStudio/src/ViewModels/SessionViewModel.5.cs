@@ -17,7 +17,7 @@ internal sealed partial class SessionViewModel
 {
 	private string? cpb;
 	private string? cpc;
-	private HostMetricChartState? cpd;
+	private HostMetricChartState? cpd = HostMetricChartState.Empty;
 	private string? cpe;
 	private string? cpf;
 	private string? cpg;

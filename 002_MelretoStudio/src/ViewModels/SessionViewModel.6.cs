@@ -172,7 +172,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
         }
     }
 
-    public ObservableCollection<string> SessionTags { get; }
+    public ObservableCollection<string> SessionTags { get; } = new();
 
     public bool HasSessionTags => SessionTags.Count > 0;
 
