@@ -97,6 +97,9 @@ public sealed class NavigationBindingsCollection
         bindings.Bind(NavigationRoute.McpAuditLogDialog, "mcp-audit-log", "audit-log");
         bindings.Bind(NavigationRoute.AppInstallInfoDialog, "app-install-info", "install-details", "app-info");
         bindings.Bind(NavigationRoute.OperationProgressDialog, "operation-progress", "progress");
+        bindings.Bind(NavigationRoute.SessionArchiveBreakdownSheet, "session-archive", "session-storage");
+        bindings.Bind(NavigationRoute.SessionExportSheet, "session-export", "export");
+        bindings.Bind(NavigationRoute.SessionPropertiesSheet, "session-properties");
         bindings.Bind(NavigationRoute.Pop, "pop", "back");
         bindings.Bind(NavigationRoute.PopToRoot, "root");
 

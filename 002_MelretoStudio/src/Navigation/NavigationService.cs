@@ -77,6 +77,9 @@ internal sealed class NavigationService : INavigationService
             NavigationRoute.McpAuditLogDialog => await NavigateToMcpAuditLogAsync(arguments),
             NavigationRoute.AppInstallInfoDialog => await NavigateToAppInstallInfoAsync(),
             NavigationRoute.OperationProgressDialog => await NavigateToOperationProgressAsync(arguments),
+            NavigationRoute.SessionArchiveBreakdownSheet => await NavigateToSessionSheetAsync(parameter, arguments, session => new SessionArchiveBreakdownPage(session)),
+            NavigationRoute.SessionExportSheet => await NavigateToSessionSheetAsync(parameter, arguments, session => new SessionExportPage(WorkspaceViewModel.Dashboard, session, WorkspaceViewModel.Tools.VisualTree.ShowToastAsync)),
+            NavigationRoute.SessionPropertiesSheet => await NavigateToSessionSheetAsync(parameter, arguments, session => new SessionPropertiesPage(WorkspaceViewModel.Dashboard, session, WorkspaceViewModel.Tools.VisualTree.ShowToastAsync)),
             NavigationRoute.Pop => await PopAsync(),
             NavigationRoute.PopToRoot => await PopToRootAsync(),
             _ => false
@@ -190,6 +193,27 @@ internal sealed class NavigationService : INavigationService
         ApplyParameters(modalPage, parameter, arguments);
         // Pushed without animation, the same as the install-info and progress dialogs.
         await currentPage.Navigation.PushModalAsync(modalPage, animated: false);
+        return true;
+    }
+
+    /// <summary>
+    /// A sheet about one session (by parameter or sessionId argument) over the Dashboard panel.
+    /// </summary>
+    private async Task<bool> NavigateToSessionSheetAsync(
+        object? parameter,
+        IReadOnlyDictionary<string, string>? arguments,
+        Func<SessionViewModel, Page> createPage)
+    {
+        if (!TryResolveSession(parameter, arguments, out var session) || session is null)
+            return false;
+
+        if (!await EnsureWorkspaceRootAsync(NavigationRoute.Dashboard, parameter: null, arguments: null, applyParameters: false))
+            return false;
+
+        if (Window?.Page is not Page currentPage)
+            return false;
+
+        await currentPage.Navigation.PushModalAsync(createPage(session), animated: false);
         return true;
     }
 

@@ -72,7 +72,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         }
         finally
         {
-            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(NavigationRoute.Pop, authority: "app.melreto.ai"));
+            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(NavigationRoute.Pop, host: "app.melreto.ai"));
             operationProgressRegistry.Remove(operationId);
         }
 
@@ -94,7 +94,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionArchiveBreakdownSheet,
             SessionArchiveBreakdownRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -103,7 +103,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionExportSheet,
             SessionExportRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -112,7 +112,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionPropertiesSheet,
             SessionPropertiesRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -235,7 +235,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         await Resolver.Resolve<IRoutingService>().Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.SessionCleanupOptionsDialog,
-                authority: "app.melreto.ai"));
+                host: "app.melreto.ai"));
     }
 
     private void ClearFiltersButtonOnClicked(object sender, EventArgs e)
@@ -602,7 +602,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             // whatever page was underneath.
             if (progressDialogShown)
             {
-                await routingService.Execute(AppLinkBuilder.Build(NavigationRoute.Pop, authority: "app.melreto.ai"));
+                await routingService.Execute(AppLinkBuilder.Build(NavigationRoute.Pop, host: "app.melreto.ai"));
             }
 
             operationProgressRegistry.Remove(operationId);
@@ -714,7 +714,8 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var action = await DialogsService.ActionSheetAsync(
             "Timeline Selection",
             "Cancel",
-            actions: actions);
+            null,
+            buttons: actions);
         switch (action)
         {
             case TimelineActionAddAnnotation:
@@ -830,8 +831,8 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         return await DialogsService.DestructiveConfirmAsync(
             $"Confirm {actionText}",
             body,
-            destructiveText: actionText,
-            cancelText: "Cancel");
+            accept: actionText,
+            cancel: "Cancel");
     }
 
     private static string ResolveTimelineTrimActionText(SessionTimelineTrimMode mode)
