@@ -17,7 +17,6 @@ internal sealed class DashboardSessionSidebarModeRequestedEventArgs : EventArgs
     public DashboardSessionSidebarMode Mode { get; }
 }
 
-[XamlFilePath("Controls/DashboardSessionSidebarModeSelectorView.xaml")]
 internal sealed partial class DashboardSessionSidebarModeSelectorView : ContentView
 {
     /// <summary>

@@ -466,7 +466,7 @@ internal sealed class NavigationService : INavigationService
 
         lastCapturedWorkspacePanelPath = path;
         analyticsService.CapturePageView(
-            source: nameof(NavigationService),
+            sourceTag: nameof(NavigationService),
             pageName: pageName,
             path: path,
             properties: new Dictionary<string, object?>(StringComparer.Ordinal)

@@ -1,8 +1,4 @@
 using System.IO.Compression;
-using Melreto.Core.Testing.VisualTree;
-using Melreto.Core.Testing.Artifacts;
-using Melreto.Infrastructure.Sessions;
-using Melreto.Runtime.MobileAutomation;
 using AdbBridge = Melreto.Adb.AdbBridge;
 using AdbDevice = Melreto.Adb.AdbDevice;
 using SimCtlBridge = Melreto.SimCtl.SimCtlBridge;

@@ -2,7 +2,6 @@ using Microsoft.Maui.Controls;
 
 namespace Melreto.Studio.Pages.WorkspacePanels;
 
-[XamlFilePath("Pages/WorkspacePanels/DashboardPanelView.xaml")]
 internal sealed partial class DashboardPanelView : PanelViewBase
 {
     /// <summary>

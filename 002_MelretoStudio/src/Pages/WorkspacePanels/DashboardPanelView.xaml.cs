@@ -7,7 +7,6 @@ using global::Melreto.Host;
 using global::Microsoft.Maui.Storage;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
-using Melreto.Studio.Design;
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
 using Melreto.Studio.Services;

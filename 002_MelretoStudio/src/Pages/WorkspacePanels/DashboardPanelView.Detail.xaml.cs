@@ -1,0 +1,312 @@
+using System.ComponentModel;
+using Melreto.Host;
+using Melreto.Infrastructure.IOC;
+using Melreto.Studio.Controls;
+using Melreto.Studio.Navigation;
+using Melreto.Studio.Routing;
+using Melreto.Studio.ViewModels;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+
+namespace Melreto.Studio.Pages.WorkspacePanels;
+
+/// <summary>
+/// The session detail of the dashboard: which section shows, the selected session it follows,
+/// the autosave of its name, tags and notes, and the actions of its header, cards and sections.
+/// </summary>
+internal sealed partial class DashboardPanelView
+{
+    private const string TimelineActionAddAnnotation = "Add Annotation";
+    private const string TimelineActionExtractSession = "Extract Session";
+    private const string TimelineTrimRemoveSelected = "Remove Selected";
+    private const string TimelineTrimKeepSelected = "Keep Selected";
+    private const string TelemetryAnalysisCreateAnnotationAction = "Create Annotation";
+    private const string TelemetryAnalysisCopyPromptAction = "Copy Investigation Prompt";
+    private const string DefaultSessionMetadataAutosaveStatus = "Name, tags, and notes save automatically.";
+    private const double ExpandedDashboardSidebarWidth = 340;
+    private const double DashboardSidebarSpacing = 0;
+    private bool isDashboardSidebarCollapsed;
+    private bool isRefreshingSharedSessions;
+    private bool isManagingSharedSession;
+    private bool isOpeningSharedSession;
+    private bool isRunInspectorViewBound;
+    private DashboardViewModel? observedDashboard;
+    private SessionViewModel? observedSession;
+    private CancellationTokenSource? pendingSessionMetadataAutosave;
+
+    /// <summary>
+    /// Runs the Shift+Delete menu command of the workspace on the selected sessions.
+    /// </summary>
+    public Task DeleteSelectedSessionsFromShortcutAsync() => DeleteSelectedSessionsAsync();
+
+    protected override void OnBindingContextChanged()
+    {
+        base.OnBindingContextChanged();
+        var dashboard = (BindingContext as WorkspaceViewModel)?.Dashboard;
+        if (ReferenceEquals(observedDashboard, dashboard))
+        {
+            return;
+        }
+
+        if (observedDashboard is not null)
+        {
+            observedDashboard.PropertyChanged -= ObservedDashboardOnPropertyChanged;
+        }
+
+        observedDashboard = dashboard;
+        if (dashboard is not null)
+        {
+            dashboard.PropertyChanged += ObservedDashboardOnPropertyChanged;
+        }
+
+        ApplyObservedDashboardState();
+    }
+
+    private void ObservedDashboardOnPropertyChanged(object? sender, PropertyChangedEventArgs e) => ApplyObservedDashboardState();
+
+    /// <summary>
+    /// A newly selected session first saves the edits still pending for the previous one.
+    /// </summary>
+    private void ApplyObservedDashboardState()
+    {
+        var session = observedDashboard?.SelectedSession;
+        if (!ReferenceEquals(observedSession, session))
+        {
+            _ = FlushSessionMetadataAutosaveAsync(observedDashboard, observedSession, dispatchUiState: false);
+            observedSession = session;
+            SetSessionMetadataAutosaveStatus(session?.MetadataEditStatusText ?? DefaultSessionMetadataAutosaveStatus);
+        }
+
+        var isTeamMode = observedDashboard?.IsTeamSessionsMode == true;
+        sessionSidebarModeSelector.Mode = isTeamMode ? DashboardSessionSidebarMode.Team : DashboardSessionSidebarMode.Local;
+        teamSessionsSidebar.IsVisible = isTeamMode;
+        ApplySessionDetailState();
+        ApplyLiveVisualTreeInspectorState();
+    }
+
+    private void SelectSessionDetailSection(DashboardSessionDetailSection section)
+    {
+        selectedSessionDetailSection = section;
+        ApplySessionDetailState();
+    }
+
+    /// <summary>
+    /// Shows the detail of the selected session with only its chosen section, or the empty state.
+    /// </summary>
+    private void ApplySessionDetailState()
+    {
+        var session = observedDashboard?.SelectedSession;
+        dashboardEmptyStateHost.IsVisible = session is null;
+        sessionDetailHost.IsVisible = session is not null;
+        sessionDetailTabStrip.SelectedSection = selectedSessionDetailSection;
+        sessionDetailTabStrip.IsAnalysisAllowed = session is { IsLive: false };
+        logsDetailView.IsVisible = IsLogsDetailVisible;
+        annotationsDetailView.IsVisible = IsAnnotationsDetailVisible;
+        analysisDetailView.IsVisible = IsAnalysisDetailVisible;
+        visualTreesDetailView.IsVisible = IsVisualTreesDetailVisible;
+        artifactsDetailView.IsVisible = IsArtifactsDetailVisible;
+        attachmentsDetailView.IsVisible = IsAttachmentsDetailVisible;
+    }
+
+    /// <summary>
+    /// The live inspector shows for a live session, bound to the visual tree tool on first use.
+    /// </summary>
+    private void ApplyLiveVisualTreeInspectorState()
+    {
+        var isLive = observedDashboard?.SelectedSession?.IsLive == true;
+        if (isLive && !isRunInspectorViewBound)
+        {
+            BindRunInspectorView();
+            isRunInspectorViewBound = true;
+        }
+
+        RunInspectorView.IsVisible = isLive;
+    }
+
+    private void SetSessionMetadataAutosaveStatus(string status)
+    {
+        SessionMetadataAutosaveStatusText = status;
+        sessionMetadataAutosaveStatusLabel.Text = status;
+    }
+
+    private void SessionMetadataOnTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (observedSession?.CanSaveMetadata != true)
+        {
+            return;
+        }
+
+        pendingSessionMetadataAutosave?.Cancel();
+        pendingSessionMetadataAutosave = new CancellationTokenSource();
+        _ = SaveSessionMetadataAfterDelayAsync(observedDashboard, observedSession, pendingSessionMetadataAutosave.Token);
+    }
+
+    private async Task SaveSessionMetadataAfterDelayAsync(DashboardViewModel? dashboard, SessionViewModel session, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await Task.Delay(SessionMetadataAutosaveDelay, cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        await FlushSessionMetadataAutosaveAsync(dashboard, session, dispatchUiState: true);
+    }
+
+    /// <summary>
+    /// Saves the session's edited name, tags and notes now when they differ from what is stored.
+    /// </summary>
+    private Task FlushSessionMetadataAutosaveAsync(DashboardViewModel? dashboard, SessionViewModel? session, bool dispatchUiState)
+    {
+        pendingSessionMetadataAutosave?.Cancel();
+        pendingSessionMetadataAutosave = null;
+        if (dashboard is null || session?.CanSaveMetadata != true)
+        {
+            return Task.CompletedTask;
+        }
+
+        var result = dashboard.SaveSessionMetadata(session);
+        if (dispatchUiState)
+        {
+            SetSessionMetadataAutosaveStatus(result.IsSuccess ? "Saved." : result.Message);
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private Task ShowContextActionToastAsync(string message) => ViewModel.Tools.VisualTree.ShowToastAsync(message);
+
+    private async Task DeleteSessionAsync(SessionViewModel session)
+    {
+        var confirmed = await DisplayAlertAsync(
+            DashboardDeletionTextBuilder.BuildSessionConfirmationTitle(session),
+            DashboardDeletionTextBuilder.BuildSessionConfirmationMessage(session),
+            "Delete",
+            "Cancel");
+        if (!confirmed)
+        {
+            return;
+        }
+
+        var result = ViewModel.Dashboard.DeleteSession(session);
+        if (!result.IsSuccess)
+        {
+            await DisplayAlertAsync("Unable to Delete Session", result.Message, "OK");
+            return;
+        }
+
+        await ShowContextActionToastAsync(result.Message);
+    }
+
+    /// <summary>
+    /// Opens the annotation editor on the range; an end at or before the start makes a point.
+    /// </summary>
+    private Task ShowAnnotationEditorAsync(SessionViewModel session, DateTimeOffset startUtc, DateTimeOffset? endUtc, bool addMode)
+    {
+        var route = AppLinkBuilder.Build(
+            NavigationRoute.SessionAnnotationDialog,
+            SessionAnnotationRouteParameters.BuildCreateArguments(
+                session.SessionId,
+                startUtc,
+                endUtc > startUtc ? endUtc : null,
+                addMode),
+            "app.melreto.ai");
+        return Resolver.Resolve<IRoutingService>().Execute(route);
+    }
+
+    private async Task<TelemetryAnalysisEventDialogAction> PromptTelemetryAnalysisEventActionAsync(TelemetryAnalysisEventViewModel analysisEvent)
+    {
+        var action = await DialogsService.ActionSheetAsync(
+            analysisEvent.Title,
+            "Close",
+            null,
+            [TelemetryAnalysisCreateAnnotationAction, TelemetryAnalysisCopyPromptAction]);
+        if (action == TelemetryAnalysisCopyPromptAction)
+        {
+            await Clipboard.Default.SetTextAsync(analysisEvent.InvestigationPrompt);
+            await ShowContextActionToastAsync("Copied the investigation prompt.");
+        }
+
+        return action == TelemetryAnalysisCreateAnnotationAction
+            ? TelemetryAnalysisEventDialogAction.CreateAnnotation
+            : TelemetryAnalysisEventDialogAction.Close;
+    }
+
+    private void SessionDetailTabStripOnSectionRequested(object? sender, DashboardSessionDetailSectionRequestedEventArgs e) =>
+        SelectSessionDetailSection(e.Section);
+
+    private async void SelectedSessionHeaderOnExportRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowSessionExportSheetAsync(session);
+        }
+    }
+
+    private async void SelectedSessionHeaderOnDeleteRequested(object? sender, EventArgs e) => await DeleteSelectedSessionsAsync();
+
+    private async void SessionInfoCardOnCopyDetailsRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await Clipboard.Default.SetTextAsync(session.BuildCoreAppDetailsClipboardText());
+            await ShowContextActionToastAsync("Copied session, app, device, and storage details.");
+        }
+    }
+
+    private async void SessionInfoCardOnStorageBreakdownRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowSessionArchiveBreakdownAsync(session);
+        }
+    }
+
+    private async void SessionInfoCardOnViewPropertiesRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowSessionPropertiesSheetAsync(session);
+        }
+    }
+
+    private void AnnotationsDetailOnAnnotationSelected(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectAnnotation(e.Annotation.AnnotationId, updateTimelineProbe: true);
+
+    private async void SelectSliceButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await Navigation.PushModalAsync(new SessionSliceSelectorPage(session), false);
+        }
+    }
+
+    private void ArtifactsDetailOnSnapshotRequested(object? sender, DashboardSessionArtifactSnapshotRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectArtifactSnapshot(e.Snapshot.SnapshotId);
+
+    private void ArtifactsDetailOnEntryRequested(object? sender, DashboardSessionArtifactEntryRequestedEventArgs e)
+    {
+        var session = ViewModel.Dashboard.SelectedSession;
+        var column = session?.SelectedArtifactColumns.FirstOrDefault(candidate => candidate.Entries.Contains(e.Entry));
+        session?.BrowseArtifactEntry(column, e.Entry);
+    }
+
+    private void ArtifactsDetailOnPreviewSelectedEntryRequested(object? sender, EventArgs e) => PreviewSelectedSessionArtifactAsync();
+
+    private async void ArtifactsDetailOnOpenSelectedEntryExternallyRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession?.SelectedArtifactEntryLocalPath is { Length: > 0 } path)
+        {
+            await StudioPickerService.OpenPathAsync(path);
+        }
+    }
+
+    private async void ArtifactsDetailOnRevealSelectedEntryRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession?.SelectedArtifactEntryLocalPath is { Length: > 0 } path)
+        {
+            await StudioPickerService.RevealPathAsync(path);
+        }
+    }
+}
