@@ -44,6 +44,7 @@ public sealed class SessionDetailTests : IDisposable
     {
         var (loadedBefore, logs, samples, annotation, redPixels) = OnMainLoop(async () =>
         {
+            var services = MauiApp.CreateBuilder().UseSkiaSharp().Build().Services;
             Resolver.Initialise(new StudioParts(paths));
             var sessions = Resolver.Resolve<ISessionDataSource>();
             sessions.Initialize();
@@ -55,7 +56,6 @@ public sealed class SessionDetailTests : IDisposable
 
             var panel = new SessionTelemetryPanelView { Session = session };
             var chart = (MetricsChartView)panel.FindByName("metricsChart");
-            var services = MauiApp.CreateBuilder().UseSkiaSharp().Build().Services;
             chart.ToPlatform(new MauiContext(services));
             chart.Handler!.PlatformArrange(new Rect(0, 0, 640, 220));
             using var image = ((SKCanvasSurface)chart.Handler.PlatformView!).Surface!.Snapshot();
