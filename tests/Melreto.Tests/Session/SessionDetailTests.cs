@@ -117,7 +117,7 @@ public sealed class SessionDetailTests : IDisposable
                     loop.RunUntil(NSDate.FromTimeIntervalSinceNow(0.02));
                 }
 
-                result = task.GetAwaiter().GetResult();
+                result = task.IsCompleted ? task.GetAwaiter().GetResult() : throw new TimeoutException("The main loop's work did not finish.");
             }
             catch (Exception ex)
             {
