@@ -7,7 +7,6 @@ using global::Melreto.Host;
 using global::Microsoft.Maui.Storage;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
-using Melreto.Studio.Design;
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
 using Melreto.Studio.Services;
@@ -72,7 +71,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         }
         finally
         {
-            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(NavigationRoute.Pop, authority: "app.melreto.ai"));
+            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(NavigationRoute.Pop, host: "app.melreto.ai"));
             operationProgressRegistry.Remove(operationId);
         }
 
@@ -94,7 +93,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionArchiveBreakdownSheet,
             SessionArchiveBreakdownRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -103,7 +102,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionExportSheet,
             SessionExportRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -112,7 +111,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var route = AppLinkBuilder.Build(
             NavigationRoute.SessionPropertiesSheet,
             SessionPropertiesRouteParameters.BuildArguments(session.SessionId),
-            AppLinkBuilder.ManagedRouteAuthority);
+            "app.melreto.ai");
         await Resolver.Resolve<IRoutingService>().Execute(route);
     }
 
@@ -235,7 +234,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         await Resolver.Resolve<IRoutingService>().Execute(
             AppLinkBuilder.Build(
                 NavigationRoute.SessionCleanupOptionsDialog,
-                authority: "app.melreto.ai"));
+                host: "app.melreto.ai"));
     }
 
     private void ClearFiltersButtonOnClicked(object sender, EventArgs e)
@@ -602,7 +601,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             // whatever page was underneath.
             if (progressDialogShown)
             {
-                await routingService.Execute(AppLinkBuilder.Build(NavigationRoute.Pop, authority: "app.melreto.ai"));
+                await routingService.Execute(AppLinkBuilder.Build(NavigationRoute.Pop, host: "app.melreto.ai"));
             }
 
             operationProgressRegistry.Remove(operationId);
@@ -619,7 +618,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             return;
         }
 
-        session.SelectAnnotation(e.AnnotationId, scrollToSelection: true);
+        session.SelectAnnotation(e.AnnotationId, updateTimelineProbe: true);
         SelectSessionDetailSection(DashboardSessionDetailSection.Annotations);
     }
 
@@ -633,7 +632,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
             return;
         }
 
-        session.SelectVisualTreeSnapshot(e.SnapshotId, scrollToSelection: true);
+        session.SelectVisualTreeSnapshot(e.SnapshotId, updateTimelineProbe: true);
         SelectSessionDetailSection(DashboardSessionDetailSection.VisualTrees);
     }
 
@@ -650,7 +649,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         // Unlike the annotation and visual tree handlers, the Artifacts section is selected before
         // the snapshot.
         SelectSessionDetailSection(DashboardSessionDetailSection.Artifacts);
-        session.SelectArtifactSnapshot(e.SnapshotId, scrollToSelection: true);
+        session.SelectArtifactSnapshot(e.SnapshotId, updateTimelineProbe: true);
     }
 
     private async void MetricsChartOnTelemetryAnalysisSelectionRequested(
@@ -658,7 +657,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         TelemetryAnalysisSelectionRequestedEventArgs e)
     {
         var session = ViewModel.Dashboard.SelectedSession;
-        if (session is null || !session.TrySelectTelemetryAnalysisEvent(e.EventId, scrollToSelection: true, out var analysisEvent) || analysisEvent is null)
+        if (session is null || !session.TrySelectTelemetryAnalysisEvent(e.EventId, updateTimelineProbe: true, out var analysisEvent) || analysisEvent is null)
         {
             return;
         }
@@ -714,7 +713,8 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         var action = await DialogsService.ActionSheetAsync(
             "Timeline Selection",
             "Cancel",
-            actions: actions);
+            null,
+            buttons: actions);
         switch (action)
         {
             case TimelineActionAddAnnotation:
@@ -830,8 +830,8 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         return await DialogsService.DestructiveConfirmAsync(
             $"Confirm {actionText}",
             body,
-            destructiveText: actionText,
-            cancelText: "Cancel");
+            accept: actionText,
+            cancel: "Cancel");
     }
 
     private static string ResolveTimelineTrimActionText(SessionTimelineTrimMode mode)
