@@ -9,6 +9,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
+using Melreto.Studio;
 using Melreto.Studio.Accounts;
 using Melreto.Studio.Analytics;
 using Melreto.Studio.Blazor;

@@ -4,7 +4,7 @@
 //   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
 //   close                     closes the key window
-// A name is an element's x:Name (StyleId) or AutomationId.
+// A name is an element's x:Name (StyleId) or AutomationId, or the "text" the tree shows for it.
 using System.Reflection;
 using CoreGraphics;
 using Foundation;
@@ -102,7 +102,7 @@ internal static class StandInConsole
 
     private static void Execute(string line)
     {
-        var words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        var words = SplitCommand(line.Trim());
         var page = CurrentPage();
         switch (words.FirstOrDefault()?.ToLowerInvariant())
         {
@@ -171,7 +171,7 @@ internal static class StandInConsole
 
     private static void Tap(Page? page, string name, bool shift, bool command)
     {
-        var element = Find(page, name);
+        var element = Tappable(Find(page, name));
         if (element is VisualElement visual && Refuses(visual))
         {
             Print($"{name} is hidden or disabled");
@@ -238,11 +238,46 @@ internal static class StandInConsole
         }
     }
 
+    /// <summary>
+    /// A name in double quotes is the text the tree shows for an element (an entry's placeholder
+    /// without its parentheses); one a person can reach is preferred. Any other name is an x:Name or
+    /// AutomationId.
+    /// </summary>
     private static Element? Find(Page? page, string name)
-        => page is null
-            ? null
-            : new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems)
-                .FirstOrDefault(element => element.StyleId == name || element.AutomationId == name);
+    {
+        if (page is null)
+        {
+            return null;
+        }
+
+        var elements = new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems).ToList();
+        if (name.Length < 2 || name[0] != '"' || name[^1] != '"')
+        {
+            return elements.FirstOrDefault(element => element.StyleId == name || element.AutomationId == name);
+        }
+
+        var text = name[1..^1];
+        var shown = elements.Where(element => Same(text, ShownText(element)) || element is InputView input && Same(text, input.Placeholder)).ToList();
+        return shown.FirstOrDefault(element => element is not VisualElement visual || !Refuses(visual)) ?? shown.FirstOrDefault();
+    }
+
+    /// <summary>"set NAME TEXT" and "tap NAME ...", where NAME may be a "quoted text" with spaces.</summary>
+    private static string[] SplitCommand(string line)
+    {
+        var verb = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (verb.Length < 2 || !verb[1].StartsWith('"') || verb[1].IndexOf('"', 1) is var end && end < 0)
+        {
+            return line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        var rest = verb[1][(end + 1)..].Trim();
+        return rest.Length > 0 ? [verb[0], verb[1][..(end + 1)], rest] : [verb[0], verb[1][..(end + 1)]];
+    }
+
+    /// <summary>A tap on text inside a button-like container goes to the nearest one that reacts.</summary>
+    private static Element? Tappable(Element? element)
+        => element is null ? null : Ancestors(element).FirstOrDefault(candidate => candidate is IButton or MenuItem or CheckBox or Switch or RadioButton
+            || candidate is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) ?? element;
 
     /// <summary>A person cannot reach an element that is disabled or inside anything hidden.</summary>
     private static bool Refuses(VisualElement element)
@@ -264,15 +299,7 @@ internal static class StandInConsole
             line.Append(" #").Append(name);
         }
 
-        var text = element switch
-        {
-            Entry { IsPassword: true, Text.Length: > 0 } entry => new string('*', entry.Text.Length),
-            IText { Text.Length: > 0 } withText => withText.Text,
-            Page { Title.Length: > 0 } titled => titled.Title,
-            InputView { Placeholder.Length: > 0 } input => "(" + input.Placeholder + ")",
-            BindableObject bindable => SemanticProperties.GetDescription(bindable),
-            _ => null,
-        };
+        var text = element is InputView { Placeholder.Length: > 0 } empty && string.IsNullOrEmpty(empty.Text) ? "(" + empty.Placeholder + ")" : ShownText(element);
         if (!string.IsNullOrEmpty(text))
         {
             line.Append(" \"").Append(text.ReplaceLineEndings(" ")).Append('"');
@@ -289,6 +316,16 @@ internal static class StandInConsole
             PrintTree(child, depth + 1);
         }
     }
+
+    private static string? ShownText(object element) => element switch
+    {
+        Entry { IsPassword: true, Text.Length: > 0 } entry => new string('*', entry.Text.Length),
+        IText { Text.Length: > 0 } withText => withText.Text,
+        Page { Title.Length: > 0 } titled => titled.Title,
+        InputView { Placeholder.Length: > 0 } input => input.Placeholder,
+        BindableObject bindable => SemanticProperties.GetDescription(bindable),
+        _ => null,
+    };
 
     private static bool Same(string answer, string? option) => string.Equals(answer.Trim(), option, StringComparison.OrdinalIgnoreCase);
 
