@@ -86,6 +86,8 @@ namespace SkiaSharp.Views.Maui.Controls
 
         protected virtual void OnTouch(SKTouchEventArgs e) => Touch?.Invoke(this, e);
 
+        internal void SendTouch(SKTouchEventArgs e) => OnTouch(e);
+
         internal void SendPaintSurface(SKPaintSurfaceEventArgs e) => OnPaintSurface(e);
 
         private static void Invalidate(BindableObject bindable, object oldValue, object newValue)
@@ -104,6 +106,7 @@ namespace SkiaSharp.Views.Maui.Controls
         : ViewHandler<SKCanvasView, SKCanvasSurface>(ViewMapper, new CommandMapper<SKCanvasView, SKCanvasViewHandler>(ViewCommandMapper)
         {
             [nameof(SKCanvasView.InvalidateSurface)] = (handler, _, _) => handler.Paint(),
+            ["StandInPointer"] = (handler, _, args) => handler.SendPointer(args),
         })
     {
         private Rect frame;
@@ -130,6 +133,25 @@ namespace SkiaSharp.Views.Maui.Controls
             {
                 Paint();
             }
+        }
+
+        /// <summary>
+        /// The stand-in platform's mouse: (action, point in the view's units, right button) becomes a
+        /// touch event in the canvas's pixels, as the platform's gesture recognizers deliver it.
+        /// </summary>
+        private void SendPointer(object? args)
+        {
+            if (args is not ValueTuple<string, Point, bool> (var action, var point, var right) || !VirtualView.EnableTouchEvents)
+            {
+                return;
+            }
+
+            var scale = VirtualView.IgnorePixelScaling ? 1f : (VirtualView.Window as IWindow)?.RequestDisplayDensity() ?? 1f;
+            VirtualView.SendTouch(new SKTouchEventArgs(
+                1,
+                Enum.Parse<SKTouchAction>(action),
+                right ? SKMouseButton.Right : SKMouseButton.Left,
+                new SKPoint((float)(point.X * scale), (float)(point.Y * scale))));
         }
 
         private void Paint()

@@ -135,9 +135,10 @@ internal sealed class StudioDialogsService(INavigationService navigationService)
     private static Page ResolveVisiblePage(Page page)
     {
         // The topmost modal wins, since it covers everything beneath it; recursion handles modals
-        // that themselves host navigation or tabs.
+        // that themselves host navigation or tabs. A modal's own navigation lists the same window
+        // modal stack, itself on top, so the recursion stops there.
         var modalPage = page.Navigation.ModalStack.LastOrDefault();
-        if (modalPage is not null)
+        if (modalPage is not null && !ReferenceEquals(modalPage, page))
         {
             return ResolveVisiblePage(modalPage);
         }

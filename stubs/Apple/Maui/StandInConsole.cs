@@ -117,6 +117,9 @@ internal static class StandInConsole
             case "tap" when words.Length > 1:
                 Tap(page, words[1], line.Contains(" shift", StringComparison.OrdinalIgnoreCase), line.Contains(" cmd", StringComparison.OrdinalIgnoreCase));
                 return;
+            case "click" or "drag" when words.Length > 1:
+                Point(page, words[1], line);
+                return;
             case "answer":
                 Answer(line.Trim().Length > 6 ? line.Trim()[7..] : string.Empty);
                 return;
@@ -209,6 +212,52 @@ internal static class StandInConsole
                     Print($"nothing to tap named {name}");
                     break;
             }
+        }
+        finally
+        {
+            CGEventSource.SetFlagsState(CGEventFlags.None);
+        }
+    }
+
+    /// <summary>
+    /// The mouse: "click NAME X Y" or "drag NAME X1 Y1 X2 Y2", with "right", "shift" and "cmd" after
+    /// them. Points are in the view's units, or percentages of its size ("50%"). The view's handler
+    /// gets Pressed, Moved and Released through its "StandInPointer" command.
+    /// </summary>
+    private static void Point(Page? page, string name, string line)
+    {
+        if (Find(page, name) is not View view || Refuses(view))
+        {
+            Print($"nothing to point at named {name}");
+            return;
+        }
+
+        var tokens = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var numbers = tokens.Skip(name.Contains(' ') ? name.Split(' ').Length + 1 : 2)
+            .TakeWhile(token => double.TryParse(token.TrimEnd('%'), System.Globalization.CultureInfo.InvariantCulture, out _))
+            .Select((token, index) => double.Parse(token.TrimEnd('%'), System.Globalization.CultureInfo.InvariantCulture)
+                * (token.EndsWith('%') ? (index % 2 == 0 ? view.Width : view.Height) / 100d : 1d))
+            .ToArray();
+        if (numbers.Length < 2)
+        {
+            Print($"where on {name}?");
+            return;
+        }
+
+        bool right = line.Contains(" right", StringComparison.OrdinalIgnoreCase);
+        var from = new Microsoft.Maui.Graphics.Point(numbers[0], numbers[1]);
+        var to = numbers.Length >= 4 ? new Microsoft.Maui.Graphics.Point(numbers[2], numbers[3]) : from;
+        CGEventSource.SetFlagsState((line.Contains(" shift", StringComparison.OrdinalIgnoreCase) ? CGEventFlags.Shift : 0)
+            | (line.Contains(" cmd", StringComparison.OrdinalIgnoreCase) ? CGEventFlags.Command : 0));
+        try
+        {
+            view.Handler?.Invoke("StandInPointer", ("Pressed", from, right));
+            if (to != from)
+            {
+                view.Handler?.Invoke("StandInPointer", ("Moved", to, right));
+            }
+
+            view.Handler?.Invoke("StandInPointer", ("Released", to, right));
         }
         finally
         {
