@@ -96,7 +96,7 @@ public sealed class RouteCollection : IRouteCollection
 	/// </summary>
 	private static string CleanSegment(string segment)
 	{
-		return segment.Trim()
+		return segment.Trim().TrimEnd('/')
 			.ToLowerInvariant()
 			.RemoveWhitespace()
 			.RemoveDiacritics();
