@@ -1,7 +1,8 @@
 // Stands in for the screen and keyboard: commands on standard input, run on the main-thread loop.
 //   tree                      the current page's elements: type, #name, "text", [hidden] [disabled]
 //   set NAME TEXT             types TEXT into the named entry, editor or search bar
-//   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view
+//   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view;
+//                             a tap in a cell of a selectable CollectionView also selects its item
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
 //   close                     closes the key window
 // A name is an element's x:Name (StyleId) or AutomationId, or the "text" the tree shows for it.
@@ -174,7 +175,8 @@ internal static class StandInConsole
 
     private static void Tap(Page? page, string name, bool shift, bool command)
     {
-        var element = Tappable(Find(page, name));
+        var found = Find(page, name);
+        var element = Tappable(found);
         if (element is VisualElement visual && Refuses(visual))
         {
             Print($"{name} is hidden or disabled");
@@ -186,6 +188,9 @@ internal static class StandInConsole
         {
             var taps = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>()
                 .Where(tap => tap.NumberOfTapsRequired == 1 && tap.Buttons.HasFlag(ButtonsMask.Primary)).ToList() ?? [];
+            var cell = found is null || element is IButton or MenuItem or CheckBox or Switch or RadioButton ? null
+                : Ancestors(found).FirstOrDefault(candidate => candidate.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } items
+                    && items.ItemsSource?.Cast<object>().Contains(candidate.BindingContext) == true);
             switch (element)
             {
                 case IButton button:
@@ -208,14 +213,32 @@ internal static class StandInConsole
                 case View view when taps.Count > 0:
                     taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
                     break;
+                case not null when cell is not null:
+                    break;
                 default:
                     Print($"nothing to tap named {name}");
                     break;
             }
+
+            Select(cell);
         }
         finally
         {
             CGEventSource.SetFlagsState(CGEventFlags.None);
+        }
+    }
+
+    /// <summary>A tap on a cell of a selectable items view selects its item (toggles it when several may be).</summary>
+    private static void Select(Element? cell)
+    {
+        switch (cell?.Parent)
+        {
+            case SelectableItemsView { SelectionMode: SelectionMode.Single } single:
+                single.SelectedItem = cell.BindingContext;
+                break;
+            case SelectableItemsView { SelectionMode: SelectionMode.Multiple } multiple when !multiple.SelectedItems.Remove(cell.BindingContext):
+                multiple.SelectedItems.Add(cell.BindingContext);
+                break;
         }
     }
 
@@ -357,6 +380,12 @@ internal static class StandInConsole
         if (element is VisualElement visual)
         {
             line.Append(visual.IsVisible ? string.Empty : " [hidden]").Append(visual.IsEnabled ? string.Empty : " [disabled]");
+        }
+
+        if (element is Element { Parent: SelectableItemsView items } cell && items.SelectionMode != SelectionMode.None
+            && (Equals(items.SelectedItem, cell.BindingContext) || items.SelectedItems.Contains(cell.BindingContext)))
+        {
+            line.Append(" [selected]");
         }
 
         Print(line.ToString());

@@ -220,7 +220,7 @@ internal static class StandInPlatform
                 return;
             }
 
-            var handler = new StandInViewHandler();
+            IViewHandler handler = view is ItemsView ? new StandInItemsViewHandler() : new StandInViewHandler();
             handler.SetMauiContext(context);
             view.Handler = handler;
         }
