@@ -1,11 +1,17 @@
 // Stands in for the screen and keyboard: commands on standard input, run on the main-thread loop.
-//   tree                      the current page's elements: type, #name, "text", [hidden] [disabled]
-//   set NAME TEXT             types TEXT into the named entry, editor or search bar
+//   tree                      the current page's elements: type, #name, "text", [hidden] [disabled] [selected],
+//                             a picker's = "selected item" of [items], context menus under their element,
+//                             then the menu bar (the MenuBarItems of the window's pages)
+//   set NAME TEXT             types TEXT into the named entry, editor or search bar; selects the picker
+//                             item whose display text is TEXT
 //   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view;
 //                             a tap in a cell of a selectable CollectionView also selects its item
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
+//   size W H                  resizes the key window to W x H points (the next layout pass uses it)
 //   close                     closes the key window
 // A name is an element's x:Name (StyleId) or AutomationId, or the "text" the tree shows for it.
+// The items of a CollectionView are its realized cells (StandInItemsView.cs); context menu and menu
+// bar items are tapped by their text like buttons.
 using System.Reflection;
 using CoreGraphics;
 using Foundation;
@@ -31,7 +37,7 @@ internal static class StandInConsole
         })
         { IsBackground = true, Name = "stand-in console" };
         reader.Start();
-        Print("stand-in console: tree | set NAME TEXT | tap NAME [shift] [cmd] | answer TEXT | cancel | close");
+        Print("stand-in console: tree | set NAME TEXT | tap NAME [shift] [cmd] | answer TEXT | cancel | size W H | close");
     }
 
     /// <summary>Queues a question; answer gets the text (null on cancel) and returns false to keep asking.</summary>
@@ -91,12 +97,35 @@ internal static class StandInConsole
 
     internal static IEnumerable<IVisualTreeElement> Descendants(IVisualTreeElement element)
     {
-        foreach (var child in element.GetVisualChildren())
+        foreach (var child in Children(element))
         {
             yield return child;
             foreach (var descendant in Descendants(child))
             {
                 yield return descendant;
+            }
+        }
+    }
+
+    /// <summary>An element's children, then its context menu (FlyoutBase.ContextFlyout) when it is not one of them.</summary>
+    private static IEnumerable<IVisualTreeElement> Children(IVisualTreeElement element)
+        => element is BindableObject bindable && FlyoutBase.GetContextFlyout(bindable) is IVisualTreeElement menu && !element.GetVisualChildren().Contains(menu)
+            ? element.GetVisualChildren().Append(menu) : element.GetVisualChildren();
+
+    /// <summary>The menu bar: the MenuBarItems of the window's page and the pages it shows (not of a modal).</summary>
+    private static IEnumerable<Element> MenuBar()
+    {
+        for (var page = StandInPlatform.KeyWindow?.Page; page is not null; page = page switch
+        {
+            NavigationPage navigation => navigation.CurrentPage,
+            TabbedPage tabbed => tabbed.CurrentPage,
+            FlyoutPage flyout => flyout.IsPresented ? flyout.Flyout : flyout.Detail,
+            _ => null,
+        })
+        {
+            foreach (var bar in page.MenuBarItems)
+            {
+                yield return bar;
             }
         }
     }
@@ -111,6 +140,7 @@ internal static class StandInConsole
                 return;
             case "tree" when page is not null:
                 PrintTree(page, 0);
+                MenuBar().ToList().ForEach(bar => PrintTree(bar, 0));
                 return;
             case "set" when words.Length > 1:
                 Set(page, words[1], words.Length > 2 ? words[2] : string.Empty);
@@ -126,6 +156,9 @@ internal static class StandInConsole
                 return;
             case "cancel":
                 Answer(null);
+                return;
+            case "size" when words.Length > 2 && double.TryParse(words[1], out var width) && double.TryParse(words[2], out var height):
+                StandInPlatform.Resize(width, height);
                 return;
             case "close" when StandInPlatform.KeyWindow is { } window:
                 StandInPlatform.Close(window);
@@ -159,17 +192,30 @@ internal static class StandInConsole
 
     private static void Set(Page? page, string name, string text)
     {
-        if (Find(page, name) is not InputView input)
+        var found = Find(page, name);
+        if (found is not InputView and not Picker)
         {
             Print($"no entry named {name}");
         }
-        else if (Refuses(input))
+        else if (Refuses((VisualElement)found))
         {
             Print($"{name} is hidden or disabled");
         }
+        else if (found is Picker picker)
+        {
+            var index = picker.Items.ToList().FindIndex(item => Same(text.Trim('"'), item));
+            if (index < 0)
+            {
+                Print($"{name} has no item {text}");
+            }
+            else
+            {
+                picker.SelectedIndex = index;
+            }
+        }
         else
         {
-            input.Text = text;
+            ((InputView)found).Text = text;
         }
     }
 
@@ -177,7 +223,7 @@ internal static class StandInConsole
     {
         var found = Find(page, name);
         var element = Tappable(found);
-        if (element is VisualElement visual && Refuses(visual))
+        if (element is VisualElement visual && Refuses(visual) || element is MenuItem { IsEnabled: false })
         {
             Print($"{name} is hidden or disabled");
             return;
@@ -322,7 +368,8 @@ internal static class StandInConsole
             return null;
         }
 
-        var elements = new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems).ToList();
+        var elements = new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems)
+            .Concat(MenuBar().SelectMany(bar => Descendants(bar).OfType<Element>().Prepend(bar))).ToList();
         if (name.Length < 2 || name[0] != '"' || name[^1] != '"')
         {
             return elements.FirstOrDefault(element => element.StyleId == name || element.AutomationId == name);
@@ -382,6 +429,13 @@ internal static class StandInConsole
             line.Append(visual.IsVisible ? string.Empty : " [hidden]").Append(visual.IsEnabled ? string.Empty : " [disabled]");
         }
 
+        if (element is Picker picker)
+        {
+            line.Append(" = \"").Append(picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : string.Empty).Append("\" of [").AppendJoin('|', picker.Items).Append(']');
+        }
+
+        line.Append(element is MenuItem { IsEnabled: false } ? " [disabled]" : string.Empty);
+
         if (element is Element { Parent: SelectableItemsView items } cell && items.SelectionMode != SelectionMode.None
             && (Equals(items.SelectedItem, cell.BindingContext) || items.SelectedItems.Contains(cell.BindingContext)))
         {
@@ -389,7 +443,7 @@ internal static class StandInConsole
         }
 
         Print(line.ToString());
-        foreach (var child in element.GetVisualChildren())
+        foreach (var child in Children(element))
         {
             PrintTree(child, depth + 1);
         }
@@ -401,6 +455,8 @@ internal static class StandInConsole
         IText { Text.Length: > 0 } withText => withText.Text,
         Page { Title.Length: > 0 } titled => titled.Title,
         InputView { Placeholder.Length: > 0 } input => input.Placeholder,
+        Picker { Title.Length: > 0 } picker => picker.Title,
+        MenuBarItem { Text.Length: > 0 } bar => bar.Text,
         BindableObject bindable => SemanticProperties.GetDescription(bindable),
         _ => null,
     };

@@ -118,6 +118,16 @@ internal static class StandInPlatform
         MakeKey(window);
     }
 
+    /// <summary>Resizes the key window as a drag of its edge does: the frame changes, the next layout pass uses it.</summary>
+    internal static void Resize(double width, double height)
+    {
+        if (windows.FirstOrDefault(open => open.UIWindow.IsKeyWindow) is { } key)
+        {
+            key.UIWindow.Frame = new CoreGraphics.CGRect(0, 0, width, height);
+            key.Window.FrameChanged(new Rect(0, 0, width, height));
+        }
+    }
+
     private static void MakeKey(IWindow window)
     {
         foreach (var open in windows)
@@ -168,7 +178,7 @@ internal static class StandInPlatform
                 EnsureHandler(view, open.Context);
             }
 
-            var bounds = new Rect(0, 0, ScreenWidth, ScreenHeight);
+            var bounds = new Rect(0, 0, open.UIWindow.Frame.Width, open.UIWindow.Frame.Height);
             foreach (var page in ((IVisualTreeElement)open.Window).GetVisualChildren().OfType<Page>())
             {
                 Arrange(page, bounds);
