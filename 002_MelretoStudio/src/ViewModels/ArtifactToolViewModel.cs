@@ -166,7 +166,7 @@ internal sealed class ArtifactToolViewModel : BaseViewModel
             NotifyStateChanged();
 
             // Catalogue queries are sent with an empty argument object.
-            var result = await tools.ExecuteToolAsync("artifacts.query", new JsonObject()).ConfigureAwait(false);
+            var result = await tools.ExecuteToolAsync("artifacts.query", new JsonObject());
             if (!result.IsSuccess)
             {
                 Status = result.Message;
@@ -233,7 +233,7 @@ internal sealed class ArtifactToolViewModel : BaseViewModel
                 payload["arguments"] = arguments;
             }
 
-            var result = await tools.ExecuteToolAsync("artifacts.request", payload).ConfigureAwait(false);
+            var result = await tools.ExecuteToolAsync("artifacts.request", payload);
             if (!result.IsSuccess)
             {
                 Status = result.Message;
