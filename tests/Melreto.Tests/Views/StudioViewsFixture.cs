@@ -69,7 +69,14 @@ internal static class StudioViewsFixture
                     Environment.SetEnvironmentVariable(Variables[index], saved[index]);
                 }
 
-                Directory.Delete(folder, recursive: true);
+                try
+                {
+                    Directory.Delete(folder, recursive: true);
+                }
+                catch (IOException)
+                {
+                    // The analytics log of the composed Studio may still be written in the background; the folder stays.
+                }
             }
         });
         thread.Start();
