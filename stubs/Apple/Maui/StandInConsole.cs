@@ -197,7 +197,7 @@ internal static class StandInConsole
         {
             Print($"no entry named {name}");
         }
-        else if (Refuses((VisualElement)found))
+        else if (Refuses(found))
         {
             Print($"{name} is hidden or disabled");
         }
@@ -223,7 +223,7 @@ internal static class StandInConsole
     {
         var found = Find(page, name);
         var element = Tappable(found);
-        if (element is VisualElement visual && Refuses(visual) || element is MenuItem { IsEnabled: false })
+        if (element is not null && Refuses(element))
         {
             Print($"{name} is hidden or disabled");
             return;
@@ -377,7 +377,7 @@ internal static class StandInConsole
 
         var text = name[1..^1];
         var shown = elements.Where(element => Same(text, ShownText(element)) || element is InputView input && Same(text, input.Placeholder)).ToList();
-        return shown.FirstOrDefault(element => element is not VisualElement visual || !Refuses(visual)) ?? shown.FirstOrDefault();
+        return shown.FirstOrDefault(element => !Refuses(element)) ?? shown.FirstOrDefault();
     }
 
     /// <summary>"set NAME TEXT" and "tap NAME ...", where NAME may be a "quoted text" with spaces.</summary>
@@ -398,9 +398,9 @@ internal static class StandInConsole
         => element is null ? null : Ancestors(element).FirstOrDefault(candidate => candidate is IButton or MenuItem or CheckBox or Switch or RadioButton
             || candidate is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) ?? element;
 
-    /// <summary>A person cannot reach an element that is disabled or inside anything hidden.</summary>
-    private static bool Refuses(VisualElement element)
-        => !element.IsEnabled || Ancestors(element).OfType<VisualElement>().Any(visual => !visual.IsVisible);
+    /// <summary>A person cannot reach an element (or menu item) that is disabled or inside anything hidden.</summary>
+    private static bool Refuses(Element element)
+        => element is VisualElement { IsEnabled: false } or MenuItem { IsEnabled: false } || Ancestors(element).OfType<VisualElement>().Any(visual => !visual.IsVisible);
 
     private static IEnumerable<Element> Ancestors(Element element)
     {
