@@ -29,6 +29,7 @@ internal sealed partial class DashboardPanelView
     private bool isManagingSharedSession;
     private bool isOpeningSharedSession;
     private bool isRunInspectorViewBound;
+    private bool isLiveInspectorOpen;
     private DashboardViewModel? observedDashboard;
     private SessionViewModel? observedSession;
     private CancellationTokenSource? pendingSessionMetadataAutosave;
@@ -119,7 +120,26 @@ internal sealed partial class DashboardPanelView
             isRunInspectorViewBound = true;
         }
 
-        RunInspectorView.IsVisible = isLive;
+        liveViewHeaderView.IsVisible = isLive;
+        liveViewHeaderView.IsLiveSession = isLive;
+        liveViewHeaderView.IsInspectorVisible = isLiveInspectorOpen;
+        RunInspectorView.IsVisible = isLive && isLiveInspectorOpen;
+    }
+
+    private void LiveViewHeaderOnInspectorRequested(object? sender, EventArgs e)
+    {
+        isLiveInspectorOpen = !isLiveInspectorOpen;
+        ApplyLiveVisualTreeInspectorState();
+    }
+
+    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e)
+    {
+        var selected = await ViewModel.Tools.SelectConnectedAppBySessionIdAsync(observedDashboard?.SelectedSession?.SessionId);
+        var result = selected.IsSuccess ? await ViewModel.Tools.VisualTree.RefreshTreeAsync() : selected;
+        if (!result.IsSuccess)
+        {
+            await DisplayAlertAsync("Unable to Refresh Tree", result.Message, "OK");
+        }
     }
 
     private void SetSessionMetadataAutosaveStatus(string status)
