@@ -253,8 +253,30 @@ internal sealed partial class DashboardPanelView
             : TelemetryAnalysisEventDialogAction.Close;
     }
 
-    private void SessionDetailTabStripOnSectionRequested(object? sender, DashboardSessionDetailSectionRequestedEventArgs e) =>
+    private void SessionDetailTabStripOnSectionRequested(object? sender, DashboardSessionDetailSectionRequestedEventArgs e)
+    {
         SelectSessionDetailSection(e.Section);
+        if (e.Section == DashboardSessionDetailSection.Analysis && ViewModel.Dashboard.SelectedSession is { IsCloudSyncedForAnalysis: true } session)
+        {
+            _ = ViewModel.Dashboard.LoadCloudAiReadStateAsync(session);
+        }
+    }
+
+    private async void AnalysisRequestOnRunRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.RunCloudAiExtractionAsync(session)).Message);
+        }
+    }
+
+    private async void AnalysisHistoryOnArchiveRunRequested(object? sender, DashboardSessionAnalysisRunRequestedEventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.ArchiveCloudAiExtractionAsync(session, e.Run)).Message);
+        }
+    }
 
     private async void SelectedSessionHeaderOnExportRequested(object? sender, EventArgs e)
     {
