@@ -260,6 +260,51 @@ internal sealed partial class DashboardPanelView
         {
             _ = ViewModel.Dashboard.LoadCloudAiReadStateAsync(session);
         }
+
+        if (e.Section == DashboardSessionDetailSection.Attachments && ViewModel.Dashboard.SelectedSession is { IsCloudSyncedForAnalysis: true } shared)
+        {
+            _ = ViewModel.Dashboard.LoadSessionAttachmentsAsync(shared);
+        }
+    }
+
+    private void AttachmentsOnSelectionChanged(object? sender, SelectionChangedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectAttachment(e.CurrentSelection.FirstOrDefault() as SessionAttachmentViewModel);
+
+    private async void ChooseAttachmentFileButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && await StudioPickerService.PickFileAsync("Choose an attachment") is { } path)
+        {
+            session.SetAttachmentDraftFile(path);
+        }
+    }
+
+    private async void AddAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.AddSessionAttachmentAsync(session)).Message);
+        }
+    }
+
+    private async void OpenAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session)
+        {
+            var result = await ViewModel.Dashboard.DownloadSessionAttachmentAsync(session, attachment);
+            if (!result.IsSuccess || !await StudioPickerService.OpenPathAsync(result.Message))
+            {
+                await DisplayAlertAsync("Unable to Open Attachment", result.Message, "OK");
+            }
+        }
+    }
+
+    private async void DeleteAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session
+            && await DisplayAlertAsync("Delete Attachment", $"Delete the attachment \"{attachment.Name}\" for the whole team?", "Delete", "Cancel"))
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.DeleteSessionAttachmentAsync(session, attachment)).Message);
+        }
     }
 
     private async void AnalysisRequestOnRunRequested(object? sender, EventArgs e)
