@@ -243,7 +243,7 @@ public sealed partial class HostRuntime
         {
             stored.Summary = stored.Summary with
             {
-                Status = "Disconnected",
+                Status = "Closed",
                 LogStreams = stored.Summary.LogStreams.Select(stream => stream with { Status = "Ended" }).ToArray()
             };
             return TouchLiveSession(stored);

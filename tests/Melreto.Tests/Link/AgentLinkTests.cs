@@ -67,6 +67,7 @@ public sealed class AgentLinkTests : IAsyncLifetime
         var returning = StartAgent("device.json");
         Assert.NotEqual(sessionId, await returning.WaitForSessionAsync());
         Assert.False(runtime.IsSessionConnected(sessionId));
+        await PollAsync(() => runtime.TryGetSessionSnapshot(sessionId, out var closed) && closed!.Status == "Closed" ? closed : null);
     }
 
     [Fact]
