@@ -72,6 +72,12 @@ internal sealed partial class DashboardViewModel
         return sessionDataSource.UpsertSessionAnnotation(session.SessionId, annotation);
     }
 
+    public OperationResult DeleteSessionAnnotation(SessionViewModel session, string annotationId)
+        => sessionDataSource.DeleteSessionAnnotation(session.SessionId, annotationId);
+
+    public SessionExtractionResult ExtractSessionAnnotationBounds(SessionViewModel session, string annotationId)
+        => sessionDataSource.ExtractSessionAnnotationBounds(session.SessionId, annotationId);
+
     public SessionExtractionResult ExtractSessionTimelineRange(
         SessionViewModel session,
         DateTimeOffset startUtc,

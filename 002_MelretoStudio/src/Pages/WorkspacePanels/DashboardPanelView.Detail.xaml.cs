@@ -4,6 +4,7 @@ using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
+using Melreto.Studio.Utilities;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 
@@ -271,8 +272,100 @@ internal sealed partial class DashboardPanelView
         }
     }
 
-    private void AnnotationsDetailOnAnnotationSelected(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+    private void AnnotationsDetailOnAnnotationSelected(object? sender, DashboardSessionAnnotationRequestedEventArgs e)
+    {
+        if (KeyboardModifierState.IsShiftPressed())
+        {
+            ViewModel.Dashboard.SelectedSession?.SelectAnnotationRange(e.Annotation.AnnotationId);
+            return;
+        }
+
         ViewModel.Dashboard.SelectedSession?.SelectAnnotation(e.Annotation.AnnotationId, updateTimelineProbe: true);
+    }
+
+    private void AnnotationsDetailOnAnnotationContextSelectionRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.PrepareAnnotationContextSelection(e.Annotation.AnnotationId, KeyboardModifierState.IsShiftPressed());
+
+    private async void AnnotationsDetailOnAnnotationIdCopyRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e)
+    {
+        await Clipboard.Default.SetTextAsync(e.Annotation.AnnotationId);
+        await ShowContextActionToastAsync("Copied the annotation id.");
+    }
+
+    private async void AnnotationsDetailOnAnnotationPromptCopyRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await CopyAnnotationPromptAsync(e.Annotation.Annotation);
+
+    private async void AnnotationsDetailOnAnnotationExtractRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await ExtractAnnotationAsync(e.Annotation.Annotation);
+
+    private async void AnnotationsDetailOnAnnotationDeleteRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await DeleteAnnotationsAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecords() is { Count: > 0 } selected
+            && selected.Any(annotation => annotation.AnnotationId == e.Annotation.AnnotationId) ? selected : [e.Annotation.Annotation]);
+
+    private async void AnnotationsDetailOnSelectedAnnotationPromptCopyRequested(object? sender, EventArgs e) =>
+        await CopyAnnotationPromptAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecord());
+
+    private async void AnnotationsDetailOnSelectedAnnotationExtractRequested(object? sender, EventArgs e) =>
+        await ExtractAnnotationAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecord());
+
+    private async void AnnotationsDetailOnSelectedAnnotationEditRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && session.GetSelectedAnnotationRecord() is { } annotation)
+        {
+            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(
+                NavigationRoute.SessionAnnotationDialog,
+                SessionAnnotationRouteParameters.BuildSelectionArguments(session.SessionId, annotation.AnnotationId, focusAnnotation: true),
+                "app.melreto.ai"));
+        }
+    }
+
+    private async void AnnotationsDetailOnSelectedAnnotationDeleteRequested(object? sender, EventArgs e) =>
+        await DeleteAnnotationsAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecords() ?? []);
+
+    private async Task CopyAnnotationPromptAsync(SessionAnnotation? annotation)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && annotation is not null)
+        {
+            await Clipboard.Default.SetTextAsync(session.BuildAnnotationAgentPromptClipboardText(annotation));
+            await ShowContextActionToastAsync("Copied the annotation prompt.");
+        }
+    }
+
+    private async Task ExtractAnnotationAsync(SessionAnnotation? annotation)
+    {
+        if (ViewModel.Dashboard.SelectedSession is not { } session || annotation is null)
+        {
+            return;
+        }
+
+        var result = ViewModel.Dashboard.ExtractSessionAnnotationBounds(session, annotation.AnnotationId);
+        if (!result.IsSuccess)
+        {
+            await DisplayAlertAsync("Unable to Extract Session", result.Message, "OK");
+            return;
+        }
+
+        await ShowContextActionToastAsync(result.Message);
+    }
+
+    private async Task DeleteAnnotationsAsync(IReadOnlyList<SessionAnnotation> annotations)
+    {
+        if (ViewModel.Dashboard.SelectedSession is not { } session || annotations.Count == 0
+            || !await DisplayAlertAsync("Delete Annotation", DashboardDeletionTextBuilder.BuildSelectedAnnotationConfirmationMessage(annotations), "Delete", "Cancel"))
+        {
+            return;
+        }
+
+        foreach (var annotation in annotations)
+        {
+            var result = ViewModel.Dashboard.DeleteSessionAnnotation(session, annotation.AnnotationId);
+            if (!result.IsSuccess)
+            {
+                await DisplayAlertAsync("Unable to Delete Annotation", result.Message, "OK");
+                return;
+            }
+        }
+    }
 
     private async void SelectSliceButtonOnClicked(object? sender, EventArgs e)
     {
