@@ -121,6 +121,74 @@ internal sealed partial class DashboardViewModel
         }
     }
 
+    /// <summary>Loads the hosted AI capabilities and runs of a shared session into it.</summary>
+    public async Task LoadSessionAiReadStateAsync(SessionViewModel session)
+    {
+        if (!Guid.TryParse(session.CloudSyncedSessionId, out var cloudSessionId) || cloudSessionId == Guid.Empty)
+        {
+            return;
+        }
+
+        session.BeginCloudAiLoading();
+        try
+        {
+            var result = await sharedSessionCloudService.LoadSessionAiReadStateAsync(cloudSessionId, forceRefresh: true);
+            if (result.IsSuccess)
+            {
+                session.ApplyCloudAiReadState(result.Capabilities, result.Extractions);
+            }
+            else
+            {
+                session.SetCloudAiMessage(result.Message);
+            }
+        }
+        finally
+        {
+            session.EndCloudAiLoading();
+        }
+    }
+
+    /// <summary>Shares the session first when it is not yet in the cloud, then creates and invokes the hosted AI run.</summary>
+    public async Task<OperationResult> RunSessionAiExtractionAsync(SessionViewModel session)
+    {
+        if (!session.IsCloudSyncedForAnalysis)
+        {
+            var share = (await EnsureSharedTeamsLoadedAsync()) is { IsSuccess: false } teams ? teams : await ShareSessionToTeamAsync(session);
+            if (!share.IsSuccess)
+            {
+                return share;
+            }
+        }
+
+        await LoadSessionAiReadStateAsync(session);
+        if (!session.TryBuildCloudAiExtractionRequest(out var request, out var message))
+        {
+            return OperationResult.Failure(message);
+        }
+
+        session.BeginCloudAiSubmitting();
+        try
+        {
+            var created = await sharedSessionCloudService.CreateSessionAiExtractionAsync(request);
+            var invoked = created.IsSuccess
+                ? await sharedSessionCloudService.InvokeSessionAiExtractionAsync(created.Extraction!.Id)
+                : SessionAiOperationResult.Failure(created.Message);
+            await LoadSessionAiReadStateAsync(session);
+            return invoked.IsSuccess ? OperationResult.Success("Hosted AI analysis finished.") : OperationResult.Failure(invoked.Message);
+        }
+        finally
+        {
+            session.EndCloudAiSubmitting();
+        }
+    }
+
+    public async Task<OperationResult> ArchiveSessionAiExtractionAsync(SessionViewModel session, SessionAiExtractionRunViewModel run)
+    {
+        var result = await sharedSessionCloudService.ArchiveSessionAiExtractionAsync(run.Extraction.Id, !run.IsArchived);
+        await LoadSessionAiReadStateAsync(session);
+        return result.IsSuccess ? OperationResult.Success(result.Message) : OperationResult.Failure(result.Message);
+    }
+
     /// <summary>
     /// Reloads the selected team's sessions with the current search text and archive filter.
     /// </summary>

@@ -88,6 +88,28 @@ internal sealed partial class DashboardPanelView
     {
         selectedSessionDetailSection = section;
         ApplySessionDetailState();
+        if (section == DashboardSessionDetailSection.Analysis && ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            _ = ViewModel.Dashboard.LoadSessionAiReadStateAsync(session);
+        }
+    }
+
+    private async void AnalysisRequestOnRunRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            var result = await ViewModel.Dashboard.RunSessionAiExtractionAsync(session);
+            await ShowContextActionToastAsync(result.Message);
+        }
+    }
+
+    private async void AnalysisHistoryOnArchiveRunRequested(object? sender, DashboardSessionAnalysisRunRequestedEventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            var result = await ViewModel.Dashboard.ArchiveSessionAiExtractionAsync(session, e.Run);
+            await ShowContextActionToastAsync(result.Message);
+        }
     }
 
     /// <summary>
