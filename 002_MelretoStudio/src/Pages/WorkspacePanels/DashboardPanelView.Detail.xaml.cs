@@ -4,6 +4,7 @@ using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
+using Melreto.Studio.Services;
 using Melreto.Studio.Utilities;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -128,6 +129,21 @@ internal sealed partial class DashboardPanelView
         visualTreesDetailView.IsVisible = IsVisualTreesDetailVisible;
         artifactsDetailView.IsVisible = IsArtifactsDetailVisible;
         attachmentsDetailView.IsVisible = IsAttachmentsDetailVisible;
+    }
+
+    private void LiveViewHeaderOnInspectorRequested(object? sender, EventArgs e) =>
+        liveViewHeader.IsInspectorVisible = !liveViewHeader.IsInspectorVisible;
+
+    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e) =>
+        await ShowContextActionToastAsync((await ViewModel.Tools.VisualTree.RefreshTreeAsync()).Message);
+
+    private async void LiveViewHeaderOnMoreRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { CanForceDisconnect: true } session
+            && await DialogsService.ActionSheetAsync(session.DisplayTitle, "Cancel", null, buttons: ["Disconnect"]) == "Disconnect")
+        {
+            await ShowContextActionToastAsync(Resolver.Resolve<ISessionDataSource>().ForceDisconnectSession(session.SessionId).Message);
+        }
     }
 
     /// <summary>
