@@ -377,7 +377,7 @@ internal static class StandInConsole
 
         var text = name[1..^1];
         var shown = elements.Where(element => Same(text, ShownText(element)) || element is InputView input && Same(text, input.Placeholder)).ToList();
-        return shown.FirstOrDefault(element => element is not VisualElement visual || !Refuses(visual)) ?? shown.FirstOrDefault();
+        return shown.OrderBy(element => ShownText(element) == text ? 0 : 1).FirstOrDefault(element => element is not VisualElement visual || !Refuses(visual)) ?? shown.FirstOrDefault();
     }
 
     /// <summary>"set NAME TEXT" and "tap NAME ...", where NAME may be a "quoted text" with spaces.</summary>
