@@ -361,7 +361,7 @@ internal sealed class NavigationService : INavigationService
 
 
     /// <summary>
-    /// Returns true when a WorkspacePage is the root, building one if it is missing. An existing
+    /// Returns true when a WorkspacePage (or the Blazor prototype page) is the root, building one if it is missing. An existing
     /// page is reused, and with applyParameters it is sent the route so it can switch panels. A new
     /// page receives parameters only when applyParameters is true.
     /// </summary>
@@ -374,10 +374,10 @@ internal sealed class NavigationService : INavigationService
         if (Window is null)
             return false;
 
-        if (Window.Page is WorkspacePage workspacePage)
+        if (Window.Page is WorkspacePage or Blazor.BlazorStudioPrototypePage)
         {
             if (applyParameters)
-                ApplyParameters(workspacePage, parameter, AugmentArguments(route, arguments));
+                ApplyParameters(Window.Page, parameter, AugmentArguments(route, arguments));
             return true;
         }
 
