@@ -10,7 +10,7 @@ public sealed class RoutingTests
     {
         var routes = new RouteCollection(NavigationBindingsCollection.Instance);
 
-        var resolved = routes.ResolveRoute(["/", " Séttings", "Ác count ", "nowhere"]);
+        var resolved = routes.ResolveRoute(["/", " Séttings/", "Ác count ", "nowhere"]);
 
         Assert.Equal([NavigationRoute.Settings, NavigationRoute.Profile], resolved.Select(route => route.NavigationRoute));
     }
