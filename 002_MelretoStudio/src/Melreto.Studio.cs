@@ -255,10 +255,11 @@ internal sealed class App : Application
         if (ShouldUseBlazorPrototypeShell())
         {
             startupLogger.Info("studio_blazor_prototype_shell_enabled");
-            return new BlazorStudioPrototypePage(StudioViewModelBuilder.CreateWorkspaceViewModel());
+            return new BlazorStudioPrototypePage(viewModel ?? StudioViewModelBuilder.CreateWorkspaceViewModel());
         }
 
-        return mvvmFactory.ResolveView<WorkspaceViewModel, WorkspacePage>();
+        // A window reopened after a cancelled close keeps the initialised workspace view model.
+        return viewModel is null ? mvvmFactory.ResolveView<WorkspaceViewModel, WorkspacePage>() : new WorkspacePage(viewModel);
     }
 
     /// <summary>
