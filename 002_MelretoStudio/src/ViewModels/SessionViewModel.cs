@@ -171,7 +171,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
     private readonly string sessionCapturesRootPath;
     private SessionSummaryMarkerTone summaryMarkerTone;
     private string persistedNameText = string.Empty;
-    private string? persistedNotesText;
+    private string persistedNotesText = string.Empty;
     private string persistedTagsText = string.Empty;
     private readonly string savedSessionFormatVersion;
     private readonly string savedSessionOriginalPlatform;

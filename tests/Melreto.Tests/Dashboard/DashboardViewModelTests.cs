@@ -91,6 +91,15 @@ public sealed class DashboardViewModelTests : IDisposable
         return Task.CompletedTask;
     });
 
+    [Fact]
+    public Task A_stored_session_opens_with_its_saved_details_as_an_unchanged_draft() => OnDashboardAsync(dashboard =>
+    {
+        var session = Listed(dashboard, "shop-new");
+        Assert.Equal("Checkout", session.EditableTagsText);
+        Assert.False(session.CanSaveMetadata);
+        return Task.CompletedTask;
+    });
+
     /// <summary>
     /// Builds the resolver and the dashboard the way the app starts them, then runs the body.
     /// </summary>
