@@ -4,6 +4,8 @@ using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
+using Melreto.Studio.Services;
+using Melreto.Studio.Utilities;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 
@@ -29,7 +31,6 @@ internal sealed partial class DashboardPanelView
     private bool isManagingSharedSession;
     private bool isOpeningSharedSession;
     private bool isRunInspectorViewBound;
-    private bool isLiveInspectorOpen;
     private DashboardViewModel? observedDashboard;
     private SessionViewModel? observedSession;
     private CancellationTokenSource? pendingSessionMetadataAutosave;
@@ -88,6 +89,73 @@ internal sealed partial class DashboardPanelView
     {
         selectedSessionDetailSection = section;
         ApplySessionDetailState();
+        if (section == DashboardSessionDetailSection.Analysis && ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            _ = ViewModel.Dashboard.LoadSessionAiReadStateAsync(session);
+        }
+
+        if (section == DashboardSessionDetailSection.Attachments && ViewModel.Dashboard.SelectedSession is { IsCloudSyncedForAnalysis: true } shared)
+        {
+            _ = ViewModel.Dashboard.LoadSessionAttachmentsAsync(shared);
+        }
+    }
+
+    private void AttachmentsOnSelectionChanged(object? sender, SelectionChangedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectAttachment(e.CurrentSelection.FirstOrDefault() as SessionAttachmentViewModel);
+
+    private async void ChooseAttachmentFileButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && await StudioPickerService.PickFileAsync("Choose an attachment") is { } path)
+        {
+            session.SetAttachmentDraftFile(path);
+        }
+    }
+
+    private async void AddAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.AddSessionAttachmentAsync(session)).Message);
+        }
+    }
+
+    private async void OpenAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session)
+        {
+            var result = await ViewModel.Dashboard.DownloadSessionAttachmentAsync(session, attachment);
+            if (!result.IsSuccess || !await StudioPickerService.OpenPathAsync(result.Message))
+            {
+                await DisplayAlertAsync("Unable to Open Attachment", result.Message, "OK");
+            }
+        }
+    }
+
+    private async void DeleteAttachmentButtonOnClicked(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session
+            && await DisplayAlertAsync("Delete Attachment", $"Delete the attachment \"{attachment.Name}\" for the whole team?", "Delete", "Cancel"))
+        {
+            await ShowContextActionToastAsync((await ViewModel.Dashboard.DeleteSessionAttachmentAsync(session, attachment)).Message);
+        }
+    }
+
+    private async void AnalysisRequestOnRunRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            var result = await ViewModel.Dashboard.RunSessionAiExtractionAsync(session);
+            await ShowContextActionToastAsync(result.Message);
+        }
+    }
+
+    private async void AnalysisHistoryOnArchiveRunRequested(object? sender, DashboardSessionAnalysisRunRequestedEventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session)
+        {
+            var result = await ViewModel.Dashboard.ArchiveSessionAiExtractionAsync(session, e.Run);
+            await ShowContextActionToastAsync(result.Message);
+        }
     }
 
     /// <summary>
@@ -108,6 +176,21 @@ internal sealed partial class DashboardPanelView
         attachmentsDetailView.IsVisible = IsAttachmentsDetailVisible;
     }
 
+    private void LiveViewHeaderOnInspectorRequested(object? sender, EventArgs e) =>
+        liveViewHeader.IsInspectorVisible = !liveViewHeader.IsInspectorVisible;
+
+    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e) =>
+        await ShowContextActionToastAsync((await ViewModel.Tools.VisualTree.RefreshTreeAsync()).Message);
+
+    private async void LiveViewHeaderOnMoreRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { CanForceDisconnect: true } session
+            && await DialogsService.ActionSheetAsync(session.DisplayTitle, "Cancel", null, buttons: ["Disconnect"]) == "Disconnect")
+        {
+            await ShowContextActionToastAsync(Resolver.Resolve<ISessionDataSource>().ForceDisconnectSession(session.SessionId).Message);
+        }
+    }
+
     /// <summary>
     /// The live inspector shows for a live session, bound to the visual tree tool on first use.
     /// </summary>
@@ -120,26 +203,7 @@ internal sealed partial class DashboardPanelView
             isRunInspectorViewBound = true;
         }
 
-        liveViewHeaderView.IsVisible = isLive;
-        liveViewHeaderView.IsLiveSession = isLive;
-        liveViewHeaderView.IsInspectorVisible = isLiveInspectorOpen;
-        RunInspectorView.IsVisible = isLive && isLiveInspectorOpen;
-    }
-
-    private void LiveViewHeaderOnInspectorRequested(object? sender, EventArgs e)
-    {
-        isLiveInspectorOpen = !isLiveInspectorOpen;
-        ApplyLiveVisualTreeInspectorState();
-    }
-
-    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e)
-    {
-        var selected = await ViewModel.Tools.SelectConnectedAppBySessionIdAsync(observedDashboard?.SelectedSession?.SessionId);
-        var result = selected.IsSuccess ? await ViewModel.Tools.VisualTree.RefreshTreeAsync() : selected;
-        if (!result.IsSuccess)
-        {
-            await DisplayAlertAsync("Unable to Refresh Tree", result.Message, "OK");
-        }
+        RunInspectorView.IsVisible = isLive;
     }
 
     private void SetSessionMetadataAutosaveStatus(string status)
@@ -253,75 +317,8 @@ internal sealed partial class DashboardPanelView
             : TelemetryAnalysisEventDialogAction.Close;
     }
 
-    private void SessionDetailTabStripOnSectionRequested(object? sender, DashboardSessionDetailSectionRequestedEventArgs e)
-    {
+    private void SessionDetailTabStripOnSectionRequested(object? sender, DashboardSessionDetailSectionRequestedEventArgs e) =>
         SelectSessionDetailSection(e.Section);
-        if (e.Section == DashboardSessionDetailSection.Analysis && ViewModel.Dashboard.SelectedSession is { IsCloudSyncedForAnalysis: true } session)
-        {
-            _ = ViewModel.Dashboard.LoadCloudAiReadStateAsync(session);
-        }
-
-        if (e.Section == DashboardSessionDetailSection.Attachments && ViewModel.Dashboard.SelectedSession is { IsCloudSyncedForAnalysis: true } shared)
-        {
-            _ = ViewModel.Dashboard.LoadSessionAttachmentsAsync(shared);
-        }
-    }
-
-    private void AttachmentsOnSelectionChanged(object? sender, SelectionChangedEventArgs e) =>
-        ViewModel.Dashboard.SelectedSession?.SelectAttachment(e.CurrentSelection.FirstOrDefault() as SessionAttachmentViewModel);
-
-    private async void ChooseAttachmentFileButtonOnClicked(object? sender, EventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { } session && await StudioPickerService.PickFileAsync("Choose an attachment") is { } path)
-        {
-            session.SetAttachmentDraftFile(path);
-        }
-    }
-
-    private async void AddAttachmentButtonOnClicked(object? sender, EventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { } session)
-        {
-            await ShowContextActionToastAsync((await ViewModel.Dashboard.AddSessionAttachmentAsync(session)).Message);
-        }
-    }
-
-    private async void OpenAttachmentButtonOnClicked(object? sender, EventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session)
-        {
-            var result = await ViewModel.Dashboard.DownloadSessionAttachmentAsync(session, attachment);
-            if (!result.IsSuccess || !await StudioPickerService.OpenPathAsync(result.Message))
-            {
-                await DisplayAlertAsync("Unable to Open Attachment", result.Message, "OK");
-            }
-        }
-    }
-
-    private async void DeleteAttachmentButtonOnClicked(object? sender, EventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { SelectedAttachment: { } attachment } session
-            && await DisplayAlertAsync("Delete Attachment", $"Delete the attachment \"{attachment.Name}\" for the whole team?", "Delete", "Cancel"))
-        {
-            await ShowContextActionToastAsync((await ViewModel.Dashboard.DeleteSessionAttachmentAsync(session, attachment)).Message);
-        }
-    }
-
-    private async void AnalysisRequestOnRunRequested(object? sender, EventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { } session)
-        {
-            await ShowContextActionToastAsync((await ViewModel.Dashboard.RunCloudAiExtractionAsync(session)).Message);
-        }
-    }
-
-    private async void AnalysisHistoryOnArchiveRunRequested(object? sender, DashboardSessionAnalysisRunRequestedEventArgs e)
-    {
-        if (ViewModel.Dashboard.SelectedSession is { } session)
-        {
-            await ShowContextActionToastAsync((await ViewModel.Dashboard.ArchiveCloudAiExtractionAsync(session, e.Run)).Message);
-        }
-    }
 
     private async void SelectedSessionHeaderOnExportRequested(object? sender, EventArgs e)
     {
@@ -358,8 +355,100 @@ internal sealed partial class DashboardPanelView
         }
     }
 
-    private void AnnotationsDetailOnAnnotationSelected(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+    private void AnnotationsDetailOnAnnotationSelected(object? sender, DashboardSessionAnnotationRequestedEventArgs e)
+    {
+        if (KeyboardModifierState.IsShiftPressed())
+        {
+            ViewModel.Dashboard.SelectedSession?.SelectAnnotationRange(e.Annotation.AnnotationId);
+            return;
+        }
+
         ViewModel.Dashboard.SelectedSession?.SelectAnnotation(e.Annotation.AnnotationId, updateTimelineProbe: true);
+    }
+
+    private void AnnotationsDetailOnAnnotationContextSelectionRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.PrepareAnnotationContextSelection(e.Annotation.AnnotationId, KeyboardModifierState.IsShiftPressed());
+
+    private async void AnnotationsDetailOnAnnotationIdCopyRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e)
+    {
+        await Clipboard.Default.SetTextAsync(e.Annotation.AnnotationId);
+        await ShowContextActionToastAsync("Copied the annotation id.");
+    }
+
+    private async void AnnotationsDetailOnAnnotationPromptCopyRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await CopyAnnotationPromptAsync(e.Annotation.Annotation);
+
+    private async void AnnotationsDetailOnAnnotationExtractRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await ExtractAnnotationAsync(e.Annotation.Annotation);
+
+    private async void AnnotationsDetailOnAnnotationDeleteRequested(object? sender, DashboardSessionAnnotationRequestedEventArgs e) =>
+        await DeleteAnnotationsAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecords() is { Count: > 0 } selected
+            && selected.Any(annotation => annotation.AnnotationId == e.Annotation.AnnotationId) ? selected : [e.Annotation.Annotation]);
+
+    private async void AnnotationsDetailOnSelectedAnnotationPromptCopyRequested(object? sender, EventArgs e) =>
+        await CopyAnnotationPromptAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecord());
+
+    private async void AnnotationsDetailOnSelectedAnnotationExtractRequested(object? sender, EventArgs e) =>
+        await ExtractAnnotationAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecord());
+
+    private async void AnnotationsDetailOnSelectedAnnotationEditRequested(object? sender, EventArgs e)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && session.GetSelectedAnnotationRecord() is { } annotation)
+        {
+            await Resolver.Resolve<IRoutingService>().Execute(AppLinkBuilder.Build(
+                NavigationRoute.SessionAnnotationDialog,
+                SessionAnnotationRouteParameters.BuildSelectionArguments(session.SessionId, annotation.AnnotationId, focusAnnotation: true),
+                "app.melreto.ai"));
+        }
+    }
+
+    private async void AnnotationsDetailOnSelectedAnnotationDeleteRequested(object? sender, EventArgs e) =>
+        await DeleteAnnotationsAsync(ViewModel.Dashboard.SelectedSession?.GetSelectedAnnotationRecords() ?? []);
+
+    private async Task CopyAnnotationPromptAsync(SessionAnnotation? annotation)
+    {
+        if (ViewModel.Dashboard.SelectedSession is { } session && annotation is not null)
+        {
+            await Clipboard.Default.SetTextAsync(session.BuildAnnotationAgentPromptClipboardText(annotation));
+            await ShowContextActionToastAsync("Copied the annotation prompt.");
+        }
+    }
+
+    private async Task ExtractAnnotationAsync(SessionAnnotation? annotation)
+    {
+        if (ViewModel.Dashboard.SelectedSession is not { } session || annotation is null)
+        {
+            return;
+        }
+
+        var result = ViewModel.Dashboard.ExtractSessionAnnotationBounds(session, annotation.AnnotationId);
+        if (!result.IsSuccess)
+        {
+            await DisplayAlertAsync("Unable to Extract Session", result.Message, "OK");
+            return;
+        }
+
+        await ShowContextActionToastAsync(result.Message);
+    }
+
+    private async Task DeleteAnnotationsAsync(IReadOnlyList<SessionAnnotation> annotations)
+    {
+        if (ViewModel.Dashboard.SelectedSession is not { } session || annotations.Count == 0
+            || !await DisplayAlertAsync("Delete Annotation", DashboardDeletionTextBuilder.BuildSelectedAnnotationConfirmationMessage(annotations), "Delete", "Cancel"))
+        {
+            return;
+        }
+
+        foreach (var annotation in annotations)
+        {
+            var result = ViewModel.Dashboard.DeleteSessionAnnotation(session, annotation.AnnotationId);
+            if (!result.IsSuccess)
+            {
+                await DisplayAlertAsync("Unable to Delete Annotation", result.Message, "OK");
+                return;
+            }
+        }
+    }
 
     private async void SelectSliceButtonOnClicked(object? sender, EventArgs e)
     {
