@@ -323,7 +323,7 @@ internal sealed class ArtifactToolViewModel : BaseViewModel
         NotifyStateChanged();
         try
         {
-            return await action().ConfigureAwait(false);
+            return await action();
         }
         finally
         {

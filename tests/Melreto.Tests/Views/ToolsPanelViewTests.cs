@@ -52,6 +52,12 @@ public sealed class ToolsPanelViewTests
                 StudioViews.Tap((View)refresh.Parent);
                 await views.WaitForAsync(() => workspace.Tools.VisualTree.Nodes.Count > 0);
 
+                // The artifacts catalog updates bound state, so its continuation stays on the main thread.
+                var changedOffMainThread = false;
+                workspace.Tools.Artifacts.PropertyChanged += (_, _) => changedOffMainThread |= !Microsoft.Maui.ApplicationModel.MainThread.IsMainThread;
+                Assert.True((await workspace.Tools.Artifacts.QueryArtifactsAsync()).IsSuccess);
+                Assert.False(changedOffMainThread);
+
                 var explorer = new ToolDefinitionsExplorerPage(workspace.Tools);
                 Assert.NotEmpty(StudioViews.Descendants(explorer).Where(element => element.BindingContext is ToolDefinitionTreeNodeViewModel));
             }
