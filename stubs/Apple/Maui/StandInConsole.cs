@@ -5,7 +5,8 @@
 //   set NAME TEXT             types TEXT into the named entry, editor or search bar; selects the picker
 //                             item whose display text is TEXT
 //   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view;
-//                             a tap in a cell of a selectable CollectionView also selects its item
+//                             a tap in a cell of a selectable CollectionView also selects its item;
+//                             a tap on a search bar presses its search key
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
 //   size W H                  resizes the key window to W x H points (the next layout pass uses it)
 //   close                     closes the key window
@@ -255,6 +256,9 @@ internal static class StandInConsole
                     break;
                 case RadioButton radio:
                     radio.IsChecked = true;
+                    break;
+                case SearchBar searchBar:
+                    ((ISearchBarController)searchBar).OnSearchButtonPressed();
                     break;
                 case View view when taps.Count > 0:
                     taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
