@@ -179,8 +179,11 @@ internal sealed partial class DashboardPanelView
     private void LiveViewHeaderOnInspectorRequested(object? sender, EventArgs e) =>
         liveViewHeader.IsInspectorVisible = !liveViewHeader.IsInspectorVisible;
 
-    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e) =>
-        await ShowContextActionToastAsync((await ViewModel.Tools.VisualTree.RefreshTreeAsync()).Message);
+    private async void LiveViewHeaderOnRefreshRequested(object? sender, EventArgs e)
+    {
+        var selected = await ViewModel.Tools.SelectConnectedAppBySessionIdAsync(ViewModel.Dashboard.SelectedSession?.SessionId);
+        await ShowContextActionToastAsync((selected.IsSuccess ? await ViewModel.Tools.VisualTree.RefreshTreeAsync() : selected).Message);
+    }
 
     private async void LiveViewHeaderOnMoreRequested(object? sender, EventArgs e)
     {
