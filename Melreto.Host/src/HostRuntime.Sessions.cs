@@ -575,7 +575,10 @@ public sealed partial class HostRuntime
                     var summary = SessionFolder.ReadSummary(directoryPath);
                     if (!sessionsById.ContainsKey(summary.SessionId))
                     {
-                        Register(directoryPath, summary);
+                        // A session that an earlier run left connected (it ended without closing it) is closed now.
+                        Register(directoryPath, summary.Status == "Connected"
+                            ? summary with { Status = "Closed", LogStreams = summary.LogStreams.Select(stream => stream with { Status = "Ended" }).ToArray() }
+                            : summary);
                     }
                 }
                 catch (Exception exception) when (IsStorageFailure(exception))

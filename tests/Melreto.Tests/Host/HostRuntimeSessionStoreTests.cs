@@ -26,7 +26,7 @@ public sealed class HostRuntimeSessionStoreTests : IDisposable
         paths = new ApplicationPaths(folder, folder, folder);
         root = SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths);
         WriteSession("shop-1", "com.example.shop");
-        WriteSession("notes-1", "com.example.notes");
+        WriteSession("notes-1", "com.example.notes", status: "Connected");
     }
 
     public void Dispose() => Directory.Delete(paths.ApplicationDataPath, recursive: true);
@@ -47,6 +47,7 @@ public sealed class HostRuntimeSessionStoreTests : IDisposable
         Assert.Equal((true, false), (wasRunning, runtime.IsRunning));
         Assert.Equal([true, false], lifecycleEvents);
         Assert.Equal(["notes-1", "shop-1"], summaries.Select(summary => summary.SessionId).Order());
+        Assert.Equal("Closed", summaries.Single(summary => summary.SessionId == "notes-1").Status);
         var shop = summaries.Single(summary => summary.SessionId == "shop-1");
         Assert.Equal(("com.example.shop", "Checkout", 0), (shop.AppId, Assert.Single(shop.Annotations).Label, shop.Logs.Count));
         Assert.True(shop.CacheSizeBytes > 0);
@@ -196,7 +197,7 @@ public sealed class HostRuntimeSessionStoreTests : IDisposable
     private static IEnumerable<int> Seconds(IEnumerable<DateTimeOffset> timestamps) =>
         timestamps.Select(timestamp => (int)(timestamp - T0).TotalSeconds);
 
-    private void WriteSession(string sessionId, string appId)
+    private void WriteSession(string sessionId, string appId, string status = "completed")
     {
         var frames = new[] { 2, 5, 8 }.Select(second => new SessionImageFrame { FrameId = $"frame-{second}", CapturedAtUtc = T0.AddSeconds(second), Width = 4, Height = 8 }).ToArray();
         var snapshot = new AppSessionSnapshot
@@ -204,8 +205,8 @@ public sealed class HostRuntimeSessionStoreTests : IDisposable
             SessionId = sessionId,
             AppId = appId,
             ClientName = "Shop",
-            Status = "completed",
-            IsHistorical = true,
+            Status = status,
+            IsHistorical = status == "completed",
             CreatedUtc = T0,
             LastUpdatedUtc = T0.AddSeconds(10),
             LogStreams = [new SessionLogStream { StreamId = "sdk", DisplayName = "Melreto SDK" }],
