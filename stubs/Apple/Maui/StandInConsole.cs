@@ -10,7 +10,8 @@
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
 //   size W H                  resizes the key window to W x H points (the next layout pass uses it)
 //   close                     closes the key window
-// A name is an element's x:Name (StyleId) or AutomationId, or the "text" the tree shows for it.
+// A name is an element's x:Name (StyleId) or AutomationId, the "text" the tree shows for it, or Type[N],
+// the Nth element of that type (e.g. Switch[2]) that a person can reach.
 // The items of a CollectionView are its realized cells (StandInItemsView.cs); context menu and menu
 // bar items are tapped by their text like buttons.
 using System.Reflection;
@@ -374,6 +375,12 @@ internal static class StandInConsole
 
         var elements = new IVisualTreeElement[] { page }.Concat(Descendants(page)).OfType<Element>().Concat(page.ToolbarItems)
             .Concat(MenuBar().SelectMany(bar => Descendants(bar).OfType<Element>().Prepend(bar))).ToList();
+        if (System.Text.RegularExpressions.Regex.Match(name, @"^(\w+)\[(\d+)\]$") is { Success: true } typed)
+        {
+            return elements.Where(element => element.GetType().Name == typed.Groups[1].Value && !Refuses(element))
+                .ElementAtOrDefault(int.Parse(typed.Groups[2].Value) - 1);
+        }
+
         if (name.Length < 2 || name[0] != '"' || name[^1] != '"')
         {
             return elements.FirstOrDefault(element => element.StyleId == name || element.AutomationId == name);
