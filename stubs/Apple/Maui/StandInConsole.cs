@@ -4,16 +4,18 @@
 //                             then the menu bar (the MenuBarItems of the window's pages)
 //   set NAME TEXT             types TEXT into the named entry, editor or search bar; selects the picker
 //                             item whose display text is TEXT
-//   tap NAME [shift] [cmd]    taps the named button, menu item, check box, switch or tap-gesture view;
+//   tap NAME [shift] [cmd] [double]  taps the named button, menu item, check box, switch or tap-gesture view;
 //                             a tap in a cell of a selectable CollectionView also selects its item;
-//                             a tap on a search bar presses its search key
+//                             a tap on a search bar presses its search key; "double" fires the
+//                             double-tap recognizers instead; a "text" of a table cell taps that cell
 //   answer TEXT | cancel      answers the open question (alert, action sheet, prompt, file picker)
 //   size W H                  resizes the key window to W x H points (the next layout pass uses it)
 //   close                     closes the key window
 // A name is an element's x:Name (StyleId) or AutomationId, the "text" the tree shows for it, or Type[N],
 // the Nth element of that type (e.g. Switch[2]) that a person can reach.
 // The items of a CollectionView are its realized cells (StandInItemsView.cs); context menu and menu
-// bar items are tapped by their text like buttons.
+// bar items are tapped by their text like buttons. Under a view whose platform view holds a
+// UITableView, the tree lists its visible cells as Cell "texts of the cell's labels".
 using System.Reflection;
 using CoreGraphics;
 using Foundation;
@@ -39,7 +41,7 @@ internal static class StandInConsole
         })
         { IsBackground = true, Name = "stand-in console" };
         reader.Start();
-        Print("stand-in console: tree | set NAME TEXT | tap NAME [shift] [cmd] | answer TEXT | cancel | size W H | close");
+        Print("stand-in console: tree | set NAME TEXT | tap NAME [shift] [cmd] [double] | answer TEXT | cancel | size W H | close");
     }
 
     /// <summary>Queues a question; answer gets the text (null on cancel) and returns false to keep asking.</summary>
@@ -148,7 +150,7 @@ internal static class StandInConsole
                 Set(page, words[1], words.Length > 2 ? words[2] : string.Empty);
                 return;
             case "tap" when words.Length > 1:
-                Tap(page, words[1], line.Contains(" shift", StringComparison.OrdinalIgnoreCase), line.Contains(" cmd", StringComparison.OrdinalIgnoreCase));
+                Tap(page, words[1], line.Contains(" shift", StringComparison.OrdinalIgnoreCase), line.Contains(" cmd", StringComparison.OrdinalIgnoreCase), line.Contains(" double", StringComparison.OrdinalIgnoreCase));
                 return;
             case "click" or "drag" when words.Length > 1:
                 Point(page, words[1], line);
@@ -221,9 +223,15 @@ internal static class StandInConsole
         }
     }
 
-    private static void Tap(Page? page, string name, bool shift, bool command)
+    private static void Tap(Page? page, string name, bool shift, bool command, bool twice)
     {
         var found = Find(page, name);
+        if (found is null && TableCells(page).FirstOrDefault(cell => Same(name.Trim('"'), CellText(cell))) is { } tableCell)
+        {
+            tableCell.GestureRecognizers.OfType<UIKit.UITapGestureRecognizer>().Where(tap => tap.NumberOfTapsRequired == (twice ? 2 : 1)).ToList().ForEach(tap => tap.Action());
+            return;
+        }
+
         var element = Tappable(found);
         if (element is not null && Refuses(element))
         {
@@ -235,7 +243,7 @@ internal static class StandInConsole
         try
         {
             var taps = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>()
-                .Where(tap => tap.NumberOfTapsRequired == 1 && tap.Buttons.HasFlag(ButtonsMask.Primary)).ToList() ?? [];
+                .Where(tap => tap.NumberOfTapsRequired == (twice ? 2 : 1) && tap.Buttons.HasFlag(ButtonsMask.Primary)).ToList() ?? [];
             var cell = found is null || element is IButton or MenuItem or CheckBox or Switch or RadioButton ? null
                 : Ancestors(found).FirstOrDefault(candidate => candidate.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } items
                     && items.ItemsSource?.Cast<object>().Contains(candidate.BindingContext) == true);
@@ -454,11 +462,32 @@ internal static class StandInConsole
         }
 
         Print(line.ToString());
+        foreach (var tableCell in element is IView { Handler.PlatformView: UIKit.UIView table } ? Tables(table).SelectMany(found => found.VisibleCells) : [])
+        {
+            Print(new string(' ', depth * 2 + 2) + "Cell \"" + CellText(tableCell) + "\"");
+        }
+
         foreach (var child in Children(element))
         {
             PrintTree(child, depth + 1);
         }
     }
+
+    /// <summary>The table views in a platform view's tree.</summary>
+    private static IEnumerable<UIKit.UITableView> Tables(UIKit.UIView view)
+        => view is UIKit.UITableView table ? [table] : view.Subviews.SelectMany(Tables);
+
+    /// <summary>The visible cells of the tables under the page's reachable views.</summary>
+    private static IEnumerable<UIKit.UITableViewCell> TableCells(Page? page)
+        => page is null ? [] : Descendants(page).OfType<Element>().Where(element => !Refuses(element))
+            .SelectMany(element => element is IView { Handler.PlatformView: UIKit.UIView view } ? Tables(view) : []).SelectMany(table => table.VisibleCells);
+
+    /// <summary>A cell's label texts, top to bottom of its view tree, separated by spaces.</summary>
+    private static string CellText(UIKit.UIView cell)
+        => string.Join(' ', Labels(cell).Select(label => label.Text).Where(text => !string.IsNullOrEmpty(text))).ReplaceLineEndings(" ");
+
+    private static IEnumerable<UIKit.UILabel> Labels(UIKit.UIView view)
+        => view.Subviews.SelectMany(subview => subview is UIKit.UILabel label ? [label] : Labels(subview));
 
     private static string? ShownText(object element) => element switch
     {
