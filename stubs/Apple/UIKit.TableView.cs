@@ -179,7 +179,12 @@ public class UITableView : UIScrollView
         ShowVisibleRows();
     }
 
-    public override void LayoutSubviews() => ShowVisibleRows();
+    /// <summary>A resize keeps the offset within the content, as UIKit does (a scroll made while the height was 0 would show nothing).</summary>
+    public override void LayoutSubviews()
+    {
+        ContentOffset = new CGPoint(0, (nfloat)Math.Clamp((double)ContentOffset.Y, 0, Math.Max(0, (double)(NumberOfRowsInSection(0) * RowHeight - Bounds.Height))));
+        ShowVisibleRows();
+    }
 
     private int[] ReadRowCounts()
     {
