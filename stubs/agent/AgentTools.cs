@@ -2,6 +2,7 @@
 // the SQLite files in them and the files it offers as artifacts.
 using System.Text;
 using System.Text.Json.Nodes;
+using Melreto.Tools.Database;
 using Microsoft.Data.Sqlite;
 
 namespace Melreto.Agent;
@@ -420,7 +421,7 @@ internal sealed partial class AgentTools
 
     private void AddDataTools()
     {
-        Add("data.list_databases", "List databases", "Finds the SQLite databases in the app sandbox by their file header.", "Data", "sqlite",
+        Add(DatabaseToolIds.ListDatabases, "List databases", "Finds the SQLite databases in the app sandbox by their file header.", "Data", "sqlite",
             "sqlite, database, stores",
             Schema("includeSystemStores:boolean", "maxResults:integer"),
             Schema("databases:array", "truncated:boolean"),
@@ -462,7 +463,7 @@ internal sealed partial class AgentTools
                 return new ToolResult(new JsonObject { ["databases"] = databases, ["truncated"] = truncated }, $"Found {databases.Count} database(s).");
             });
 
-        Add("data.describe_schema", "Describe schema", "Lists the tables and views of a SQLite database with their columns.", "Data", "sqlite",
+        Add(DatabaseToolIds.DescribeSchema, "Describe schema", "Lists the tables and views of a SQLite database with their columns.", "Data", "sqlite",
             "sqlite, schema, tables, columns",
             Schema("*path:string"),
             Schema("path:string", "tables:array"),
@@ -506,7 +507,7 @@ internal sealed partial class AgentTools
                 return new ToolResult(new JsonObject { ["path"] = path, ["tables"] = tables }, $"Described {tables.Count} table/view item(s).");
             });
 
-        Add("data.query", "Query database", "Runs SQL on a SQLite database in the sandbox and returns up to maxRows rows.", "Data", "sqlite",
+        Add(DatabaseToolIds.Query, "Query database", "Runs SQL on a SQLite database in the sandbox and returns up to maxRows rows.", "Data", "sqlite",
             "sqlite, sql, query, rows",
             Schema("*path:string", "*sql:string", "maxRows:integer"),
             Schema("columns:array", "rows:array", "rowCount:integer", "truncated:boolean", "recordsAffected:integer"),

@@ -372,7 +372,8 @@ internal sealed class FilteredLogSource : ILogSource
             LogPriority.Info => 3,
             LogPriority.Warn => 4,
             LogPriority.Error => 5,
-            LogPriority.Silent => 6,
+            LogPriority.Fatal => 6,
+            LogPriority.Silent => 7,
             _ => 0
         };
     }
