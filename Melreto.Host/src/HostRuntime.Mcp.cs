@@ -16,6 +16,7 @@ public sealed partial class HostRuntime
     private const int MaximumMcpAuditEntries = 500;
     private const string ListAppToolsToolName = "melreto_list_app_tools";
     private const string GetAnnotationsToolName = "melreto_get_annotations";
+    private const string CallAppToolToolName = "melreto_call_app_tool";
     private const string FullMcpTrafficPreferenceKey = "melreto.studio.preferences.capture_full_mcp_traffic_to_disk";
     private static readonly JsonSerializerOptions McpJson = new(JsonSerializerDefaults.Web);
     private readonly List<HostRuntimeMcpAuditEntry> mcpAuditEntries = [];
@@ -170,6 +171,23 @@ public sealed partial class HostRuntime
                 ["required"] = new JsonArray("sessionId"),
             }),
         },
+        new Tool
+        {
+            Name = CallAppToolToolName,
+            Description = "Runs a tool of a connected app's catalog (see melreto_list_app_tools) and returns the app's result. Give the live session id, or the app id to use its newest connected session.",
+            InputSchema = JsonSerializer.SerializeToElement(new JsonObject
+            {
+                ["type"] = "object",
+                ["properties"] = new JsonObject
+                {
+                    ["sessionId"] = new JsonObject { ["type"] = "string", ["description"] = "A live app session id." },
+                    ["appId"] = new JsonObject { ["type"] = "string", ["description"] = "An app id; its newest connected session is used." },
+                    ["toolId"] = new JsonObject { ["type"] = "string", ["description"] = "A tool id from the app's catalog." },
+                    ["arguments"] = new JsonObject { ["type"] = "object", ["description"] = "The tool's arguments." },
+                },
+                ["required"] = new JsonArray("toolId"),
+            }),
+        },
     ];
 
     private async ValueTask<CallToolResult> CallMcpToolAsync(string? toolName, IDictionary<string, JsonElement>? arguments, CancellationToken cancellationToken)
@@ -194,6 +212,14 @@ public sealed partial class HostRuntime
                     });
             }
 
+            case CallAppToolToolName:
+                return await CallMcpAppToolAsync(
+                    Argument("sessionId"),
+                    Argument("appId"),
+                    Argument("toolId"),
+                    arguments is not null && arguments.TryGetValue("arguments", out var appArguments) && appArguments.ValueKind == JsonValueKind.Object ? JsonObject.Create(appArguments) : null,
+                    cancellationToken);
+
             default:
                 throw new McpProtocolException($"Unknown tool: '{toolName}'.", McpErrorCode.InvalidParams);
         }
@@ -215,6 +241,7 @@ public sealed partial class HostRuntime
     [
         new ResourceTemplate { Name = "session-annotations", UriTemplate = "melreto://sessions/{sessionId}/annotations", MimeType = "application/json", Description = "The annotations saved on a session." },
         new ResourceTemplate { Name = "session-visual-trees", UriTemplate = "melreto://sessions/{sessionId}/visual-trees", MimeType = "application/json", Description = "The visual-tree snapshots captured in a session." },
+        new ResourceTemplate { Name = "session-focused-control", UriTemplate = "melreto://sessions/{sessionId}/focused-control", MimeType = "application/json", Description = "The control selected in the Studio's visual tree for a live session." },
     ];
 
     private List<Resource> CreateMcpResources() => GetSessionSummaries()
@@ -223,17 +250,20 @@ public sealed partial class HostRuntime
             new Resource { Name = $"{session.SessionId} annotations", Uri = $"melreto://sessions/{Uri.EscapeDataString(session.SessionId)}/annotations", MimeType = "application/json" },
             new Resource { Name = $"{session.SessionId} visual trees", Uri = $"melreto://sessions/{Uri.EscapeDataString(session.SessionId)}/visual-trees", MimeType = "application/json" },
         })
+        .Concat(focusedControls.Keys.Select(sessionId =>
+            new Resource { Name = $"{sessionId} focused control", Uri = $"melreto://sessions/{Uri.EscapeDataString(sessionId)}/focused-control", MimeType = "application/json" }))
         .ToList();
 
     private async ValueTask<ReadResourceResult> ReadMcpResourceAsync(string? uri, CancellationToken cancellationToken)
     {
-        // melreto://sessions/{escaped id}/annotations|visual-trees
+        // melreto://sessions/{escaped id}/annotations|visual-trees|focused-control
         string[] parts = Uri.TryCreate(uri, UriKind.Absolute, out var parsed) && parsed.Scheme == "melreto" && parsed.Host == "sessions"
             ? parsed.AbsolutePath.Trim('/').Split('/')
             : [];
         var snapshot = parts.Length == 2 ? await LoadSessionSnapshotAsync(Uri.UnescapeDataString(parts[0]), null, cancellationToken) : null;
         JsonNode? content = (parts.Length == 2 ? parts[1] : null, snapshot) switch
         {
+            ("focused-control", _) when focusedControls.TryGetValue(Uri.UnescapeDataString(parts[0]), out var focused) => JsonSerializer.SerializeToNode(focused, McpJson),
             ("annotations", { } session) => JsonSerializer.SerializeToNode(session.Annotations, McpJson),
             ("visual-trees", { } session) => JsonSerializer.SerializeToNode(session.VisualTreeSnapshots, McpJson),
             _ => null

@@ -11,16 +11,7 @@ public sealed partial class HostRuntime
     /// </summary>
     private async Task<CallToolResult> CallListAppToolsAsync(string sessionId, string appId, CancellationToken cancellationToken)
     {
-        if (sessionId.Length == 0)
-        {
-            sessionId = agentConnections
-                .Where(pair => !pair.Value.IsClosed && pair.Value.AppId == appId)
-                .Select(pair => TryGetSessionSnapshot(pair.Key, out var session) ? session : null)
-                .OfType<AppSessionSnapshot>()
-                .OrderByDescending(session => session.LastUpdatedUtc)
-                .FirstOrDefault()?.SessionId ?? string.Empty;
-        }
-
+        sessionId = ResolveMcpAppSessionId(sessionId, appId);
         var response = await QueryAppToolsAsync(sessionId, cancellationToken);
         if (!response.Success || response.Envelope?.Payload is not JsonObject catalog)
         {
@@ -34,4 +25,39 @@ public sealed partial class HostRuntime
             ["catalog"] = catalog.DeepClone()
         });
     }
+
+    /// <summary>
+    /// Runs a tool of a connected app, chosen as the catalog is; the app enforces its own guard.
+    /// </summary>
+    private async Task<CallToolResult> CallMcpAppToolAsync(string sessionId, string appId, string toolId, JsonObject? arguments, CancellationToken cancellationToken)
+    {
+        if (toolId.Length == 0)
+        {
+            return McpToolError("Give the toolId of a tool from melreto_list_app_tools.");
+        }
+
+        sessionId = ResolveMcpAppSessionId(sessionId, appId);
+        var response = await CallAppToolAsync(sessionId, toolId, arguments, cancellationToken);
+        if (!response.Success)
+        {
+            return McpToolError(response.Message);
+        }
+
+        return McpToolResult(new JsonObject
+        {
+            ["sessionId"] = sessionId,
+            ["toolId"] = toolId,
+            ["message"] = response.Message,
+            ["result"] = response.Envelope?.Payload?["result"]?.DeepClone()
+        });
+    }
+
+    private string ResolveMcpAppSessionId(string sessionId, string appId) => sessionId.Length > 0
+        ? sessionId
+        : agentConnections
+            .Where(pair => !pair.Value.IsClosed && pair.Value.AppId == appId)
+            .Select(pair => TryGetSessionSnapshot(pair.Key, out var session) ? session : null)
+            .OfType<AppSessionSnapshot>()
+            .OrderByDescending(session => session.LastUpdatedUtc)
+            .FirstOrDefault()?.SessionId ?? string.Empty;
 }

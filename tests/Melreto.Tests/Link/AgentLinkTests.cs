@@ -176,7 +176,7 @@ public sealed class AgentLinkTests : IAsyncLifetime
     }
 
     /// <summary>The built melreto-agent run with dotnet, as its README starts it.</summary>
-    private sealed class AgentProcess : IDisposable
+    internal sealed class AgentProcess : IDisposable
     {
         private readonly Process process;
         private readonly Task<string> error;

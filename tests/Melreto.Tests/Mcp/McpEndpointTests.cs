@@ -3,6 +3,8 @@ using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Pairing;
 using Melreto.Tests.Daemon;
+using Melreto.Tests.Link;
+using Microsoft.Data.Sqlite;
 
 namespace Melreto.Tests.Mcp;
 
@@ -14,6 +16,7 @@ public sealed class McpEndpointTests : IAsyncLifetime
 {
     private readonly string folder = Directory.CreateTempSubdirectory("melreto-mcp-").FullName;
     private HostRuntime runtime = null!;
+    private PairingConfigService pairing = null!;
 
     public async Task InitializeAsync()
     {
@@ -21,7 +24,9 @@ public sealed class McpEndpointTests : IAsyncLifetime
         string sessionFolder = SessionImageArtifactPath.ResolveSessionDirectoryPath(SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths), "app.demo", "session-1")!;
         Directory.CreateDirectory(sessionFolder);
         File.WriteAllText(Path.Combine(sessionFolder, "session.json"), """{"sessionId":"session-1","appId":"app.demo","createdUtc":"2026-01-01T10:00:00Z","lastUpdatedUtc":"2026-01-01T10:05:00Z"}""");
-        runtime = new HostRuntime(paths, new PairingConfigCache(paths), new HostIdentityStore(paths)) { McpPort = McpStdioDaemonTests.FreePort(), DiscoveryPort = McpStdioDaemonTests.FreePort() };
+        var (cache, identity) = (new PairingConfigCache(paths), new HostIdentityStore(paths));
+        runtime = new HostRuntime(paths, cache, identity) { McpPort = McpStdioDaemonTests.FreePort(), DiscoveryPort = McpStdioDaemonTests.FreePort() };
+        pairing = new PairingConfigService(identity, cache, paths);
         await runtime.StartAsync();
         Assert.True(runtime.UpsertSessionAnnotation("session-1", new SessionAnnotation
         {
@@ -56,7 +61,7 @@ public sealed class McpEndpointTests : IAsyncLifetime
         Assert.Equal([1, 2, 3, 4, 5], replies.Select(reply => reply["id"]!.GetValue<int>()));
         Assert.Equal("melreto-studio", replies[0]["result"]!["serverInfo"]!["name"]!.GetValue<string>());
         Assert.Equal(
-            ["melreto_get_annotations", "melreto_list_app_tools"],
+            ["melreto_call_app_tool", "melreto_get_annotations", "melreto_list_app_tools"],
             replies[1]["result"]!["tools"]!.AsArray().Select(tool => tool!["name"]!.GetValue<string>()).Order());
         var annotations = replies[2]["result"]!["structuredContent"]!["annotations"]!.AsArray();
         Assert.Equal("annotation-1", Assert.Single(annotations)!["annotationId"]!.GetValue<string>());
@@ -74,6 +79,57 @@ public sealed class McpEndpointTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_connected_apps_tool_runs_through_the_daemon_and_its_error_is_a_tool_error()
+    {
+        string sandbox = Directory.CreateDirectory(Path.Combine(folder, "sandbox")).FullName;
+        using (var connection = new SqliteConnection($"Data Source={Path.Combine(sandbox, "shop.db")};Pooling=false"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "create table items(id integer primary key, name text); insert into items(name) values ('Tea'), ('Cake');";
+            command.ExecuteNonQuery();
+        }
+
+        Assert.True(PairingConfigDuration.TryParse("1H", out var duration, out _));
+        using var agent = new AgentLinkTests.AgentProcess(
+        [
+            "--config", pairing.Issue("Shop", "com.example.shop", duration).DesktopPath, "--folder", sandbox,
+            "--identity", Path.Combine(folder, "device.json"), "--host", "127.0.0.1", "--discovery-port", runtime.DiscoveryPort.ToString()
+        ]);
+        string sessionId = await agent.WaitForSessionAsync();
+        string query = new JsonObject { ["path"] = Path.Combine(sandbox, "shop.db"), ["sql"] = "select name from items order by id" }.ToJsonString();
+
+        var replies = await RunDaemonAsync(
+            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"melreto_call_app_tool","arguments":{"appId":"com.example.shop","toolId":"data.query","arguments":""" + query + "}}}",
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"melreto_call_app_tool","arguments":{"appId":"com.example.shop","toolId":"data.drop_everything"}}}""");
+
+        var queried = replies[0]["result"]!["structuredContent"]!;
+        Assert.Equal(sessionId, queried["sessionId"]!.GetValue<string>());
+        Assert.Equal(["Tea", "Cake"], queried["result"]!["rows"]!.AsArray().Select(row => row!["name"]!.GetValue<string>()));
+        Assert.True(replies[1]["result"]!["isError"]!.GetValue<bool>());
+        Assert.Equal("This app does not expose 'data.drop_everything'.", replies[1]["result"]!["content"]![0]!["text"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task The_control_selected_in_the_studio_is_a_resource_until_it_is_cleared()
+    {
+        const string List = """{"jsonrpc":"2.0","id":2,"method":"resources/list"}""";
+        const string Read = """{"jsonrpc":"2.0","id":3,"method":"resources/read","params":{"uri":"melreto://sessions/session-1/focused-control"}}""";
+        runtime.SetFocusedControl(new HostRuntimeFocusedControlSnapshot { SessionId = "session-1", Node = new JsonObject { ["id"] = "refresh", ["text"] = "Refresh" } });
+
+        var selected = await RunDaemonAsync(List, Read);
+        runtime.ClearFocusedControl();
+        var cleared = await RunDaemonAsync(List, Read);
+
+        string Uris(JsonNode reply) => string.Join(' ', reply["result"]!["resources"]!.AsArray().Select(resource => resource!["uri"]!.GetValue<string>()));
+        Assert.Contains("melreto://sessions/session-1/focused-control", Uris(selected[0]));
+        var node = JsonNode.Parse(selected[1]["result"]!["contents"]![0]!["text"]!.GetValue<string>())!["node"]!;
+        Assert.Equal("Refresh", node["text"]!.GetValue<string>());
+        Assert.DoesNotContain("focused-control", Uris(cleared[0]));
+        Assert.NotNull(cleared[1]["error"]);
+    }
+
+    [Fact]
     public async Task A_taken_port_becomes_a_startup_warning_not_a_crash()
     {
         var secondPaths = new ApplicationPaths(Path.Combine(folder, "second"), Path.Combine(folder, "second-logs"), Path.Combine(folder, "temp"));
@@ -85,5 +141,13 @@ public sealed class McpEndpointTests : IAsyncLifetime
         Assert.Contains(second.StartupWarnings, warning => warning.Contains(runtime.McpPort.ToString()));
         Assert.StartsWith("Unavailable", second.McpStatusText);
         await second.StopAsync();
+    }
+
+    /// <summary>Initializes an MCP session through the daemon, sends the requests and returns their replies.</summary>
+    private async Task<JsonNode[]> RunDaemonAsync(params string[] requests)
+    {
+        string initialize = """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test-agent","version":"1"}}}""";
+        var result = await McpStdioDaemonTests.RunDaemonAsync(string.Join('\n', [initialize, .. requests]) + "\n", "mcp-stdio", "--mcp-url", runtime.McpEndpoint);
+        return result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(line => JsonNode.Parse(line)!).ToArray();
     }
 }
