@@ -1,13 +1,17 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Text.Json.Nodes;
 using Foundation;
 using Melreto.Host;
 using Melreto.Infrastructure;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
+using Melreto.Studio.Pages.WorkspacePanels;
 using Melreto.Studio.Preferences;
 using Melreto.Studio.Services;
 using Melreto.Studio.Theming;
+using Melreto.Studio.ViewModels;
+using Melreto.Tests.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -69,6 +73,41 @@ public sealed class SessionDetailTests : IDisposable
         Assert.True(redPixels > 100, $"{redPixels} pixels of the FPS line");
     }
 
+    [Fact]
+    public void The_dashboards_visual_tree_section_lists_the_snapshots_and_a_tapped_tab_shows_its_elements()
+    {
+        StudioViewsFixture.Run(async views =>
+        {
+            var data = new ApplicationPaths(Path.Combine(views.Folder, "data"), views.Folder, views.Folder);
+            WriteSession(data, "shop-1", [Tree("home", 2, "home-page"), Tree("cart", 5, "cart-page")]);
+            var workspace = views.CreateWorkspace();
+            Resolver.Resolve<ISessionDataSource>().Initialize();
+            workspace.Dashboard.Initialize();
+            var panel = new DashboardPanelView(workspace);
+            var session = workspace.Dashboard.FilteredSessions.Single();
+            workspace.Dashboard.SelectSingleSession(session);
+            var section = StudioViews.Descendants(panel).OfType<DashboardSessionVisualTreeSnapshotsDetailView>().Single();
+            IEnumerable<Border> Tabs() => StudioViews.Descendants(section).OfType<Border>().Where(tab => tab.BindingContext is SessionVisualTreeSnapshotViewModel);
+            await views.WaitForAsync(() => Tabs().Count() == 2);
+
+            // The newest snapshot opens selected; a tap on the other tab selects that one.
+            StudioViews.Tap(Tabs().First());
+
+            Assert.Equal("home", session.SelectedVisualTreeSnapshotId);
+            var screenshot = StudioViews.Descendants(section).OfType<VisualTreeScreenshotView>().Single();
+            Assert.Equal(["home-page"], screenshot.Nodes!.Select(node => node.NodeId));
+        });
+    }
+
+    private static SessionVisualTreeSnapshot Tree(string snapshotId, int second, string pageId) => new()
+    {
+        SnapshotId = snapshotId,
+        CapturedAtUtc = T0.AddSeconds(second),
+        RootScope = "currentPage",
+        NodeCount = 1,
+        Payload = new JsonObject { ["root"] = new JsonObject { ["id"] = pageId, ["type"] = "ContentPage" } },
+    };
+
     /// <summary>
     /// The theme colours and styles the Studio's App puts in its resources.
     /// </summary>
@@ -79,7 +118,7 @@ public sealed class SessionDetailTests : IDisposable
         Application.Current = new Application { Resources = resources };
     }
 
-    internal static void WriteSession(IApplicationPaths paths, string sessionId)
+    internal static void WriteSession(IApplicationPaths paths, string sessionId, IReadOnlyList<SessionVisualTreeSnapshot>? visualTrees = null)
     {
         var root = SessionImageArtifactPath.ResolveSessionCapturesRootPath(paths);
         var snapshot = new AppSessionSnapshot
@@ -94,7 +133,8 @@ public sealed class SessionDetailTests : IDisposable
             Logs = Enumerable.Range(1, 9).Select(second => new LogEntry { TimestampUtc = T0.AddSeconds(second), StreamId = "sdk", Tag = "APP", Message = $"I/APP(1): step {second}" }).ToArray(),
             MetricChannels = [new SessionMetricChannel { ChannelId = 1, Name = "FPS", ColorHex = "#FF0000" }],
             Metrics = Enumerable.Range(0, 11).Select(second => new SessionMetricSample(1, T0.AddSeconds(second), 60 - second)).ToArray(),
-            Annotations = [new SessionAnnotation { AnnotationId = "range", StartUtc = T0.AddSeconds(4), EndUtc = T0.AddSeconds(6), Label = "Checkout" }]
+            Annotations = [new SessionAnnotation { AnnotationId = "range", StartUtc = T0.AddSeconds(4), EndUtc = T0.AddSeconds(6), Label = "Checkout" }],
+            VisualTreeSnapshots = visualTrees ?? []
         };
         var folder = SessionImageArtifactPath.ResolveSessionDirectoryPath(root, snapshot.AppId, sessionId)!;
         SessionFolder.WriteSummary(folder, snapshot);

@@ -3,6 +3,7 @@ using Melreto.Host;
 using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Controls;
 using Melreto.Studio.Navigation;
+using Melreto.Studio.Pages.ToolProviders;
 using Melreto.Studio.Routing;
 using Melreto.Studio.Services;
 using Melreto.Studio.Utilities;
@@ -173,6 +174,12 @@ internal sealed partial class DashboardPanelView
         analysisDetailView.IsVisible = IsAnalysisDetailVisible;
         visualTreesDetailView.IsVisible = IsVisualTreesDetailVisible;
         artifactsDetailView.IsVisible = IsArtifactsDetailVisible;
+        artifactsDetailView.IsLiveArtifactsVisible = session is { IsLive: true };
+        if (session is { IsLive: true })
+        {
+            artifactsDetailView.LiveArtifactsContent ??= new ArtifactToolProviderView(ViewModel.Tools.Artifacts);
+        }
+
         attachmentsDetailView.IsVisible = IsAttachmentsDetailVisible;
     }
 
@@ -460,6 +467,12 @@ internal sealed partial class DashboardPanelView
             await Navigation.PushModalAsync(new SessionSliceSelectorPage(session), false);
         }
     }
+
+    private void VisualTreeSnapshotsDetailOnSnapshotRequested(object? sender, DashboardSessionVisualTreeSnapshotRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectVisualTreeSnapshot(e.Snapshot.SnapshotId);
+
+    private void VisualTreeSnapshotsDetailOnNodeSelectionRequested(object? sender, VisualTreeNodeSelectionRequestedEventArgs e) =>
+        ViewModel.Dashboard.SelectedSession?.SelectVisualTreeSnapshotNode(e.Nodes[0]);
 
     private void ArtifactsDetailOnSnapshotRequested(object? sender, DashboardSessionArtifactSnapshotRequestedEventArgs e) =>
         ViewModel.Dashboard.SelectedSession?.SelectArtifactSnapshot(e.Snapshot.SnapshotId);
