@@ -104,11 +104,35 @@ public sealed class McpStdioDaemonTests
         return (process.ExitCode, await output, await error);
     }
 
+    private static int portCounter = Random.Shared.Next(12000);
+
+    /// <summary>
+    /// A port for one caller in this test process, TCP or UDP: counted through 20000-31999, below the system's
+    /// ephemeral range, so no bind to port 0 is given it, skipping one in use on 127.0.0.1 or ::1.
+    /// </summary>
     internal static int FreePort()
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
+        while (true)
+        {
+            int port = 20000 + Interlocked.Increment(ref portCounter) % 12000;
+            if (IsFree(IPAddress.Loopback, port) && IsFree(IPAddress.IPv6Loopback, port))
+                return port;
+        }
+    }
+
+    private static bool IsFree(IPAddress address, int port)
+    {
+        try
+        {
+            using var listener = new TcpListener(address, port);
+            listener.Start();
+            using var udp = new UdpClient(new IPEndPoint(address, port));
+            return true;
+        }
+        catch (SocketException error)
+        {
+            return error.SocketErrorCode != SocketError.AddressAlreadyInUse;
+        }
     }
 
     /// <summary>An HTTP endpoint on 127.0.0.1 that echoes JSON-RPC ids and issues one MCP session.</summary>

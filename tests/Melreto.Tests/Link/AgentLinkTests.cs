@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -33,7 +32,7 @@ public sealed class AgentLinkTests : IAsyncLifetime
         var exports = new HostExports(paths);
         runtime = exports.GetExportedValue<HostRuntime>();
         runtime.AgentListenAddress = IPAddress.Loopback;
-        runtime.DiscoveryPort = FreeUdpPort();
+        runtime.DiscoveryPort = McpStdioDaemonTests.FreePort();
         runtime.McpPort = McpStdioDaemonTests.FreePort();
         await runtime.StartAsync();
         Assert.Empty(runtime.StartupWarnings);
@@ -160,12 +159,6 @@ public sealed class AgentLinkTests : IAsyncLifetime
         }
 
         throw new TimeoutException("The condition did not come true in 10 seconds.");
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
     }
 
     private sealed class HostExports(IApplicationPaths paths) : AssemblyCompositionExportResolver

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Melreto.Host;
 using Melreto.Infrastructure.IOC;
 using Melreto.Pairing;
@@ -27,7 +26,7 @@ public sealed class ToolsPanelViewTests
         StudioViewsFixture.Run(async views =>
         {
             var runtime = Resolver.Resolve<HostRuntime>();
-            (runtime.AgentListenAddress, runtime.DiscoveryPort, runtime.McpPort) = (IPAddress.Loopback, FreeUdpPort(), McpStdioDaemonTests.FreePort());
+            (runtime.AgentListenAddress, runtime.DiscoveryPort, runtime.McpPort) = (IPAddress.Loopback, McpStdioDaemonTests.FreePort(), McpStdioDaemonTests.FreePort());
             await runtime.StartAsync();
             Assert.True(PairingConfigDuration.TryParse("1H", out var duration, out _));
             var config = Resolver.Resolve<global::IPairingConfigService>().Issue("Shop", "com.example.shop", duration).DesktopPath;
@@ -85,11 +84,5 @@ public sealed class ToolsPanelViewTests
         ];
         arguments.ToList().ForEach(startInfo.ArgumentList.Add);
         return Process.Start(startInfo)!;
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
     }
 }
