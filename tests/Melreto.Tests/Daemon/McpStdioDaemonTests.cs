@@ -196,10 +196,7 @@ public sealed class McpStdioDaemonTests
             }
         }
 
-        public void Dispose()
-        {
-            listener.Stop();
-            listener.Close();
-        }
+        // Close alone: on Unix a Stop before it frees the port and Close binds it again to remove the prefix.
+        public void Dispose() => listener.Close();
     }
 }
