@@ -316,7 +316,7 @@ public class StudioPrototypeApp : ComponentBase, IDisposable
             __builder.OpenElement(112, "button");
             __builder.AddAttribute(113, "type", "button");
             __builder.AddAttribute(114, "class", "quiet-button");
-            __builder.AddAttribute(115, "@onclick", "workspace.Dashboard.ClearFilters");
+            __builder.AddAttribute(115, "onclick", EventCallback.Factory.Create(this, this.workspace!.Dashboard.ClearFilters));
             // Blazor omits the disabled attribute when given false and renders it when given true.
             // The button is therefore enabled only while filters are active.
             __builder.AddAttribute(116, "disabled", !this.workspace!.Dashboard.HasActiveFilters);
@@ -530,7 +530,12 @@ public class StudioPrototypeApp : ComponentBase, IDisposable
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(235, "\n                    ");
-            __builder.AddMarkupContent(236, "<button type=\"button\" class=\"quiet-button\" @onclick=\"workspace.Apps.RefreshConfigs\">Refresh</button>");
+            __builder.OpenElement(236, "button");
+            __builder.AddAttribute(614, "type", "button");
+            __builder.AddAttribute(615, "class", "quiet-button");
+            __builder.AddAttribute(616, "onclick", EventCallback.Factory.Create(this, this.workspace!.Apps.RefreshConfigs));
+            __builder.AddContent(617, "Refresh");
+            __builder.CloseElement();
             __builder.CloseElement();
 
             __builder.AddMarkupContent(237, "\n                ");
