@@ -310,6 +310,12 @@ internal sealed class SessionAiOptionSelectorView : ContentView
 
             subscribedItems = Array.Empty<SessionAiOptionViewModel>();
         }
+        else if (args.OldHandler is null)
+        {
+            // A view shown again after losing its handler hooks the collection and options back up.
+            UpdateItemsSourceSubscription(null, ItemsSource);
+            ApplyState();
+        }
 
         base.OnHandlerChanging(args);
     }
