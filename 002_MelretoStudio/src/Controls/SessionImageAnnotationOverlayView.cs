@@ -268,6 +268,13 @@ internal sealed class SessionImageAnnotationOverlayView : SKCanvasView
             Touch -= HandleTouch;
             themingService.ThemeApplied -= HandleThemeApplied;
         }
+        else
+        {
+            Touch -= HandleTouch;
+            Touch += HandleTouch;
+            themingService.ThemeApplied -= HandleThemeApplied;
+            themingService.ThemeApplied += HandleThemeApplied;
+        }
 
         base.OnHandlerChanging(args);
     }
