@@ -203,6 +203,22 @@ internal sealed class VisualTreeScreenshotView : SKCanvasView
             nodePointerRecognizer.PointerExited -= HandleMacCatalystPointerExited;
             screenshotBitmap?.Dispose();
             screenshotBitmap = null;
+            loadedScreenshotPath = string.Empty;
+        }
+        else
+        {
+            Touch -= HandleTouch;
+            Touch += HandleTouch;
+            themingService.ThemeApplied -= HandleThemeApplied;
+            themingService.ThemeApplied += HandleThemeApplied;
+            nodePointerRecognizer.PointerPressed -= HandleMacCatalystPointerPressed;
+            nodePointerRecognizer.PointerPressed += HandleMacCatalystPointerPressed;
+            nodePointerRecognizer.PointerMoved -= HandleMacCatalystPointerMoved;
+            nodePointerRecognizer.PointerMoved += HandleMacCatalystPointerMoved;
+            nodePointerRecognizer.PointerExited -= HandleMacCatalystPointerExited;
+            nodePointerRecognizer.PointerExited += HandleMacCatalystPointerExited;
+            HandleOverlayRectsPropertyChanged(this, null!, OverlayRects!);
+            HandleNodesPropertyChanged(this, null!, Nodes!);
         }
 
         base.OnHandlerChanging(args);
