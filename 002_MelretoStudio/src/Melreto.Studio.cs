@@ -462,8 +462,8 @@ internal static class AppStartup
     /// <summary>
     /// This copies a flat JSON string-to-string file into the keychain storage. Blank keys, empty
     /// values and keys that already hold a value are skipped, so existing entries win. For example,
-    /// {"a":"x"} sets "a" only if Get("a") is empty. The file is left in place, so this runs on
-    /// every start.
+    /// {"a":"x"} sets "a" only if Get("a") is empty. The file is deleted once its entries are
+    /// copied, so this runs only once.
     /// </summary>
     private static void MigrateLegacyFileBackedSecureStorage(string filePath, IEncryptedStorage destination)
     {
@@ -495,6 +495,8 @@ internal static class AppStartup
                     destination.Set(pair.Key, pair.Value);
                 }
             }
+
+            File.Delete(filePath);
         }
         catch
         {
