@@ -13,9 +13,12 @@ internal sealed partial class SessionArchiveBreakdownPage : ContentPage
         BindingContext = new SessionArchiveBreakdownSheetViewModel(session);
     }
 
+    private bool isClosing;
+
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        isClosing = false;
         // Yielding lets OnAppearing return first, so the reset and fade run after the page is on
         // screen.
         await Task.Yield();
@@ -33,6 +36,12 @@ internal sealed partial class SessionArchiveBreakdownPage : ContentPage
 
     private async Task CloseAsync()
     {
+        if (isClosing)
+        {
+            return;
+        }
+
+        isClosing = true;
         await sheetBorder.FadeToAsync(0, 120, Easing.CubicIn);
         // No pop animation, because the fade above has already hidden the sheet.
         await Navigation.PopModalAsync(false);
