@@ -6,7 +6,6 @@ using Color = Microsoft.Maui.Graphics.Color;
 
 namespace Melreto.Studio.Pages.WorkspacePanels;
 
-[XamlFilePath("Pages/WorkspacePanels/AppsPanelView.xaml")]
 internal sealed partial class AppsPanelView : PanelViewBase
 {
     public AppsPanelView()
