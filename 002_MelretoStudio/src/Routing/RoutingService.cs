@@ -123,11 +123,11 @@ public sealed class RoutingService : IRoutingService
 		if (uri is null)
 			return;
 
-		// Addresses this app doesn't own open in the system browser only when the caller opts in.
+		// Web addresses this app doesn't own open in the system browser only when the caller opts in.
 		// Otherwise they are logged and dropped.
 		if (!CanHandleUri(uri))
 		{
-			if (allowExternalRedirect)
+			if (allowExternalRedirect && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
 			{
 				try
 				{
