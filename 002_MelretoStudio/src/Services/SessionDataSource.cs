@@ -282,8 +282,7 @@ internal sealed class SessionDataSource : ISessionDataSource, IDisposable
                 return;
             }
 
-            if (upsertImpact.AppSummariesChanged)
-                NotifyAppSummariesChanged();
+            NotifySessionUpsertImpact(upsertImpact);
         });
     }
 
@@ -587,18 +586,17 @@ internal sealed class SessionDataSource : ISessionDataSource, IDisposable
 
         lock (refreshGate)
         {
-            // Log batches for a deleted session are discarded right away, whether or not removal
-            // is deferred.
+            // Log batches and any refresh still queued for a deleted session are discarded right
+            // away, whether or not removal is deferred, so a later flush does not re-add it.
             pendingLogBatches.Remove(sessionId);
             pendingLogBatchesDuringLoad.Remove(sessionId);
+            pendingSessionRefreshIds.Remove(sessionId);
+            pendingSessionRefreshSnapshots.Remove(sessionId);
 
-            // Inside a deferred scope the deletion is held back, and any refresh still queued for
-            // the id is dropped so the session is not re-added before the scope flushes.
+            // Inside a deferred scope the deletion is held back.
             if (deferredCollectionRefreshDepth > 0)
             {
                 pendingDeletedSessionIds.Add(sessionId);
-                pendingSessionRefreshIds.Remove(sessionId);
-                pendingSessionRefreshSnapshots.Remove(sessionId);
                 isCollectionRefreshPending = true;
                 return;
             }
