@@ -567,7 +567,8 @@ namespace Melreto.Studio.Services
             var resolveBase = trimmed.StartsWith("/", StringComparison.Ordinal)
                 ? websiteBaseUri
                 : baseUri ?? BuildReleaseManifestUri(GetCurrentReleaseChannel());
-            if (Uri.TryCreate(trimmed, UriKind.Absolute, out var absoluteUri))
+            if (!trimmed.StartsWith("/", StringComparison.Ordinal)
+                && Uri.TryCreate(trimmed, UriKind.Absolute, out var absoluteUri))
             {
                 return absoluteUri;
             }
