@@ -1479,7 +1479,11 @@ namespace Melreto.Studio.ViewModels
             // the user types one.
             if (string.IsNullOrWhiteSpace(selectedAppId))
             {
-                SelectApp(selectedAppId);
+                if (!IsCreatingAppDraft)
+                {
+                    SelectApp(selectedAppId);
+                }
+
                 return;
             }
 
