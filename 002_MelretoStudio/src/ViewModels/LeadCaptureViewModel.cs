@@ -448,10 +448,11 @@ internal sealed class LeadCaptureViewModel : BaseViewModel
             this.RefreshAuthenticationState();
             if (this.HasAuthenticatedAccount)
             {
-                // TrySetResult tolerates a source that was already completed. The source is not
-                // cleared, so a later WaitForCaptureAsync while capture is required again returns
-                // this completed task.
+                // TrySetResult tolerates a source that was already completed. The source is then
+                // cleared, so a later WaitForCaptureAsync while capture is required again gets a
+                // new task.
                 this.captureCompletionSource?.TrySetResult();
+                this.captureCompletionSource = null;
             }
 
             if (result.RequiresEmailConfirmation)
