@@ -521,6 +521,8 @@ internal sealed class McpViewModel : BaseViewModel
         ResultRawJson = string.Empty;
         ObservableCollectionSync.Replace(ResultFields, Array.Empty<McpResultFieldViewModel>());
         ResultImagePath = null;
+        var executingApp = SelectedApp;
+        var executingTool = SelectedTool;
 
         try
         {
@@ -534,21 +536,21 @@ internal sealed class McpViewModel : BaseViewModel
                 ResultRawJson = string.Empty;
                 LogMcpEvent(
                     "mcp_tool_execute_failed",
-                    new LogParameter("sessionId", SelectedApp.SessionId),
-                    new LogParameter("toolId", SelectedTool.ToolId),
+                    new LogParameter("sessionId", executingApp.SessionId),
+                    new LogParameter("toolId", executingTool.ToolId),
                     new LogParameter("message", response.Message));
-                log.Event("mcp_tool_execute_failed", ("sessionId", SelectedApp.SessionId), ("appId", SelectedApp.AppId), ("toolId", SelectedTool.ToolId), ("reason", "execution_failed"));
+                log.Event("mcp_tool_execute_failed", ("sessionId", executingApp.SessionId), ("appId", executingApp.AppId), ("toolId", executingTool.ToolId), ("reason", "execution_failed"));
                 return OperationResult.Failure(response.Message);
             }
 
-            ApplyToolResult(response.Envelope, SelectedTool);
+            ApplyToolResult(response.Envelope, executingTool);
             LogMcpEvent(
                 "mcp_tool_execute_completed",
-                new LogParameter("sessionId", SelectedApp.SessionId),
-                new LogParameter("toolId", SelectedTool.ToolId),
+                new LogParameter("sessionId", executingApp.SessionId),
+                new LogParameter("toolId", executingTool.ToolId),
                 new LogParameter("responseType", response.Envelope.Type),
                 new LogParameter("resultSummary", ResultSummary));
-            log.Event("mcp_tool_execute_completed", ("sessionId", SelectedApp.SessionId), ("appId", SelectedApp.AppId), ("toolId", SelectedTool.ToolId), ("responseType", response.Envelope.Type));
+            log.Event("mcp_tool_execute_completed", ("sessionId", executingApp.SessionId), ("appId", executingApp.AppId), ("toolId", executingTool.ToolId), ("responseType", response.Envelope.Type));
             return OperationResult.Success(ResultSummary);
         }
         finally
@@ -701,7 +703,8 @@ internal sealed class McpViewModel : BaseViewModel
         {
             RefreshConnectedApps();
         }
-        else if (serverStatus)
+
+        if (serverStatus)
         {
             RefreshServerStatus();
         }
