@@ -713,7 +713,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
             .ToHashSet(StringComparer.Ordinal);
 
         string? normalizedPrimaryAnnotationId = NormalizeAnnotationId(primaryAnnotationId);
-        if (normalizedPrimaryAnnotationId is not null)
+        if (normalizedPrimaryAnnotationId is not null && allTabIds.Contains(normalizedPrimaryAnnotationId))
         {
             // HashSet.Add ignores an id that is already there, so passing the primary inside the
             // source list as well causes no duplicate.
