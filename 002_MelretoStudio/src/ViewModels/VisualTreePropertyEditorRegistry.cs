@@ -793,7 +793,7 @@ internal static class VisualTreePropertyEditorRegistry
             rawValue.Trim(),
             NumberStyles.Float,
             CultureInfo.InvariantCulture,
-            out value);
+            out value) && double.IsFinite(value);
     }
 
     /// <summary>
