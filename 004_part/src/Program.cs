@@ -249,15 +249,78 @@ internal sealed class StdioMcpProxy : IDisposable
 
             string responseText = await response.Content.ReadAsStringAsync(cancellationToken);
             // Empty bodies (such as an accepted notification) produce no output line, since stdio
-            // framing needs one JSON message per line.
+            // framing needs one JSON message per line; a request that failed still gets an error.
             if (string.IsNullOrWhiteSpace(responseText))
             {
+                if (hasRequestId && !response.IsSuccessStatusCode)
+                {
+                    await WriteProtocolErrorAsync(-32000, $"Melreto Studio MCP endpoint returned HTTP {(int)response.StatusCode} with an empty body.", requestId, cancellationToken);
+                }
                 return;
             }
 
-            // The reply body is written unchanged, whether it is JSON or event-stream text.
-            await output.WriteLineAsync(responseText.AsMemory(), cancellationToken);
+            // Each JSON message, whether sent as JSON or as event-stream data, is written as one line.
+            bool isEventStream = string.Equals(response.Content.Headers.ContentType?.MediaType, "text/event-stream", StringComparison.OrdinalIgnoreCase);
+            foreach (string message in ExtractMessages(responseText, isEventStream))
+            {
+                await output.WriteLineAsync(message.AsMemory(), cancellationToken);
+            }
             await output.FlushAsync();
+        }
+    }
+
+    private static IEnumerable<string> ExtractMessages(string responseText, bool isEventStream)
+    {
+        if (!isEventStream)
+        {
+            yield return ToSingleLine(responseText);
+            yield break;
+        }
+
+        var data = new StringBuilder();
+        foreach (string rawLine in responseText.Split('\n'))
+        {
+            string eventLine = rawLine.TrimEnd('\r');
+            if (eventLine.Length == 0)
+            {
+                if (data.Length > 0)
+                {
+                    yield return ToSingleLine(data.ToString());
+                    data.Clear();
+                }
+                continue;
+            }
+
+            if (eventLine.StartsWith("data:", StringComparison.Ordinal))
+            {
+                string value = eventLine.Substring(5);
+                if (value.StartsWith(' '))
+                {
+                    value = value.Substring(1);
+                }
+                if (data.Length > 0)
+                {
+                    data.Append('\n');
+                }
+                data.Append(value);
+            }
+        }
+
+        if (data.Length > 0)
+        {
+            yield return ToSingleLine(data.ToString());
+        }
+    }
+
+    private static string ToSingleLine(string text)
+    {
+        try
+        {
+            return JsonNode.Parse(text)?.ToJsonString() ?? "null";
+        }
+        catch (JsonException)
+        {
+            return text.ReplaceLineEndings(" ");
         }
     }
 
