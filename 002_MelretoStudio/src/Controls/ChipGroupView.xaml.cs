@@ -105,11 +105,16 @@ internal sealed partial class ChipGroupView : ContentView
 	protected override void OnHandlerChanging(HandlerChangingEventArgs args)
 	{
 		// Losing the handler unsubscribes, so a long-lived collection does not keep this view
-		// alive; the subscription is not restored on a new handler.
+		// alive; a view shown again with a new handler subscribes again.
 		if (args.NewHandler is null && this.observableItemsSource is not null)
 		{
 			this.observableItemsSource.CollectionChanged -= this.HandleItemsCollectionChanged;
 			this.observableItemsSource = null;
+		}
+		else if (args.NewHandler is not null && args.OldHandler is null)
+		{
+			this.UpdateItemsSourceSubscription(null, this.ItemsSource);
+			this.ApplyState();
 		}
 
 		base.OnHandlerChanging(args);
