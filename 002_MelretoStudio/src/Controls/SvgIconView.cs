@@ -91,6 +91,11 @@ internal sealed class SvgIconView : SKCanvasView
             loadVersion++;
             DisposeSvg();
         }
+        else if (args.OldHandler is null && svg is null)
+        {
+            // A view shown again after losing its handler loads its icon again.
+            ApplyState();
+        }
 
         base.OnHandlerChanging(args);
     }
