@@ -49,6 +49,18 @@ public sealed class McpStdioDaemonTests
     }
 
     [Fact]
+    public async Task Request_refused_with_an_empty_body_still_gets_a_32000_reply()
+    {
+        using var server = new RecordingMcpServer();
+        var result = await RunDaemonAsync("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"expired\"}\n", "--mcp-url", server.Endpoint);
+
+        var reply = JsonNode.Parse(Assert.Single(result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries)))!;
+        Assert.Equal(3, reply["id"]!.GetValue<int>());
+        Assert.Equal(-32000, reply["error"]!["code"]!.GetValue<int>());
+        Assert.Contains("HTTP 404", reply["error"]!["message"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task Malformed_input_gets_protocol_errors_without_reaching_the_server()
     {
         using var server = new RecordingMcpServer();
@@ -135,7 +147,10 @@ public sealed class McpStdioDaemonTests
         }
     }
 
-    /// <summary>An HTTP endpoint on 127.0.0.1 that echoes JSON-RPC ids and issues one MCP session.</summary>
+    /// <summary>
+    /// An HTTP endpoint on 127.0.0.1 that echoes JSON-RPC ids and issues one MCP session; the method
+    /// "expired" is refused with 404 and no body, as for a session the server no longer knows.
+    /// </summary>
     private sealed class RecordingMcpServer : IDisposable
     {
         private readonly HttpListener listener = new();
@@ -178,9 +193,13 @@ public sealed class McpStdioDaemonTests
                 string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
                 context.Response.Headers["MCP-Session-Id"] = "session-1";
                 context.Response.Headers["MCP-Protocol-Version"] = "2025-06-18";
-                if (context.Request.HttpMethod == "POST")
+                var message = context.Request.HttpMethod == "POST" ? JsonNode.Parse(body)! : null;
+                if (message?["method"]?.GetValue<string>() == "expired")
                 {
-                    var message = JsonNode.Parse(body)!;
+                    context.Response.StatusCode = 404;
+                }
+                else if (message is not null)
+                {
                     var reply = new JsonObject
                     {
                         ["jsonrpc"] = "2.0",
