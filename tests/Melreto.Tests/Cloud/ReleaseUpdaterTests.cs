@@ -16,10 +16,12 @@ public sealed class ReleaseUpdaterTests
         StandInEssentials.Install();
         using var updater = new StudioReleaseUpdaterService(new SharedHttpClient(), cloud.BaseUri);
 
-        await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"0.0.1"}""");
+        await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"0.0.1","downloads":[{"url":"/downloads/studio.dmg"}]}""");
         var available = await CheckAsync(updater);
         Assert.True(available.IsUpdateAvailable, available.StatusMessage);
         Assert.False(available.IsUpdateRequired);
+        // A root-relative download path resolves against the site, not as a local file.
+        Assert.Equal(new Uri(cloud.BaseUri, "downloads/studio.dmg"), available.LatestDownloadUri);
 
         await File.WriteAllTextAsync(Path.Combine(feed.FullName, "release.json"), """{"version":"999.0.0","minimumVersion":"998.0.0"}""");
         var required = await CheckAsync(updater);
