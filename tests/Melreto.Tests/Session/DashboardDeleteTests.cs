@@ -49,6 +49,29 @@ public sealed class DashboardDeleteTests
         Assert.StartsWith("Delete Sessions", Assert.Single(alerts));
     }
 
+    [Fact]
+    public void Session_deleted_while_its_update_waits_for_the_refresh_stays_deleted()
+    {
+        string[] listed = [];
+        StudioViewsFixture.Run(async views =>
+        {
+            var data = new ApplicationPaths(Path.Combine(views.Folder, "data"), views.Folder, views.Folder);
+            SessionDetailTests.WriteSession(data, "shop-1");
+            views.CreateWorkspace();
+            var sessions = Resolver.Resolve<ISessionDataSource>();
+            sessions.Initialize();
+
+            // The pin raises an update that waits for the next refresh; the delete comes first.
+            Assert.True(Resolver.Resolve<HostRuntime>().UpdateSessionMetadata("shop-1", true, [], string.Empty, null).IsSuccess);
+            Assert.True(sessions.DeleteSession("shop-1").IsSuccess);
+            await Task.Delay(1000);
+
+            listed = [.. sessions.GetSnapshot().Select(session => session.SessionId)];
+        });
+
+        Assert.Empty(listed);
+    }
+
     /// <summary>
     /// A window for the panel, its page on the stand-in's view handler; the person at the screen
     /// accepts every alert.
