@@ -1,5 +1,7 @@
+using Melreto.Infrastructure.IOC;
 using Melreto.Studio.Pages;
 using Melreto.Studio.Pages.WorkspacePanels;
+using Melreto.Studio.Services;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.Controls;
 
@@ -34,6 +36,9 @@ public sealed class WorkspacePageTests
             StudioViews.Button(apps, "New App").SendClicked();
             var entries = StudioViews.Descendants(apps).OfType<Entry>().ToList();
             entries.Single(entry => entry.Placeholder == "Name").Text = "Shop";
+            // Another app becoming known rebuilds the catalog; the draft, still without an id, stays.
+            Resolver.Resolve<IKnownAppsDataSource>().EnsureKnown("com.example.other", "Other");
+            Assert.Equal("Shop", entries.Single(entry => entry.Placeholder == "Name").Text);
             entries.Single(entry => entry.Placeholder == "App ID").Text = "com.example.shop";
             StudioViews.Button(apps, "Issue Pairing Config").SendClicked();
 
