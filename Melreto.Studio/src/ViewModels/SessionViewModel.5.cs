@@ -15,28 +15,28 @@ namespace Melreto.Studio.ViewModels;
 internal sealed partial class SessionViewModel
 	: BaseViewModel
 {
-	private string? cpb;
-	private string? cpc;
-	private HostMetricChartState? cpd = HostMetricChartState.Empty;
-	private string? cpe;
-	private string? cpf;
-	private string? cpg;
-	private DateTimeOffset? cph;
-	private DateTimeOffset? cpi;
-	private int cpj;
-	private int cpk;
-	private IReadOnlyList<SessionTouchInputRecord> cpl = [];
-	private string? cpm;
-	private bool cpn;
-	private SessionReplaySource? cpo;
-	private bool cpp;
-	private bool cpq;
-	private bool cpr;
-	private bool cps;
-	private DeviceAppProfile? cpt;
-	private string? cpu;
-	private JsonObject? cpv;
-	private string? cpw;
+	private string? lastUpdatedDisplay;
+	private string? metricSummary;
+	private HostMetricChartState? metricChart = HostMetricChartState.Empty;
+	private string? selectedVisualTreeSnapshotImagePath;
+	private string? currentSessionImagePath;
+	private string? currentSessionImageFrameId;
+	private DateTimeOffset? currentSessionImageCapturedAtUtc;
+	private DateTimeOffset? currentSessionImagePlaybackUtc;
+	private int currentSessionImageWidth;
+	private int currentSessionImageHeight;
+	private IReadOnlyList<SessionTouchInputRecord> currentSessionImageTouches = [];
+	private string? sessionImageSummary;
+	private bool isHistorical;
+	private SessionReplaySource? replaySource;
+	private bool isPinned;
+	private bool isLive;
+	private bool isConnected;
+	private bool isSelected;
+	private DeviceAppProfile? deviceProfile;
+	private string? deviceProfileJson;
+	private JsonObject? customProperties;
+	private string? recordedAppIconImagePath;
 
 	/// <summary>
 	/// Gets the last updated local timestamp shown in the session summary.
@@ -45,15 +45,15 @@ internal sealed partial class SessionViewModel
 	{
 		// The null-forgiving read assumes the backing field was assigned before first binding. If
 		// it never was, consumers receive null despite the non-nullable type.
-		get => this.cpb!;
+		get => this.lastUpdatedDisplay!;
 		private set
 		{
 			// Ordinal comparison skips the notification when the text is identical, avoiding
 			// redundant UI refreshes.
-			if (string.Equals(this.cpb, value, StringComparison.Ordinal))
+			if (string.Equals(this.lastUpdatedDisplay, value, StringComparison.Ordinal))
 				return;
 
-			this.cpb = value;
+			this.lastUpdatedDisplay = value;
 			OnPropertyChanged(nameof(LastUpdatedDisplay));
 		}
 	}
@@ -133,14 +133,14 @@ internal sealed partial class SessionViewModel
 	public string MetricSummary
 	{
 		// Same rule as LastUpdatedDisplay: callers get null if the summary was never set.
-		get => this.cpc!;
+		get => this.metricSummary!;
 		private set
 		{
 			// Ordinal equality keeps the metric summary from re-notifying on identical text.
-			if (string.Equals(this.cpc, value, StringComparison.Ordinal))
+			if (string.Equals(this.metricSummary, value, StringComparison.Ordinal))
 				return;
 
-			this.cpc = value;
+			this.metricSummary = value;
 			OnPropertyChanged(nameof(MetricSummary));
 		}
 	}
@@ -151,17 +151,17 @@ internal sealed partial class SessionViewModel
 	public HostMetricChartState?
 		MetricChart
 	{
-		get => this.cpd;
+		get => this.metricChart;
 		private set
 		{
 			// Reference comparison, so a new chart instance always raises notifications even when
 			// its content matches the old one.
-			if (this.cpd == value)
+			if (this.metricChart == value)
 				return;
 
 			// Assigning null hides the chart, and every capability flag is re-announced so it can
 			// re-evaluate against the missing chart.
-			this.cpd = value;
+			this.metricChart = value;
 			// Notifications for the cloud AI, FPS and memory capability flags come before
 			// MetricChart itself. Bindings that react to MetricChart then see those dependent
 			// values already announced.
@@ -488,15 +488,15 @@ internal sealed partial class SessionViewModel
 	{
 		// Null or whitespace means the selected snapshot has no screenshot, which hides replay
 		// element selection.
-		get => this.cpe;
+		get => this.selectedVisualTreeSnapshotImagePath;
 		private set
 		{
-			if (string.Equals(this.cpe, value, StringComparison.Ordinal))
+			if (string.Equals(this.selectedVisualTreeSnapshotImagePath, value, StringComparison.Ordinal))
 				return;
 
 			// Element selection visibility depends on this path being non-blank, so it is
 			// re-announced together with the path.
-			this.cpe = value;
+			this.selectedVisualTreeSnapshotImagePath = value;
 			OnPropertyChanged(nameof(HasSelectedVisualTreeSnapshotImage));
 			OnPropertyChanged(nameof(IsReplayVisualTreeSnapshotElementSelectionVisible));
 			OnPropertyChanged(nameof(SelectedVisualTreeSnapshotImagePath));
@@ -590,15 +590,15 @@ internal sealed partial class SessionViewModel
 	{
 		// The path is the single source for image presence. Frame id, capture time and size update
 		// independently and may briefly lag it.
-		get => this.cpf;
+		get => this.currentSessionImagePath;
 		private set
 		{
-			if (string.Equals(this.cpf, value, StringComparison.Ordinal))
+			if (string.Equals(this.currentSessionImagePath, value, StringComparison.Ordinal))
 				return;
 
 			// Path drives the HasSessionImage and HasNoSessionImage flags and the overlay text. A
 			// whitespace-only path counts as no image.
-			this.cpf = value;
+			this.currentSessionImagePath = value;
 			OnPropertyChanged(nameof(HasSessionImage));
 			OnPropertyChanged(nameof(HasNoSessionImage));
 			OnPropertyChanged(nameof(SessionImageBackgroundOverlayMessage));
@@ -612,15 +612,15 @@ internal sealed partial class SessionViewModel
 	public string?
 		CurrentSessionImageFrameId
 	{
-		get => this.cpg;
+		get => this.currentSessionImageFrameId;
 		private set
 		{
 			// Frame id changes notify only themselves. The image path setter handles image
 			// presence separately.
-			if (string.Equals(this.cpg, value, StringComparison.Ordinal))
+			if (string.Equals(this.currentSessionImageFrameId, value, StringComparison.Ordinal))
 				return;
 
-			this.cpg = value;
+			this.currentSessionImageFrameId = value;
 			OnPropertyChanged(nameof(CurrentSessionImageFrameId));
 		}
 	}
@@ -632,16 +632,16 @@ internal sealed partial class SessionViewModel
 		CurrentSessionImageCapturedAtUtc
 	{
 		// Null means no frame is shown.
-		get => this.cph;
+		get => this.currentSessionImageCapturedAtUtc;
 		private set
 		{
 			// Nullable.Equals treats two nulls as equal and compares the DateTimeOffset values
 			// otherwise. An unchanged capture time therefore raises nothing.
-			if (Nullable.Equals<DateTimeOffset>(this.cph, value))
+			if (Nullable.Equals<DateTimeOffset>(this.currentSessionImageCapturedAtUtc, value))
 				return;
 
 			// Applies to live and replayed frames alike.
-			this.cph = value;
+			this.currentSessionImageCapturedAtUtc = value;
 			OnPropertyChanged(nameof(CurrentSessionImageCapturedAtUtc));
 		}
 	}
@@ -652,16 +652,16 @@ internal sealed partial class SessionViewModel
 	public DateTimeOffset?
 		CurrentSessionImagePlaybackUtc
 	{
-		get => this.cpi;
+		get => this.currentSessionImagePlaybackUtc;
 		private set
 		{
 			// Stays null when no scrub is in progress. Equal playback times are skipped to avoid
 			// repainting on every identical scrub tick.
-			if (Nullable.Equals<DateTimeOffset>(this.cpi, value))
+			if (Nullable.Equals<DateTimeOffset>(this.currentSessionImagePlaybackUtc, value))
 				return;
 
 			// Set independently of the capture time, so the two can differ while scrubbing.
-			this.cpi = value;
+			this.currentSessionImagePlaybackUtc = value;
 			OnPropertyChanged(nameof(CurrentSessionImagePlaybackUtc));
 		}
 	}
@@ -672,14 +672,14 @@ internal sealed partial class SessionViewModel
 	public int
 		CurrentSessionImageWidth
 	{
-		get => this.cpj;
+		get => this.currentSessionImageWidth;
 		private set
 		{
 			// Zero is the unset width. Setting the same value again raises nothing.
-			if (this.cpj == value)
+			if (this.currentSessionImageWidth == value)
 				return;
 
-			this.cpj = value;
+			this.currentSessionImageWidth = value;
 			OnPropertyChanged(nameof(CurrentSessionImageWidth));
 		}
 	}
@@ -690,14 +690,14 @@ internal sealed partial class SessionViewModel
 	public int
 		CurrentSessionImageHeight
 	{
-		get => this.cpk;
+		get => this.currentSessionImageHeight;
 		private set
 		{
 			// Zero is the unset height, with the same equality rule as the width.
-			if (this.cpk == value)
+			if (this.currentSessionImageHeight == value)
 				return;
 
-			this.cpk = value;
+			this.currentSessionImageHeight = value;
 			OnPropertyChanged(nameof(CurrentSessionImageHeight));
 		}
 	}
@@ -732,15 +732,15 @@ internal sealed partial class SessionViewModel
 	public IReadOnlyList<SessionTouchInputRecord>
 		CurrentSessionImageTouches
 	{
-		get => this.cpl;
+		get => this.currentSessionImageTouches;
 		private set
 		{
 			// Reference or Equals comparison on the list. A rebuilt list with the same touches
 			// still notifies unless the list type overrides Equals.
-			if (Equals(this.cpl, value))
+			if (Equals(this.currentSessionImageTouches, value))
 				return;
 
-			this.cpl = value;
+			this.currentSessionImageTouches = value;
 			OnPropertyChanged(nameof(CurrentSessionImageTouches));
 		}
 	}
@@ -769,14 +769,14 @@ internal sealed partial class SessionViewModel
 	public string?
 		SessionImageSummary
 	{
-		get => this.cpm;
+		get => this.sessionImageSummary;
 		private set
 		{
 			// Summary text notifies alone, since no other property is derived from it.
-			if (string.Equals(this.cpm, value, StringComparison.Ordinal))
+			if (string.Equals(this.sessionImageSummary, value, StringComparison.Ordinal))
 				return;
 
-			this.cpm = value;
+			this.sessionImageSummary = value;
 			// Null is allowed and means no summary is available.
 			OnPropertyChanged(nameof(SessionImageSummary));
 		}
@@ -819,17 +819,17 @@ internal sealed partial class SessionViewModel
 	public bool
 		IsHistorical
 	{
-		get => this.cpn;
+		get => this.isHistorical;
 		private set
 		{
 			// Historical status changes the source display and replay badge text, so those are
 			// raised before IsHistorical itself.
-			if (this.cpn == value)
+			if (this.isHistorical == value)
 				return;
 
 			// Raised last, after its derived displays, matching the order used by the other
 			// setters.
-			this.cpn = value;
+			this.isHistorical = value;
 			OnPropertyChanged(nameof(SessionSourceDisplay));
 			OnPropertyChanged(nameof(ReplaySourceBadgeText));
 			OnPropertyChanged(nameof(ReplaySourceBadgeDetail));
@@ -843,15 +843,15 @@ internal sealed partial class SessionViewModel
 	public SessionReplaySource?
 		ReplaySource
 	{
-		get => this.cpo;
+		get => this.replaySource;
 		private set
 		{
 			// Uses object.Equals, so whether two distinct replay sources count as equal depends on
 			// SessionReplaySource's own equality.
-			if (Equals(this.cpo, value))
+			if (Equals(this.replaySource, value))
 				return;
 
-			this.cpo = value;
+			this.replaySource = value;
 			// Replay source drives read-only mode through IsCloudReplay, so every edit,
 			// attachment, metadata and cloud AI gate must be re-announced here. A new property
 			// that reads IsReadOnlyReplay or IsCloudReplay needs a matching line in this list, or
@@ -900,15 +900,15 @@ internal sealed partial class SessionViewModel
 	public bool
 		IsPinned
 	{
-		get => this.cpp;
+		get => this.isPinned;
 		private set
 		{
 			// Pin state drives the menu caption and the status text, so those are raised first.
-			if (this.cpp == value)
+			if (this.isPinned == value)
 				return;
 
 			// Raised last, after its derived captions.
-			this.cpp = value;
+			this.isPinned = value;
 			OnPropertyChanged(nameof(PinMenuText));
 			OnPropertyChanged(nameof(PinnedStatusDisplay));
 			OnPropertyChanged(nameof(IsPinned));
@@ -933,16 +933,16 @@ internal sealed partial class SessionViewModel
 	public bool
 		IsLive
 	{
-		get => this.cpq;
+		get => this.isLive;
 		private set
 		{
-			if (this.cpq == value)
+			if (this.isLive == value)
 				return;
 
 			// Live status feeds the badge, overlay, replay selection, attachment, telemetry toggle
 			// and cloud AI properties. All of them are raised here because none of them notifies
 			// on its own.
-			this.cpq = value;
+			this.isLive = value;
 			OnPropertyChanged(nameof(LogScrollMode));
 			OnPropertyChanged(nameof(SessionImageStateGlyph));
 			OnPropertyChanged(nameof(SessionImageStateLabel));
@@ -976,16 +976,16 @@ internal sealed partial class SessionViewModel
 	public bool
 		IsConnected
 	{
-		get => this.cpr;
+		get => this.isConnected;
 		private set
 		{
 			// CanForceDisconnect simply mirrors the connection flag, so it is raised together with
 			// IsConnected.
-			if (this.cpr == value)
+			if (this.isConnected == value)
 				return;
 
 			// Raised last, after CanForceDisconnect.
-			this.cpr = value;
+			this.isConnected = value;
 			OnPropertyChanged(nameof(CanForceDisconnect));
 			OnPropertyChanged(nameof(IsConnected));
 		}
@@ -1002,16 +1002,16 @@ internal sealed partial class SessionViewModel
 	public bool
 		IsSelected
 	{
-		get => this.cps;
+		get => this.isSelected;
 		// This is the only public setter among these state properties. The list view writes row
 		// selection directly.
 		set
 		{
-			if (this.cps == value)
+			if (this.isSelected == value)
 				return;
 
 			// Notifies only IsSelected, since no derived property reads row selection.
-			this.cps = value;
+			this.isSelected = value;
 			OnPropertyChanged(nameof(IsSelected));
 		}
 	}
@@ -1028,17 +1028,17 @@ internal sealed partial class SessionViewModel
 	public DeviceAppProfile?
 		DeviceProfile
 	{
-		get => this.cpt;
+		get => this.deviceProfile;
 		private set
 		{
 			// Both the structured profile and the raw JSON feed HasDeviceProfile, so each setter
 			// raises it. HasDeviceProfile is true if either one is present.
-			if (Equals(this.cpt, value))
+			if (Equals(this.deviceProfile, value))
 				return;
 
 			// HasDeviceProfile is raised before DeviceProfile, so dependent visibility updates
 			// first.
-			this.cpt = value;
+			this.deviceProfile = value;
 			OnPropertyChanged(nameof(HasDeviceProfile));
 			OnPropertyChanged(nameof(DeviceProfile));
 		}
@@ -1050,16 +1050,16 @@ internal sealed partial class SessionViewModel
 	public string?
 		DeviceProfileJson
 	{
-		get => this.cpu;
+		get => this.deviceProfileJson;
 		private set
 		{
 			// Ordinal comparison, so a change in JSON whitespace or key order counts as a change.
-			if (string.Equals(this.cpu, value, StringComparison.Ordinal))
+			if (string.Equals(this.deviceProfileJson, value, StringComparison.Ordinal))
 				return;
 
 			// Stored as given, with no parsing here. DeviceProfile is set separately, so the two
 			// may disagree.
-			this.cpu = value;
+			this.deviceProfileJson = value;
 			OnPropertyChanged(nameof(HasDeviceProfile));
 			OnPropertyChanged(nameof(DeviceProfileJson));
 		}
@@ -1071,17 +1071,17 @@ internal sealed partial class SessionViewModel
 	public JsonObject?
 		CustomProperties
 	{
-		get => this.cpv;
+		get => this.customProperties;
 		private set
 		{
 			// JsonObject does not override Equals, so this is a reference check. Mutating the same
 			// object in place never raises a notification.
-			if (Equals(this.cpv, value))
+			if (Equals(this.customProperties, value))
 				return;
 
 			// After a change, bindings see the new object. Earlier references still point to the
 			// old one.
-			this.cpv = value;
+			this.customProperties = value;
 			OnPropertyChanged(nameof(CustomProperties));
 		}
 	}
@@ -1092,16 +1092,16 @@ internal sealed partial class SessionViewModel
 	public string?
 		RecordedAppIconImagePath
 	{
-		get => this.cpw;
+		get => this.recordedAppIconImagePath;
 		private set
 		{
 			// Ordinal comparison, so paths that differ only in letter case count as different
 			// icons.
-			if (string.Equals(this.cpw, value, StringComparison.Ordinal))
+			if (string.Equals(this.recordedAppIconImagePath, value, StringComparison.Ordinal))
 				return;
 
 			// Only the path is stored. Whether the file exists is not checked here.
-			this.cpw = value;
+			this.recordedAppIconImagePath = value;
 			OnPropertyChanged(nameof(RecordedAppIconImagePath));
 		}
 	}
