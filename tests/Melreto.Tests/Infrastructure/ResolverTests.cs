@@ -4,13 +4,13 @@ using Melreto.Infrastructure.IOC;
 
 namespace Melreto.Tests.Infrastructure;
 
-public interface IScannedClock
+public interface IScannedExport
 {
     IApplicationPaths Paths { get; }
 }
 
-[Export(typeof(IScannedClock))]
-public sealed class ScannedClock(IApplicationPaths paths) : IScannedClock
+[Export(typeof(IScannedExport))]
+public sealed class ScannedExport(IApplicationPaths paths) : IScannedExport
 {
     public IApplicationPaths Paths { get; } = paths;
 }
@@ -43,9 +43,9 @@ public sealed class ResolverTests
         Assert.Same(StringComparer.Ordinal, Resolver.Resolve<IComparer<string>>());
         Assert.Equal(1, factoryCalls);
 
-        var clock = Resolver.Resolve<IScannedClock>();
-        Assert.Same(paths, clock.Paths);
-        Assert.Same(clock, Resolver.Resolve<ScannedClock>());
+        var export = Resolver.Resolve<IScannedExport>();
+        Assert.Same(paths, export.Paths);
+        Assert.Same(export, Resolver.Resolve<ScannedExport>());
     }
 
     [Fact]
@@ -57,6 +57,6 @@ public sealed class ResolverTests
         Assert.Contains(typeof(IFormatProvider).FullName!, error.Message);
         Assert.Null(Resolver.Resolve(typeof(IFormatProvider)));
         // The scanned export needs IApplicationPaths, which nothing registers here.
-        Assert.Throws<InvalidOperationException>(() => Resolver.Resolve<IScannedClock>());
+        Assert.Throws<InvalidOperationException>(() => Resolver.Resolve<IScannedExport>());
     }
 }
