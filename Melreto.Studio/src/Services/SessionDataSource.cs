@@ -557,14 +557,14 @@ internal sealed class SessionDataSource : ISessionDataSource, IDisposable
             // Entries below the loaded count already came with the snapshot and are skipped.
             // Example: loaded 117, first offset 115, 5 entries gives 2 already present, so 3
             // remain; a loaded count at or below the offset skips none.
-            var newEntryCount = Math.Clamp(loadedCount - batchFirstOffset, 0, batch.Entries.Count);
-            if (newEntryCount < batch.Entries.Count)
+            var alreadyLoadedEntryCount = Math.Clamp(loadedCount - batchFirstOffset, 0, batch.Entries.Count);
+            if (alreadyLoadedEntryCount < batch.Entries.Count)
             {
                 remainingBatches.Add(new SessionLogBatchEventArgs(
                     batch.SessionId,
                     batch.AppId,
                     batch.StreamId,
-                    batch.Entries.Skip(newEntryCount).ToArray(),
+                    batch.Entries.Skip(alreadyLoadedEntryCount).ToArray(),
                     batch.StreamEntryCount,
                     batch.TotalEntryCount));
             }
