@@ -45,11 +45,11 @@ internal static class PairingQrImageSourceFactory
       eciMode: QRCodeGenerator.EciMode.Default,
       requestedVersion: -1,
       quietZoneModules: 4);
-    // Despite its name, this holds the full image side length in pixels, not a per-module size.
-    var pixelsPerModule = qrCodeData.ModuleMatrix.Count * GraphicPixelsPerModule;
+    // This holds the full image side length in pixels, not a per-module size.
+    var imageSidePixels = qrCodeData.ModuleMatrix.Count * GraphicPixelsPerModule;
     using var stream = new MemoryStream();
-    using var surface = SKSurface.Create(new SKImageInfo(pixelsPerModule, pixelsPerModule));
-    surface.Canvas.Render(qrCodeData, pixelsPerModule, pixelsPerModule);
+    using var surface = SKSurface.Create(new SKImageInfo(imageSidePixels, imageSidePixels));
+    surface.Canvas.Render(qrCodeData, imageSidePixels, imageSidePixels);
     using var image = surface.Snapshot();
     using var data = image.Encode(SKEncodedImageFormat.Png, 100);
     data.SaveTo(stream);
