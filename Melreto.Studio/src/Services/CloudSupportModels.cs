@@ -59,8 +59,8 @@ internal sealed record SharedSessionAttachmentLimits(
     long MaxTotalBytes)
 {
     public static SharedSessionAttachmentLimits Default { get; } = new(
-        MaxFileBytes: 20L * 1024L * 1024L,
-        MaxTotalBytes: 50L * 1024L * 1024L);
+        MaxFileBytes: SharedSessionCloudConstants.DefaultSessionAttachmentMaxFileBytes,
+        MaxTotalBytes: SharedSessionCloudConstants.DefaultSessionAttachmentMaxTotalBytes);
 
     /// <summary>
     /// Non-positive limits fall back to Default, then are clamped: per-file to 1–50 MiB, total to
@@ -78,14 +78,14 @@ internal sealed record SharedSessionAttachmentLimits(
 
         normalizedMaxFileBytes = Math.Clamp(
             normalizedMaxFileBytes,
-            1L * 1024L * 1024L,
-            50L * 1024L * 1024L);
+            SharedSessionCloudConstants.MinimumSessionAttachmentLimitBytes,
+            SharedSessionCloudConstants.MaximumSessionAttachmentFileLimitBytes);
         // The lower bound is the already clamped per-file limit, so this must follow the per-file
         // clamp; it also keeps Math.Clamp's min never above its max.
         normalizedMaxTotalBytes = Math.Clamp(
             normalizedMaxTotalBytes,
             normalizedMaxFileBytes,
-            1024L * 1024L * 1024L);
+            SharedSessionCloudConstants.MaximumSessionAttachmentTotalLimitBytes);
 
         return new SharedSessionAttachmentLimits(
             MaxFileBytes: normalizedMaxFileBytes,
