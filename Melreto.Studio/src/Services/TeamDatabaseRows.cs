@@ -84,11 +84,11 @@ internal sealed class TeamRow
     /// 20971520 bytes is 20 * 1024 * 1024, i.e. 20 MiB per file.
     /// </summary>
     [JsonPropertyName("session_attachment_max_file_bytes")]
-    public long SessionAttachmentMaxFileBytes { get; init; } = 20971520;
+    public long SessionAttachmentMaxFileBytes { get; init; } = SharedSessionCloudConstants.DefaultSessionAttachmentMaxFileBytes;
 
     /// <summary>
     /// 52428800 bytes is 50 * 1024 * 1024, i.e. 50 MiB across all attachments.
     /// </summary>
     [JsonPropertyName("session_attachment_max_total_bytes")]
-    public long SessionAttachmentMaxTotalBytes { get; init; } = 52428800;
+    public long SessionAttachmentMaxTotalBytes { get; init; } = SharedSessionCloudConstants.DefaultSessionAttachmentMaxTotalBytes;
 }
