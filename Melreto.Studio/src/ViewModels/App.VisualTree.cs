@@ -227,19 +227,19 @@ internal static class VisualTreeSnapshotCompactor
         }
 
         var payloadNodeCount = 0;
-        var unpayloadableTruncated = false;
+        var payloadTruncated = false;
         if (treePayload["root"] is JsonObject root)
         {
-            payload["root"] = CreateCompactVisualTreeNode(root, ref payloadNodeCount, ref unpayloadableTruncated);
+            payload["root"] = CreateCompactVisualTreeNode(root, ref payloadNodeCount, ref payloadTruncated);
         }
 
         payload["payloadNodeCount"] = payloadNodeCount;
         payload["payloadMaxNodes"] = PersistedVisualTreeSnapshotMaxNodes;
-        payload["payloadTruncated"] = unpayloadableTruncated;
+        payload["payloadTruncated"] = payloadTruncated;
         // The output is marked truncated if either this compaction cut nodes or the source tree
         // was already truncated; a false value copied from the source is overwritten only when
         // true is needed.
-        if (unpayloadableTruncated ||
+        if (payloadTruncated ||
             RemoteToolJson.ReadBoolean(treePayload, "truncated"))
         {
             payload["truncated"] = true;
