@@ -911,7 +911,7 @@ internal sealed class ToolsViewModel : Mvvm.BaseViewModel
 
     private void FlushPendingRefreshes()
     {
-        var flushCatalog = false;
+        var refreshConnectedApps = false;
         string? pendingNavigationSessionId;
         // The flags are taken and reset under the lock. The refresh work itself runs outside it,
         // so events raised during the refresh queue a new flush instead of blocking.
@@ -919,7 +919,7 @@ internal sealed class ToolsViewModel : Mvvm.BaseViewModel
         {
             if (refreshConnectedAppsPending)
             {
-                flushCatalog = true;
+                refreshConnectedApps = true;
                 refreshConnectedAppsPending = false;
             }
 
@@ -927,7 +927,7 @@ internal sealed class ToolsViewModel : Mvvm.BaseViewModel
             pendingNavigationAutoRefreshSessionId = string.Empty;
         }
 
-        if (flushCatalog)
+        if (refreshConnectedApps)
         {
             RefreshConnectedApps();
         }
