@@ -625,16 +625,16 @@ internal sealed class NavigationStateToolViewModel : BaseViewModel
         }
 
         var flyoutPageNode = graph.AddElementNode(GetObject(flyout, "page"), "FlyoutPage", "flyout");
-        var flyoutMenuPage = graph.AddElementNode(GetObject(flyout, "flyoutPage"), "flyout menu page", "flyout");
-        var detailPage = graph.AddElementNode(GetObject(flyout, "detailPage"), "flyout detail page", "page");
+        var flyoutMenuPageNode = graph.AddElementNode(GetObject(flyout, "flyoutPage"), "flyout menu page", "flyout");
+        var detailPageNode = graph.AddElementNode(GetObject(flyout, "detailPage"), "flyout detail page", "page");
         var displayedPage = GetObject(flyout, "displayedPage");
         var displayedNode = graph.AddElementNode(
             displayedPage,
             RemoteToolJson.ReadBoolean(flyout, "isPresented") ? "displayed menu page" : "displayed detail page",
             IsElementId(displayedPage, currentPageId) ? "current" : "flyout");
         graph.AddEdge(rootPageNode, flyoutPageNode, "flyout");
-        graph.AddEdge(flyoutPageNode, flyoutMenuPage, "menu");
-        graph.AddEdge(flyoutPageNode, detailPage, "detail");
+        graph.AddEdge(flyoutPageNode, flyoutMenuPageNode, "menu");
+        graph.AddEdge(flyoutPageNode, detailPageNode, "detail");
         graph.AddEdge(flyoutPageNode, displayedNode, "displayed");
     }
 
