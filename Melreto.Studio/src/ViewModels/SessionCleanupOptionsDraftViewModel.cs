@@ -52,7 +52,7 @@ internal sealed class SessionCleanupOptionsDraftViewModel : BaseViewModel
         // BuildRetentionOptions always adds one, so this branch covers the case where that
         // guarantee is broken.
         SelectedRetentionOption = RetentionOptions.FirstOrDefault(option => option.Days == retentionDays)
-            ?? RetentionOptions.First(option => option.Days == 28);
+            ?? RetentionOptions.First(option => option.Days == SessionCleanupPreferenceDefaults.RetentionDays);
 
         var maximumCacheBytes = SessionCleanupPreferenceDefaults.NormalizeMaximumCacheBytes(userPreferences.SessionAutoCleanupMaximumCacheBytes);
         MaximumCacheOptions = BuildMaximumCacheOptions(maximumCacheBytes);
@@ -189,12 +189,12 @@ internal sealed class SessionCleanupOptionsDraftViewModel : BaseViewModel
     /// The fallbacks only apply before the constructor sets the selections, or if a binding assigns
     /// null. They match the constructor defaults of 28 days and 5 GB.
     /// </summary>
-    private int RetentionDays => SelectedRetentionOption?.Days ?? 28;
+    private int RetentionDays => SelectedRetentionOption?.Days ?? SessionCleanupPreferenceDefaults.RetentionDays;
 
-    private long MaximumCacheBytes => SelectedMaximumCacheOption?.Bytes ?? 5L * 1024L * 1024L * 1024L;
+    private long MaximumCacheBytes => SelectedMaximumCacheOption?.Bytes ?? SessionCleanupPreferenceDefaults.MaximumCacheBytes;
 
     private string SelectedRetentionLabel =>
-        SelectedRetentionOption?.Label ?? FormatRetentionLabel(28);
+        SelectedRetentionOption?.Label ?? FormatRetentionLabel(SessionCleanupPreferenceDefaults.RetentionDays);
 
     /// <summary>
     /// Built from scratch on each read using the current UTC time, so previews can shift between
