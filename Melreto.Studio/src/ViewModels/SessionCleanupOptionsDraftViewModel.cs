@@ -56,10 +56,9 @@ internal sealed class SessionCleanupOptionsDraftViewModel : BaseViewModel
 
         var maximumCacheBytes = SessionCleanupPreferenceDefaults.NormalizeMaximumCacheBytes(userPreferences.SessionAutoCleanupMaximumCacheBytes);
         MaximumCacheOptions = BuildMaximumCacheOptions(maximumCacheBytes);
-        // The fallback is the 5 GB entry, 5L * 1024^3 = 5,368,709,120 bytes. The long suffix keeps
-        // the product from overflowing int.
+        // The fallback is the default 5 GB entry.
         SelectedMaximumCacheOption = MaximumCacheOptions.FirstOrDefault(option => option.Bytes == maximumCacheBytes)
-            ?? MaximumCacheOptions.First(option => option.Bytes == 5L * 1024L * 1024L * 1024L);
+            ?? MaximumCacheOptions.First(option => option.Bytes == SessionCleanupPreferenceDefaults.MaximumCacheBytes);
 
         // This is set last because its setter raises notifications that read CurrentPlan, and
         // CurrentPlan needs both selections to be in place.
