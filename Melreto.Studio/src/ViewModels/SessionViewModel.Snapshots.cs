@@ -148,7 +148,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
         DeviceApplicationProfile? app = DeviceProfile?.App;
         DeviceProfile? device = DeviceProfile?.Device;
 
-        string sessionId = string.IsNullOrWhiteSpace(app?.AppId) ? AppId : app.AppId.Trim();
+        string packageId = string.IsNullOrWhiteSpace(app?.AppId) ? AppId : app.AppId.Trim();
         string appName = string.IsNullOrWhiteSpace(app?.AppName) ? AppDisplayName : app.AppName.Trim();
         string deviceMake = JoinNonEmpty([device?.Manufacturer, device?.Model]);
         List<string> lines = [];
@@ -157,7 +157,7 @@ internal sealed partial class SessionViewModel : BaseViewModel
         AddClipboardLine(lines, "Session ID", SessionId);
         AddClipboardLine(lines, "App name", appName);
         AddClipboardLine(lines, "App ID", AppId);
-        AddClipboardLine(lines, "Package ID", sessionId);
+        AddClipboardLine(lines, "Package ID", packageId);
         AddClipboardLine(lines, "Version", app?.VersionName);
         AddClipboardLine(lines, "Version code", app?.VersionCode is null ? null : app.VersionCode);
         AddClipboardLine(lines, "Build number", app?.BuildNumber is null ? null : app.BuildNumber);
