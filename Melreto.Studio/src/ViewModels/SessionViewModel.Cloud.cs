@@ -705,17 +705,17 @@ internal sealed partial class SessionViewModel : BaseViewModel
         out CreateSessionAiExtractionRequest request,
         out string message)
     {
-        var normalizedKind = "thorough";
+        var mode = "thorough";
         var sourceParts = GetAutomaticCloudAiSourceParts("analysis");
-        var normalizedProvider = SessionAiProvider.DefaultModel("openai");
+        var model = SessionAiProvider.DefaultModel("openai");
         // The out request is assigned before any check so that it always has a value. On failure
         // it carries Guid.Empty instead of the cloud session id.
         request = new CreateSessionAiExtractionRequest(
             Guid.Empty,
             "analysis",
-            normalizedKind,
+            mode,
             "openai",
-            normalizedProvider,
+            model,
             sourceParts,
             PromptInstructions: DefaultPromptForCloudKind("analysis"));
         message = string.Empty;
@@ -783,9 +783,9 @@ internal sealed partial class SessionViewModel : BaseViewModel
         request = new CreateSessionAiExtractionRequest(
             cloudSessionId,
             "analysis",
-            normalizedKind,
+            mode,
             "openai",
-            normalizedProvider,
+            model,
             sourceParts,
             PromptInstructions: DefaultPromptForCloudKind("analysis"));
         return true;
