@@ -99,11 +99,11 @@ internal sealed partial class SessionViewModel : BaseViewModel
         {
             TelemetryAnalysisKind.FpsDrop => BuildFpsAnalysisCandidates(chart, cancellationToken)
                 .OrderByDescending(candidate => candidate.Event.Severity)
-                .Take(12)
+                .Take(MaximumFpsAnalysisEvents)
                 .ToArray(),
             TelemetryAnalysisKind.MemorySpike => BuildMemoryAnalysisCandidates(chart, cancellationToken)
                 .OrderByDescending(candidate => candidate.Event.Severity)
-                .Take(12)
+                .Take(MaximumMemoryAnalysisEvents)
                 .ToArray(),
             _ => [],
         };
