@@ -278,7 +278,6 @@ internal sealed partial class SessionViewModel : BaseViewModel
     {
         var channelId = analysisWindow.ChannelId;
         var channelName = ResolveMetricChannelName(chart.Channels, channelId);
-        var baseline = analysisWindow.Baseline;
         var peak = analysisWindow.Peak;
         var deltaBytes = analysisWindow.DeltaBytes;
         var metricDisplay = FormatTelemetryBytes(deltaBytes);
