@@ -212,7 +212,7 @@ internal sealed class DashboardTeamSessionsViewModel : BaseViewModel
             // team label.
             if (SelectedSharedTeam is not null)
             {
-                var suffix = IncludeArchivedSharedSessions
+                var teamLabel = IncludeArchivedSharedSessions
                     ? $"{SelectedSharedTeam.Name} team sessions, including archived"
                     : $"{SelectedSharedTeam.Name} team sessions";
                 
@@ -223,7 +223,7 @@ internal sealed class DashboardTeamSessionsViewModel : BaseViewModel
                 
                 return IsOpeningSharedSession
                     ? $"Opening shared session for replay..."
-                    : suffix;
+                    : teamLabel;
             }
 
             // With no team selected, the text tells an account that has no teams apart from one
