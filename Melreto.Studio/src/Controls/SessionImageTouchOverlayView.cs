@@ -333,17 +333,17 @@ internal sealed partial class SessionImageTouchOverlayView : SKCanvasView
         // Raw pixels are divided by the recorded surface length, or by the image pixel length when
         // none was recorded. For example, X 540 on a 1080-wide surface gives 0.5. Values outside
         // the surface are clamped to the edge.
-        var zoomTargetLength = surfaceLength.GetValueOrDefault();
-        var zoomTarget = zoomTargetLength > 0
-            ? zoomTargetLength
+        var recordedSurfaceLength = surfaceLength.GetValueOrDefault();
+        var referenceLength = recordedSurfaceLength > 0
+            ? recordedSurfaceLength
             : imagePixelLength;
         // When neither length is known, the touch cannot be placed, and the caller skips it.
-        if (zoomTarget <= 0)
+        if (referenceLength <= 0)
         {
             return false;
         }
 
-        normalized = Math.Clamp(rawValue / zoomTarget, 0d, 1d);
+        normalized = Math.Clamp(rawValue / referenceLength, 0d, 1d);
         return true;
     }
 
