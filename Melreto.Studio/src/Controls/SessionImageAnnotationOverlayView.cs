@@ -230,10 +230,10 @@ internal sealed class SessionImageAnnotationOverlayView : SKCanvasView
         };
         // When no playback time is set, every annotation is drawn whatever its time range. Only
         // geometry on the current frame is drawn either way.
-        var appliedAtUtc = CurrentPlaybackUtc?.ToUniversalTime();
+        var currentPlaybackUtc = CurrentPlaybackUtc?.ToUniversalTime();
         foreach (var annotation in Annotations ?? Array.Empty<SessionAnnotation>())
         {
-            if (appliedAtUtc is DateTimeOffset appliedAtUtc2 && !AnnotationIsActiveAt(annotation, appliedAtUtc2))
+            if (currentPlaybackUtc is DateTimeOffset playbackUtc && !AnnotationIsActiveAt(annotation, playbackUtc))
             {
                 continue;
             }
@@ -494,26 +494,26 @@ internal sealed class SessionImageAnnotationOverlayView : SKCanvasView
         }
 
         // Both points are clamped again, because the start point can come from either input path.
-        var normalizedStart = ClampToImageBounds(start, imageBounds);
-        var normalizedEnd = ClampToImageBounds(end, imageBounds);
+        var clampedStart = ClampToImageBounds(start, imageBounds);
+        var clampedEnd = ClampToImageBounds(end, imageBounds);
         // A point request uses the press location, not the release location.
-        if (SKPoint.Distance(normalizedStart, normalizedEnd) < DragThreshold)
+        if (SKPoint.Distance(clampedStart, clampedEnd) < DragThreshold)
         {
             request = new SessionImageGeometryRequestedEventArgs(
                 CurrentFrameId,
                 CurrentFrameCapturedAtUtc,
                 SessionAnnotationGeometryKind.Point,
-                NormalizeX(normalizedStart.X, imageBounds),
-                NormalizeY(normalizedStart.Y, imageBounds),
+                NormalizeX(clampedStart.X, imageBounds),
+                NormalizeY(clampedStart.Y, imageBounds),
                 null,
                 null);
             return true;
         }
 
-        var left = Math.Min(normalizedStart.X, normalizedEnd.X);
-        var top = Math.Min(normalizedStart.Y, normalizedEnd.Y);
-        var width = Math.Abs(normalizedEnd.X - normalizedStart.X);
-        var height = Math.Abs(normalizedEnd.Y - normalizedStart.Y);
+        var left = Math.Min(clampedStart.X, clampedEnd.X);
+        var top = Math.Min(clampedStart.Y, clampedEnd.Y);
+        var width = Math.Abs(clampedEnd.X - clampedStart.X);
+        var height = Math.Abs(clampedEnd.Y - clampedStart.Y);
 
         request = new SessionImageGeometryRequestedEventArgs(
             CurrentFrameId,
