@@ -307,23 +307,23 @@ internal sealed partial class MetricsChartView
 		}
 
 		var clampedX = ClampToBounds(e.Location.X, bounds);
-		var geometryMode = ResolveRangeSelectionDragMode(clampedX, e.Location.Y, geometry);
-		if (geometryMode == RangeSelectionDragMode.None)
+		var dragMode = ResolveRangeSelectionDragMode(clampedX, e.Location.Y, geometry);
+		if (dragMode == RangeSelectionDragMode.None)
 		{
 			return false;
 		}
 
-		rangeSelectionDragMode = geometryMode;
+		rangeSelectionDragMode = dragMode;
 		rangeSelectionDragDuration = geometry.RangeEndUtc - geometry.RangeStartUtc;
 		// The pixel offset between the press and the handle centre is subtracted on every update,
 		// so the handle does not jump to the pointer on the first move.
-		rangeSelectionHandleDragOffsetX = geometryMode switch
+		rangeSelectionHandleDragOffsetX = dragMode switch
 		{
 			RangeSelectionDragMode.Start => clampedX - geometry.RangeStartX,
 			RangeSelectionDragMode.End => clampedX - geometry.RangeEndX,
 			_ => 0f,
 		};
-		if (geometryMode == RangeSelectionDragMode.Range)
+		if (dragMode == RangeSelectionDragMode.Range)
 		{
 			var selectedRangeTimestampAtHit = MapToTimestamp(
 				clampedX,
@@ -524,42 +524,42 @@ internal sealed partial class MetricsChartView
 
 		var minimumStartUtc = visibleFromUtc;
 		var maximumEndUtc = visibleToUtc;
-		var minimumRangeStartUtc = ClampToTimeRange(HighlightedRangeStartUtc.Value.ToUniversalTime(), minimumStartUtc, maximumEndUtc);
-		var minimumRangeEndUtc = ClampToTimeRange(HighlightedRangeEndUtc.Value.ToUniversalTime(), minimumStartUtc, maximumEndUtc);
-		if (minimumRangeEndUtc < minimumRangeStartUtc)
+		var rangeStartUtc = ClampToTimeRange(HighlightedRangeStartUtc.Value.ToUniversalTime(), minimumStartUtc, maximumEndUtc);
+		var rangeEndUtc = ClampToTimeRange(HighlightedRangeEndUtc.Value.ToUniversalTime(), minimumStartUtc, maximumEndUtc);
+		if (rangeEndUtc < rangeStartUtc)
 		{
-			(minimumRangeStartUtc, minimumRangeEndUtc) = (minimumRangeEndUtc, minimumRangeStartUtc);
+			(rangeStartUtc, rangeEndUtc) = (rangeEndUtc, rangeStartUtc);
 		}
 
 		// Geometry applies the same minimum-length rule as ApplyRangeSelection, so handle
 		// positions match what a drag would store; an empty window is left unwidened.
-		if (minimumRangeEndUtc - minimumRangeStartUtc < minimumRangeSelectionDuration && maximumEndUtc > minimumStartUtc)
+		if (rangeEndUtc - rangeStartUtc < minimumRangeSelectionDuration && maximumEndUtc > minimumStartUtc)
 		{
-			if (minimumRangeStartUtc + minimumRangeSelectionDuration <= maximumEndUtc)
+			if (rangeStartUtc + minimumRangeSelectionDuration <= maximumEndUtc)
 			{
-				minimumRangeEndUtc = minimumRangeStartUtc + minimumRangeSelectionDuration;
+				rangeEndUtc = rangeStartUtc + minimumRangeSelectionDuration;
 			}
 			else
 			{
-				minimumRangeStartUtc = minimumRangeEndUtc - minimumRangeSelectionDuration;
+				rangeStartUtc = rangeEndUtc - minimumRangeSelectionDuration;
 			}
 		}
 
-		var minimumStartX = MapToX(minimumRangeStartUtc, visibleFromUtc, visibleToUtc, bounds.Left, bounds.Right);
-		var minimumEndX = MapToX(minimumRangeEndUtc, visibleFromUtc, visibleToUtc, bounds.Left, bounds.Right);
-		if (minimumEndX < minimumStartX)
+		var rangeStartX = MapToX(rangeStartUtc, visibleFromUtc, visibleToUtc, bounds.Left, bounds.Right);
+		var rangeEndX = MapToX(rangeEndUtc, visibleFromUtc, visibleToUtc, bounds.Left, bounds.Right);
+		if (rangeEndX < rangeStartX)
 		{
-			(minimumStartX, minimumEndX) = (minimumEndX, minimumStartX);
+			(rangeStartX, rangeEndX) = (rangeEndX, rangeStartX);
 		}
 
 		geometry = new RangeSelectionGeometry(
 			bounds,
 			visibleFromUtc,
 			visibleToUtc,
-			minimumRangeStartUtc,
-			minimumRangeEndUtc,
-			minimumStartX,
-			minimumEndX);
+			rangeStartUtc,
+			rangeEndUtc,
+			rangeStartX,
+			rangeEndX);
 		return true;
 	}
 

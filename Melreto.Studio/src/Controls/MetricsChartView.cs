@@ -525,8 +525,8 @@ internal sealed partial class MetricsChartView : SKCanvasView
         DateTimeOffset visibleFromUtc,
         DateTimeOffset visibleToUtc)
     {
-        var locations = this.ArtifactSnapshots ?? Array.Empty<global::SessionArtifactSnapshot>();
-        if (locations.Count == 0)
+        var snapshots = this.ArtifactSnapshots ?? Array.Empty<global::SessionArtifactSnapshot>();
+        if (snapshots.Count == 0)
             return;
 
         using var markerPaint = new SKPaint
@@ -564,7 +564,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
             Color = theme.PanelBackground.ToSkColor(),
         };
 
-        foreach (var snapshot in locations.Where(snapshot =>
+        foreach (var snapshot in snapshots.Where(snapshot =>
                      snapshot.CapturedAtUtc >= visibleFromUtc && snapshot.CapturedAtUtc <= visibleToUtc)
                      .OrderBy(snapshot => snapshot.CapturedAtUtc))
         {
