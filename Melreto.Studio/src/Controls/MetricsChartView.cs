@@ -499,8 +499,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
 
         var leftDistance = MathF.Abs(left.HitBounds.MidX - x);
         var rightDistance = MathF.Abs(right.HitBounds.MidX - x);
-        var distanceComparison = leftDistance.CompareTo(rightDistance);
-        return distanceComparison;
+        return leftDistance.CompareTo(rightDistance);
     }
 
     private static DateTimeOffset ResolveAnnotationFocusTimestamp(global::SessionAnnotation annotation)
