@@ -81,12 +81,12 @@ internal sealed partial class MetricsChartView : SKCanvasView
                 ? theme.AccentLight.ToSkColor()
                 : markerColor;
 
-            canvas.DrawRoundRect(layout.Bounds, 6, 6, fillPaint);
-            canvas.DrawRoundRect(layout.Bounds, 6, 6, strokePaint);
+            canvas.DrawRoundRect(layout.Bounds, TelemetryAnalysisCornerRadius, TelemetryAnalysisCornerRadius, fillPaint);
+            canvas.DrawRoundRect(layout.Bounds, TelemetryAnalysisCornerRadius, TelemetryAnalysisCornerRadius, strokePaint);
             // The halo uses the chart background colour and is drawn under the dot, giving it a
             // ring that separates it from the metric line behind it.
             canvas.DrawCircle(layout.FocusPoint.X, layout.FocusPoint.Y, 6f, focusHaloPaint);
-            canvas.DrawCircle(layout.FocusPoint.X, layout.FocusPoint.Y, 4f, markerPaint);
+            canvas.DrawCircle(layout.FocusPoint.X, layout.FocusPoint.Y, TelemetryAnalysisFocusRadius, markerPaint);
         }
     }
 
@@ -186,7 +186,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
             var hitBounds = layout.Bounds;
             // Hit areas extend 8 px beyond the drawn box so that small markers are easier to
             // click. Because of this, neighbouring targets can overlap.
-            hitBounds.Inflate(8f, 8f);
+            hitBounds.Inflate(TelemetryAnalysisHitPadding, TelemetryAnalysisHitPadding);
             yield return new TelemetryAnalysisHitTarget(
                 analysisEvent.EventId,
                 hitBounds,
@@ -399,9 +399,9 @@ internal sealed partial class MetricsChartView : SKCanvasView
             bounds.Right);
         // The box is padded 8 px on each side of the event span and is at least 28 px wide, but
         // never wider than the plot.
-        var left = System.Math.Min(startX, endX) - 8f;
-        var right = System.Math.Max(startX, endX) + 8f;
-        var width = System.Math.Min(bounds.Width, System.Math.Max(28f, right - left));
+        var left = System.Math.Min(startX, endX) - TelemetryAnalysisBoxHorizontalPadding;
+        var right = System.Math.Max(startX, endX) + TelemetryAnalysisBoxHorizontalPadding;
+        var width = System.Math.Min(bounds.Width, System.Math.Max(TelemetryAnalysisMinimumWidth, right - left));
         // When the minimum width widened the box, it is centred on the focus sample rather than on
         // the span, then clamped to stay inside the plot. Example: a span 10 px wide becomes 28
         // px, and x = focusX - 14.
@@ -423,9 +423,9 @@ internal sealed partial class MetricsChartView : SKCanvasView
         var focusY = MapToY(focusSample.Value, maxDisplayValue, bounds.Top, bounds.Bottom);
         // Padding is 10 px above the window's highest value and below its lowest. The minimum
         // height of 24 px is centred on the focus value, using the same rule as the width.
-        var top = System.Math.Min(maxValueY, minValueY) - 10f;
-        var bottom = System.Math.Max(maxValueY, minValueY) + 10f;
-        var height = System.Math.Min(bounds.Height, System.Math.Max(24f, bottom - top));
+        var top = System.Math.Min(maxValueY, minValueY) - TelemetryAnalysisBoxVerticalPadding;
+        var bottom = System.Math.Max(maxValueY, minValueY) + TelemetryAnalysisBoxVerticalPadding;
+        var height = System.Math.Min(bounds.Height, System.Math.Max(TelemetryAnalysisMinimumHeight, bottom - top));
         var y = System.Math.Clamp(
             height > bottom - top ? focusY - (height / 2f) : top,
             bounds.Top,
