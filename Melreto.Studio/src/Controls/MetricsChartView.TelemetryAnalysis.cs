@@ -614,7 +614,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
                 .WithAlpha(isDown ? (byte)230 : (byte)175);
             strokePaint.Color = theme.ChartProbe.ToSkColor().WithAlpha(isDown ? (byte)230 : (byte)190);
 
-            var stemTop = bounds.Bottom + 5f;
+            var stemTop = bounds.Bottom + TouchInputMarkerChartGap;
             var stemBottom = markerY - radius - 3f;
             // The dashed stem from the plot to the marker is skipped when there is no room for it
             // between the two.
@@ -637,7 +637,7 @@ internal sealed partial class MetricsChartView : SKCanvasView
 
     private static float ResolveTouchInputMarkerY(SKRect bounds, SKRect surfaceBounds)
     {
-        var preferredMarkerY = bounds.Bottom + 5f + TouchInputMarkerRadius;
+        var preferredMarkerY = bounds.Bottom + TouchInputMarkerChartGap + TouchInputMarkerRadius;
         var surfaceMarkerY = surfaceBounds.Bottom - TouchInputMarkerBottomInset;
         // The touch strip sits near the bottom of the surface, but never higher than just under
         // the plot plus one marker radius.
