@@ -273,8 +273,8 @@ internal sealed partial class MetricsChartView
 			: bounds.Left + Math.Max(0f, (bounds.Width - badgeWidth) / 2f);
 
 		var badgeRect = new SKRect(badgeX, y, badgeX + badgeWidth, y + badgeHeight);
-		canvas.DrawRoundRect(badgeRect, 5f, 5f, fillPaint);
-		canvas.DrawRoundRect(badgeRect, 5f, 5f, borderPaint);
+		canvas.DrawRoundRect(badgeRect, LifecycleMarkerCornerRadius, LifecycleMarkerCornerRadius, fillPaint);
+		canvas.DrawRoundRect(badgeRect, LifecycleMarkerCornerRadius, LifecycleMarkerCornerRadius, borderPaint);
 
 		var labelWidth = textFont.MeasureText(label, textPaint);
 		var labelX = badgeRect.MidX - (labelWidth / 2f);
