@@ -677,10 +677,10 @@ internal sealed partial class MetricsChartView
 		canvas.DrawRoundRect(handleRect, handleRadius, handleRadius, handleFillPaint);
 		canvas.DrawRoundRect(handleRect, handleRadius, handleRadius, handleStrokePaint);
 
-		var gripTop = handleRect.Top + 10f;
-		var gripBottom = handleRect.Bottom - 10f;
-		canvas.DrawLine(handleRect.MidX - 3f, gripTop, handleRect.MidX - 3f, gripBottom, gripPaint);
-		canvas.DrawLine(handleRect.MidX + 3f, gripTop, handleRect.MidX + 3f, gripBottom, gripPaint);
+		var gripTop = handleRect.Top + RangeSelectionGripInset;
+		var gripBottom = handleRect.Bottom - RangeSelectionGripInset;
+		canvas.DrawLine(handleRect.MidX - RangeSelectionGripSpacing, gripTop, handleRect.MidX - RangeSelectionGripSpacing, gripBottom, gripPaint);
+		canvas.DrawLine(handleRect.MidX + RangeSelectionGripSpacing, gripTop, handleRect.MidX + RangeSelectionGripSpacing, gripBottom, gripPaint);
 	}
 
 	private static SKRect BuildRangeSelectionHandleRect(
