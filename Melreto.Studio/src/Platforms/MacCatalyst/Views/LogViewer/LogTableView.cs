@@ -49,7 +49,7 @@ internal sealed class LogTableView : UIView
         {
             BackgroundColor = UIColor.Clear,
             SeparatorStyle = UITableViewCellSeparatorStyle.SingleLine,
-            RowHeight = 30f,
+            RowHeight = LogTableViewSource.RowHeight,
             AllowsSelection = true,
         };
 
