@@ -112,7 +112,7 @@ internal sealed partial class DashboardPanelView : PanelViewBase
         await navigation.PushModalAsync(new TelemetryAnalysisEventPage(
             session,
             analysisEvent,
-            result => CreateTelemetryAnalysisAnnotation(session, analysisEvent, result),
+            annotation => CreateTelemetryAnalysisAnnotation(session, analysisEvent, annotation),
             ShowContextActionToastAsync), false);
     }
 }
