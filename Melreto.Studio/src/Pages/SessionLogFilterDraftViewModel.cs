@@ -154,7 +154,7 @@ internal sealed class SessionLogFilterDraftViewModel : BaseViewModel
         // Each open end stays null when its handle sits at the limit, so the filter keeps
         // following new entries. Tags are deduplicated and sorted case-insensitively, then joined
         // with ", " to match ParseTerms.
-        var builtCriteria = new LogFilterCriteria
+        criteria = new LogFilterCriteria
         {
             TagsQuery = string.Join(", ", AvailableTags
                 .Where(option => option.IsSelected)
@@ -170,7 +170,6 @@ internal sealed class SessionLogFilterDraftViewModel : BaseViewModel
                 : null
         };
 
-        criteria = builtCriteria;
         return true;
     }
 
