@@ -85,22 +85,24 @@ internal sealed class MacKeychainEncryptedStorage : IEncryptedStorage
 
     private string? GetValue(string key)
     {
-        var result = RunSecurity("find-generic-password", "-s", Service, "-a", key, "-w");
+        var result = RunSecurity(null, "find-generic-password", "-s", Service, "-a", key, "-w");
         // Any non-zero exit, including a missing entry, reads as null.
         return result.ExitCode == 0 ? SecurityToolPasswordOutputDecoder.Decode(result.StandardOutput) : null;
     }
 
     private void SetValue(string key, string value)
     {
+        // A bare -w as the last option makes the tool prompt for the password and its retype, so
+        // the value goes through standard input and never shows in the process's command line.
         var result = RunSecurity(
+            value + "\n" + value + "\n",
             "add-generic-password",
             "-U",
             "-s",
             Service,
             "-a",
             key,
-            "-w",
-            value);
+            "-w");
 
         if (result.ExitCode != 0)
         {
@@ -112,6 +114,7 @@ internal sealed class MacKeychainEncryptedStorage : IEncryptedStorage
     {
         // The exit code is ignored, so deleting a missing entry is a no-op.
         _ = RunSecurity(
+            null,
             "delete-generic-password",
             "-s",
             Service,
@@ -186,11 +189,12 @@ internal sealed class MacKeychainEncryptedStorage : IEncryptedStorage
         SetValue(IndexKey, JsonSerializer.Serialize(normalizedKeys, jsonOptions));
     }
 
-    private static SecurityCommandResult RunSecurity(params string[] arguments)
+    private static SecurityCommandResult RunSecurity(string? standardInput, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(SecurityToolPath)
         {
             RedirectStandardError = true,
+            RedirectStandardInput = standardInput is not null,
             RedirectStandardOutput = true,
             UseShellExecute = false
         };
@@ -203,6 +207,12 @@ internal sealed class MacKeychainEncryptedStorage : IEncryptedStorage
 
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("Unable to start the macOS security tool.");
+        if (standardInput is not null)
+        {
+            process.StandardInput.Write(standardInput);
+            process.StandardInput.Close();
+        }
+
         // Output is read to the end before waiting, so the tool is not left blocked writing to a
         // redirected pipe.
         var standardOutput = process.StandardOutput.ReadToEnd();
