@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melreto.Studio.Mvvm;
+using Melreto.Studio.ViewModels;
 
 namespace Melreto.Studio.Navigation;
 
@@ -94,8 +95,8 @@ public sealed class NavigationBindingsCollection
         bindings.Bind(NavigationRoute.SessionDetail, "session");
         bindings.Bind(NavigationRoute.DeviceProperties, "device-properties", "properties");
         bindings.Bind(NavigationRoute.ToolsExplorerDialog, "tools-explorer", "tool-definitions");
-        bindings.Bind(NavigationRoute.McpAuditLogDialog, "mcp-audit-log", "audit-log");
-        bindings.Bind(NavigationRoute.AppInstallInfoDialog, "app-install-info", "install-details", "app-info");
+        bindings.BindWithViewModel<McpViewModel>(NavigationRoute.McpAuditLogDialog, "mcp-audit-log", "audit-log");
+        bindings.BindWithViewModel<AppInstallInfoViewModel>(NavigationRoute.AppInstallInfoDialog, "app-install-info", "install-details", "app-info");
         bindings.Bind(NavigationRoute.OperationProgressDialog, "operation-progress", "progress");
         bindings.Bind(NavigationRoute.SessionArchiveBreakdownSheet, "session-archive", "session-storage");
         bindings.Bind(NavigationRoute.SessionExportSheet, "session-export", "export");

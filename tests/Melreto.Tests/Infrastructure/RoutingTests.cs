@@ -1,5 +1,6 @@
 using Melreto.Studio.Navigation;
 using Melreto.Studio.Routing;
+using Melreto.Studio.ViewModels;
 
 namespace Melreto.Tests.Infrastructure;
 
@@ -13,5 +14,7 @@ public sealed class RoutingTests
         var resolved = routes.ResolveRoute(["/", " Séttings/", "Ác count ", "nowhere"]);
 
         Assert.Equal([NavigationRoute.Settings, NavigationRoute.Profile], resolved.Select(route => route.NavigationRoute));
+        // A dialog's view model type finds the route that opens it.
+        Assert.Equal(NavigationRoute.McpAuditLogDialog, NavigationBindingsCollection.Instance.RouteForViewModel<McpViewModel>());
     }
 }
