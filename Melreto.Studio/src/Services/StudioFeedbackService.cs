@@ -173,12 +173,14 @@ internal sealed class StudioFeedbackService : IStudioFeedbackService
             var responseBody = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             return FeedbackSubmissionResult.Failure(CreateSupabaseFailureMessage(response, responseBody));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
         catch (Exception exception)
         {
+            // The client's timeout also ends in a cancellation exception; with the caller's token
+            // not cancelled it is a failed upload.
             return FeedbackSubmissionResult.Failure($"Unable to submit feedback: {exception.Message}");
         }
     }

@@ -36,5 +36,25 @@ public sealed class FeedbackTests
         Assert.Equal(accounts.Current!.UserId, received["user_id"]!.ToString());
         Assert.Equal("Totals are wrong after checkout", received["message"]!.ToString());
         Assert.Contains("feedback-marker cart total is wrong", received["studio_logs"]!.ToString());
+
+        // An upload that outlasts the client's timeout is a failure, not a cancellation by the user.
+        using var silentServer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silentServer.Start();
+        var cloudUrl = Environment.GetEnvironmentVariable("MELRETO_SUPABASE_URL");
+        Environment.SetEnvironmentVariable("MELRETO_SUPABASE_URL", $"http://127.0.0.1:{((System.Net.IPEndPoint)silentServer.LocalEndpoint).Port}");
+        var slowHttp = new SharedHttpClient();
+        slowHttp.HttpClient.Timeout = TimeSpan.FromSeconds(1);
+        sheet = new FeedbackViewModel(new StudioFeedbackService(environment.Paths, slowHttp, environment.CreateHostRuntime(), preferences, leads, loggerFactory, analytics), leads) { Message = "Slow network" };
+        sheet.FeatureTags.Single(tag => tag.Value == "sessions").ToggleCommand.Execute(null);
+        try
+        {
+            await sheet.SubmitAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELRETO_SUPABASE_URL", cloudUrl);
+        }
+
+        Assert.StartsWith("Unable to submit feedback:", sheet.ErrorMessage);
     }
 }
