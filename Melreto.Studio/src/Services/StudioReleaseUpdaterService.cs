@@ -59,8 +59,6 @@ namespace Melreto.Studio.Services
             UpdateStatus(current =>
             {
                 shouldRunAutomaticChecks = current.AutomaticallyChecksForUpdates;
-                // The initial status already has IsStarted set to true, so on a fresh instance
-                // shouldCheck is false here.
                 shouldCheck = !current.IsStarted && current.AutomaticallyChecksForUpdates;
 
                 return current with
@@ -517,10 +515,10 @@ namespace Melreto.Studio.Services
 
         private StudioUpdaterStatus CreateInitialStatus()
         {
-            // IsStarted starts as true, so automatic-check queuing and
-            // SetAutomaticallyChecksForUpdates work even before Start is called.
+            // IsStarted starts as false, so the first Start queues the immediate check. Until then
+            // automatic checks, and a check on enabling them or switching channels, wait for Start.
             return new StudioUpdaterStatus(
-                IsStarted: true,
+                IsStarted: false,
                 IsConfigured: true,
                 CanCheckForUpdates: false,
                 AutomaticallyChecksForUpdates: true,
