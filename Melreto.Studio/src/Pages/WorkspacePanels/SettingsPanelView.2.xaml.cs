@@ -1,3 +1,5 @@
+using Melreto.Infrastructure.IOC;
+using Melreto.Studio.Services;
 using Melreto.Studio.ViewModels;
 using Microsoft.Maui.Controls;
 
@@ -74,9 +76,18 @@ internal sealed partial class SettingsPanelView : PanelViewBase
         // Browse and Check for both tools share CanCheckNativeTools, so all four buttons enable
         // and disable together.
         adbBrowseButton.SetBinding(VisualElement.IsEnabledProperty, static (WorkspaceViewModel vm) => vm.Settings.CanCheckNativeTools);
+        adbBrowseButton.Clicked += async (sender, _) =>
+        {
+            if (await Resolver.Resolve<IStudioPickerService>().PickFileAsync("Choose adb") is { } path)
+            {
+                SettingsOf(sender).AdbPath = path;
+                await SettingsOf(sender).ValidateAdbAsync();
+            }
+        };
 
         var adbCheckButton = new Button { Text = "Check" };
         adbCheckButton.SetBinding(VisualElement.IsEnabledProperty, static (WorkspaceViewModel vm) => vm.Settings.CanCheckNativeTools);
+        adbCheckButton.Clicked += async (sender, _) => await SettingsOf(sender).ValidateAdbAsync();
 
         var adbStatusLabel = new Label();
         adbStatusLabel.SetBinding(Label.TextProperty, static (WorkspaceViewModel vm) => vm.Settings.AdbStatusText);
@@ -86,9 +97,18 @@ internal sealed partial class SettingsPanelView : PanelViewBase
 
         var xcodeBrowseButton = new Button { Text = "Browse" };
         xcodeBrowseButton.SetBinding(VisualElement.IsEnabledProperty, static (WorkspaceViewModel vm) => vm.Settings.CanCheckNativeTools);
+        xcodeBrowseButton.Clicked += async (sender, _) =>
+        {
+            if (await Resolver.Resolve<IStudioPickerService>().PickFolderAsync("Choose the Xcode developer folder") is { } path)
+            {
+                SettingsOf(sender).XcodePath = path;
+                await SettingsOf(sender).ValidateXcodeAsync();
+            }
+        };
 
         var xcodeCheckButton = new Button { Text = "Check" };
         xcodeCheckButton.SetBinding(VisualElement.IsEnabledProperty, static (WorkspaceViewModel vm) => vm.Settings.CanCheckNativeTools);
+        xcodeCheckButton.Clicked += async (sender, _) => await SettingsOf(sender).ValidateXcodeAsync();
 
         var xcodeStatusLabel = new Label();
         xcodeStatusLabel.SetBinding(Label.TextProperty, static (WorkspaceViewModel vm) => vm.Settings.XcodeStatusText);
@@ -108,6 +128,9 @@ internal sealed partial class SettingsPanelView : PanelViewBase
             }
         };
     }
+
+    private static SettingsViewModel SettingsOf(object? sender)
+        => ((WorkspaceViewModel)((BindableObject)sender!).BindingContext).Settings;
 
     private static View CreateSessionCleanupSection()
     {
